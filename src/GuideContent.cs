@@ -63,7 +63,7 @@ namespace YggdrasilExchange
                      "The sun rises, trading opens. The sun sets, count your coins."))
                 .H(T("Часы работы", "Opening hours"))
                 .P(T("Биржа открыта с " + G("06:00 до 18:00") + " по игровому времени. Цена меняется каждые 15 игровых минут (это около 12 секунд реального времени). Ночью купить и продать нельзя, а цена на экране замирает.",
-                     "The exchange is open from " + G("") + " in-game. The price changes every 15 in-game minutes (about 12 real seconds). At night you can't buy or sell, and the price on screen freezes."))
+                     "The exchange is open from " + G("06:00 to 18:00") + " in-game. The price changes every 15 in-game minutes (about 12 real seconds). At night you can't buy or sell, and the price on screen freezes."))
                 .P(T("Но ночью жизнь не стоит: новости приходят, справедливая цена движется. Поэтому утром цена может сразу прыгнуть вверх или вниз. Это " + G("гэп") + ". Ночью в карточке компании видно, кто сейчас сильнее, покупатели или продавцы.",
                      "But life goes on at night: news arrives and the fair price moves. So in the morning the price can jump up or down at once. That's a " + G("gap") + ". At night the company card shows whether buyers or sellers are stronger."))
                 .H(T("Ночные заявки", "Night orders"))

@@ -487,4 +487,33 @@ namespace YggdrasilExchange
             return s;
         }
     }
+
+    // Одна акция каталога. Поля задаёт Stocks.Build; их читает модель рынка.
+    internal sealed class StockDef
+    {
+        public string Sym, NameRu, NameEn, SectorRu, SectorEn, SloganRu, SloganEn;
+        public string UnlockKey, UnlockRu, UnlockEn;   // null key: always listed
+        public double Base, Sigma, Theta, Growth;
+        public double CycleAmp;
+        public int CyclePeriod;                         // days; 0 = no cycle
+        public double EventRate, EventSize, EventBias;
+        public double Dividend;
+        public bool IsIndex;
+        public string[] PosRu, PosEn, NegRu, NegEn;
+        public double Beta, Liquidity;
+        public Dictionary<string, double> Links;        // null when it has no partners
+        public double DivYield;
+        public int DivEvery;                            // days between ex-days; 0 = pays none
+
+        public string Name => Texts.IsRu ? NameRu : NameEn;
+        public string Sector => Texts.IsRu ? SectorRu : SectorEn;
+        public string Slogan => Texts.IsRu ? SloganRu : SloganEn;
+
+        // Риск по дневной волатильности.
+        public string RiskLabel => Sigma < 0.01 ? Texts.T("нет", "none")
+            : Sigma < 0.04 ? Texts.T("низкий", "low")
+            : Sigma < 0.07 ? Texts.T("средний", "medium")
+            : Sigma < 0.1 ? Texts.T("высокий", "high")
+            : Texts.T("безумный", "extreme");
+    }
 }
