@@ -55,4 +55,28 @@ public class BankTests : HostTest
         Assert.Equal((1, 0L), (Acc.loansRepaid, Acc.balance));
         Assert.Equal(450, Engine.LoanLimit(Acc));
     }
+
+    [Fact]
+    public void OneAccountPerCharacterAndWorldThatSurvivesARestart()
+    {
+        OpenDesk("Bank");
+        Do("give Coins 50", "type amount 50", "click Deposit");
+        Assert.Same(Acc, AccountStore.Get());
+        Restart();
+        Assert.Equal((50L, true), (Acc.balance, Acc.used));
+        H.Quit();
+        H = Enter(WorldName, CharName + "-alt");
+        Assert.Equal((0L, false), (Acc.balance, Acc.used));
+        H.Quit();
+        H = Enter(WorldName + "-alt", CharName);
+        Assert.Equal(0L, Acc.balance);
+    }
+
+    [Fact]
+    public void AccountCoinsSurviveDeath()
+    {
+        OpenDesk("Bank");
+        Do("give Coins 50", "type amount 30", "click Deposit", "die Troll");
+        Assert.Equal(30L, Acc.balance);
+    }
 }

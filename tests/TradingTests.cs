@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 using YggdrasilExchange;
@@ -56,5 +57,21 @@ public class TradingTests : HostTest
         var left = Assert.Single(Acc.alerts);
         Assert.Equal(1, left.dir);
         Assert.Single(Acc.notices, n => n.text.StartsWith("Alert: HALD is above"));
+    }
+
+    [Fact]
+    public void ALongHeldOverItsExDayIsPaidTheDividend()
+    {
+        OpenDesk();
+        Do("give Coins 300");
+        Buy(200);
+        var m = Market.Get();
+        long ex = m.NextExTick(2, m.NowTick);
+        H.Wait((ex - m.NowTick + 1) * Day / 96);
+        var pos = Assert.Single(Acc.positions);
+        // 196 staked at 1x, 2.5% of the value the evening before, in whole coins.
+        long due = (long)Math.Floor(196 * m.Price(2, ex - 1) / pos.entry * 0.025);
+        Assert.Equal((due, due), (Acc.divTotal, Acc.balance));
+        Assert.Contains(Acc.notices, n => n.text == "Haldor's dividends: HALD +" + due);
     }
 }
