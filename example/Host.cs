@@ -29,6 +29,7 @@ namespace YggdrasilExchange
         private readonly string _worldFile, _charFile, _worldName, _charName;
         private readonly List<GameObject> _scene = new List<GameObject>();
         private long _worldUid;
+        private bool _client;
         private int _seed;
         public Player Me { get; private set; }
         public bool Running { get; private set; }
@@ -83,11 +84,35 @@ namespace YggdrasilExchange
             foreach (var k in keys) ZoneSystem.instance.SetGlobalKey(k);
             if (save != null) znet.LoadWorld(save);
             ZNetScene.instance.CreateObjects();
+            EnterPlayer();
+        }
 
+        /// Joins the world of a host in another process instead: its world, seed and time.
+        public bool Join(string address, int port)
+        {
+            var znet = Make<ZNet>("_NetScene");
+            _client = true;
             var go = new GameObject("Player");
             _scene.Add(go);
             Me = go.AddComponent<Player>();
             LoadCharacter();
+            if (!znet.Connect(address, port, _charName, Me.GetPlayerID())) return false;
+            Make<EnvMan>("_EnvMan");
+            Make<ZoneSystem>("_ZoneSystem");
+            Make<RandEventSystem>("_RandEventSystem");
+            EnterPlayer();
+            return true;
+        }
+
+        private void EnterPlayer()
+        {
+            if (Me == null)
+            {
+                var go = new GameObject("Player");
+                _scene.Add(go);
+                Me = go.AddComponent<Player>();
+                LoadCharacter();
+            }
             Me.SetLocalPlayer();
             Running = true;
             Frame();
@@ -106,15 +131,7 @@ namespace YggdrasilExchange
 
         public void Save()
         {
-            ZNet.instance.Save(true);
-            var w = new ZPackage();
-            w.Write(_worldUid); w.Write(_seed);
-            var keys = ZoneSystem.instance.GetGlobalKeys();
-            w.Write(keys.Count);
-            foreach (var k in keys) w.Write(k);
-            w.Write(ZNet.instance.LastWorldSave);
-            File.WriteAllBytes(_worldFile, w.GetArray());
-
+            if (!_client) SaveWorld();
             var c = new ZPackage();
             c.Write(Me.GetPlayerID()); c.Write(Me.transform.position);
             var items = Me.GetInventory().GetAllItems();
@@ -131,6 +148,18 @@ namespace YggdrasilExchange
             c.Write(skills.Count);
             foreach (var s in skills) { c.Write((int)s.m_info.m_skill); c.Write(s.m_level); c.Write(s.m_accumulator); }
             File.WriteAllBytes(_charFile, c.GetArray());
+        }
+
+        private void SaveWorld()
+        {
+            ZNet.instance.Save(true);
+            var w = new ZPackage();
+            w.Write(_worldUid); w.Write(_seed);
+            var keys = ZoneSystem.instance.GetGlobalKeys();
+            w.Write(keys.Count);
+            foreach (var k in keys) w.Write(k);
+            w.Write(ZNet.instance.LastWorldSave);
+            File.WriteAllBytes(_worldFile, w.GetArray());
         }
 
         private void LoadCharacter()
@@ -182,7 +211,9 @@ namespace YggdrasilExchange
         public void Frame(float dt = FrameSeconds)
         {
             Time.Advance(dt);
-            if (ZNet.instance != null) ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + dt);
+            // Only the host moves world time; a client takes the host's.
+            if (ZNet.instance != null && ZNet.instance.IsServer()) ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + dt);
+            ZNet.instance?.Poll();
             if (Me != null) Me.GetSEMan().Update(dt);
             try { _update.Invoke(_plugin, null); }
             catch (TargetInvocationException e) { lock (_log) _log.Add("Error: " + e.InnerException); }

@@ -4,7 +4,10 @@
 // renderer, physics, audio or networking: everything runs in one process, driven by the host.
 //
 // Host-only members (not in the real game, or not public there):
-//   ZNet          SetServer(bool), SetWorld(name, uid), SetServerPeer(peer), AddPeer/RemovePeer(peer),
+//   ZNet          Listen(port) / Connect(address, port, name, playerID) join a host and its clients in
+//                 separate processes over TCP, Poll() handles what arrived (call it every frame),
+//                 SendRPC(target, name, data), RpcReceived (the RPCs that came in);
+//                 SetServer(bool), SetWorld(name, uid), SetServerPeer(peer), AddPeer/RemovePeer(peer),
 //                 SetNetTime(double) moves world time (nothing else does), LastWorldSave/SaveCount
 //                 (what Save wrote), LoadWorld(byte[]) reads such a save back (time + ZDOs).
 //   ZDOMan        new ZDOMan(sessionID) (ZNet.Awake makes one when none exists; ZNet.OnDestroy drops it),
@@ -37,11 +40,15 @@
 // in the game. Keep host prefabs inactive (or under an inactive parent), create them before ZNet, or
 // set ZNetView.s_forceDisableInit while building them.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using UnityEngine;
 
 public static class StringExtensionMethods
@@ -294,8 +301,9 @@ public class ZDOMan
 
     public void SaveZDOs(ZPackage pkg)
     {
-        pkg.Write(m_objects.Count);
-        foreach (var z in m_objects) z.Save(pkg);
+        var kept = m_objects.FindAll(z => z.Persistent);
+        pkg.Write(kept.Count);
+        foreach (var z in kept) z.Save(pkg);
     }
 
     // Replaces every ZDO held with the ones in the package.
@@ -328,7 +336,6 @@ public class ZNetPeer
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance { get; private set; }
-    private static long s_nextSession = 1;
 
     private bool m_isServer = true;
     private ZNetPeer m_serverPeer;
@@ -344,14 +351,18 @@ public class ZNet : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        m_zdoMan = ZDOMan.instance ?? new ZDOMan(s_nextSession++);
+        m_zdoMan = ZDOMan.instance ?? new ZDOMan(NewSessionID());
     }
 
     private void OnDestroy()
     {
         if (instance == this) instance = null;
         ZDOMan.Release(m_zdoMan);
+        m_listener?.Stop();
+        foreach (var l in m_links) l.Tcp.Close();
     }
+
+    private static long NewSessionID() => BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue;
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
@@ -383,12 +394,129 @@ public class ZNet : MonoBehaviour
         SaveCount++;
     }
 
+    // ---- A host and its clients in separate processes, over TCP. Frames are a length, a kind
+    // (1 hello, 2 welcome, 3 time, 4 RPC) and a package; they are handled in Poll, on the main thread.
+    public static Action<string, long, ZPackage> RpcReceived;   // RPC name, sender, package
+    private sealed class Link { public TcpClient Tcp; public ZNetPeer Peer; }
+    private TcpListener m_listener;
+    private readonly List<Link> m_links = new List<Link>();
+    private readonly ConcurrentQueue<(Link link, byte kind, ZPackage pkg)> m_inbox = new ConcurrentQueue<(Link, byte, ZPackage)>();
+
+    public void Listen(int port)
+    {
+        m_listener = new TcpListener(IPAddress.Any, port);
+        m_listener.Start();
+        new Thread(() =>
+        {
+            try { while (true) Accept(m_listener.AcceptTcpClient()); }
+            catch (Exception) { }   // stopped
+        }) { IsBackground = true }.Start();
+    }
+
+    public int GetListenPort() => ((IPEndPoint)m_listener.LocalEndpoint).Port;
+
+    // Joins the host's world: the welcome brings its uid, world, seed and time.
+    public bool Connect(string address, int port, string playerName, long playerID, int timeoutMs = 10000)
+    {
+        m_isServer = false;
+        var link = Accept(new TcpClient(address, port));
+        var hello = new ZPackage();
+        hello.Write(GetUID()); hello.Write(playerName ?? ""); hello.Write(playerID);
+        Send(link, 1, hello);
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (m_serverPeer == null && DateTime.UtcNow < until) { Poll(); Thread.Sleep(5); }
+        return m_serverPeer != null;
+    }
+
+    private Link Accept(TcpClient tcp)
+    {
+        var link = new Link { Tcp = tcp };
+        lock (m_links) m_links.Add(link);
+        new Thread(() =>
+        {
+            var r = new BinaryReader(tcp.GetStream());
+            try { while (true) { int n = r.ReadInt32(); byte kind = r.ReadByte(); m_inbox.Enqueue((link, kind, new ZPackage(r.ReadBytes(n)))); } }
+            catch (Exception) { m_inbox.Enqueue((link, 0, null)); }
+        }) { IsBackground = true }.Start();
+        return link;
+    }
+
+    private static void Send(Link link, byte kind, ZPackage pkg)
+    {
+        var data = pkg.GetArray();
+        var frame = new byte[data.Length + 5];
+        BitConverter.GetBytes(data.Length).CopyTo(frame, 0);
+        frame[4] = kind;
+        data.CopyTo(frame, 5);
+        try { lock (link) link.Tcp.GetStream().Write(frame, 0, frame.Length); }
+        catch (Exception) { }   // the reader sees the link go
+    }
+
+    // Sends an RPC to a peer in another process; false when no link leads to it.
+    public bool SendRPC(long target, string name, byte[] data)
+    {
+        Link link;
+        lock (m_links) link = m_links.Find(l => l.Peer != null && l.Peer.m_uid == target);
+        if (link == null) return false;
+        var pkg = new ZPackage();
+        pkg.Write(name); pkg.Write(data);
+        Send(link, 4, pkg);
+        return true;
+    }
+
+    // What a frame of the game's ZNet does: handles what arrived, and the host tells the time.
+    public void Poll()
+    {
+        while (m_inbox.TryDequeue(out var m))
+        {
+            var (link, kind, pkg) = m;
+            if (kind == 0) Drop(link);
+            else if (kind == 1 && m_isServer)
+            {
+                var zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
+                long uid = pkg.ReadLong();
+                string name = pkg.ReadString();
+                zdo.Set(ZDOVars.s_playerID, pkg.ReadLong());
+                link.Peer = new ZNetPeer(uid, name, zdo.m_uid);
+                AddPeer(link.Peer);
+                var w = new ZPackage();
+                w.Write(GetUID()); w.Write(m_worldUID); w.Write(m_worldName);
+                w.Write(WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0); w.Write(m_netTime);
+                Send(link, 2, w);
+            }
+            else if (kind == 2)
+            {
+                link.Peer = new ZNetPeer(pkg.ReadLong(), "Server");
+                m_worldUID = pkg.ReadLong(); m_worldName = pkg.ReadString();
+                WorldGenerator.Initialize(pkg.ReadInt());
+                m_netTime = pkg.ReadDouble();
+                m_serverPeer = link.Peer;
+            }
+            else if (kind == 3) m_netTime = pkg.ReadDouble();
+            else if (kind == 4 && link.Peer != null) RpcReceived?.Invoke(pkg.ReadString(), link.Peer.m_uid, new ZPackage(pkg.ReadByteArray()));
+        }
+        if (!m_isServer) return;
+        var t = new ZPackage();
+        t.Write(m_netTime);
+        lock (m_links) foreach (var l in m_links) if (l.Peer != null) Send(l, 3, t);
+    }
+
+    private void Drop(Link link)
+    {
+        lock (m_links) m_links.Remove(link);
+        link.Tcp.Close();
+        if (link.Peer == null) return;
+        RemovePeer(link.Peer);
+        if (ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(link.Peer.m_characterID));
+        if (m_serverPeer == link.Peer) m_serverPeer = null;
+    }
+
     public void LoadWorld(byte[] save)
     {
         var pkg = new ZPackage(save);
         if (pkg.ReadInt() != 1) throw new InvalidDataException("unknown world save format");
         m_netTime = pkg.ReadDouble();
-        (ZDOMan.instance ?? (m_zdoMan = new ZDOMan(s_nextSession++))).LoadZDOs(pkg);
+        (ZDOMan.instance ?? (m_zdoMan = new ZDOMan(NewSessionID()))).LoadZDOs(pkg);
     }
 }
 

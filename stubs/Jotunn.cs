@@ -240,6 +240,8 @@ namespace Jotunn.Entities
             if (net == null || package == null) return;
             byte[] data = package.GetArray();
             Sent?.Invoke(this, target, data);
+            // A peer in another process gets it over the wire and runs the handler there.
+            if (target != net.GetUID() && net.SendRPC(target, Name, data)) return;
             var server = net.GetServerPeer();
             bool toServer = net.IsServer() ? target == net.GetUID() : server != null && target == server.m_uid;
             Run(toServer ? m_server : m_client, net.GetUID(), new ZPackage(data));
@@ -408,6 +410,18 @@ namespace Jotunn.Managers
         private static NetworkManager s_instance;
         public static NetworkManager Instance => s_instance ??= new NetworkManager();
         private readonly Dictionary<string, CustomRPC> m_rpcs = new Dictionary<string, CustomRPC>();
+
+        private NetworkManager()
+        {
+            // An RPC from another process runs the server handler on the host, the client one elsewhere.
+            ZNet.RpcReceived = (name, sender, pkg) =>
+            {
+                var rpc = GetRPC(name);
+                if (rpc == null) return;
+                if (ZNet.instance != null && ZNet.instance.IsServer()) rpc.ReceiveAsServer(sender, pkg);
+                else rpc.ReceiveAsClient(sender, pkg);
+            };
+        }
 
         public CustomRPC AddRPC(string name, CoroutineHandler serverReceive, CoroutineHandler clientReceive)
         {

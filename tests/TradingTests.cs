@@ -8,7 +8,7 @@ public class TradingTests : HostTest
     // The order window's own button says BUY in the day and PLACE ORDER at night.
     private void Buy(int coins, string confirm = "BUY 2")
     {
-        Do("click Exchange", "click BUY", "type 0#2 " + coins, "click " + confirm);
+        Do("click Exchange", "click HALD", "click BUY", "type 0#2 " + coins, "click " + confirm);
     }
 
     [Fact]
@@ -50,7 +50,8 @@ public class TradingTests : HostTest
     [Fact]
     public void PriceAlertFiresOnceAndIsRemoved()
     {
-        OpenDesk("Settings");
+        OpenDesk("Exchange");
+        Do("click HALD", "click Settings");
         string Price(double x) => (Market.Get().Price(2, Market.Get().NowTick) * x).ToString(System.Globalization.CultureInfo.InvariantCulture);
         Do("type price " + Price(2), "click If above", "type price " + Price(0.5), "click If above");
         H.Wait(3);
