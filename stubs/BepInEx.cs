@@ -5,8 +5,7 @@
 // "[Section]" lines, "# ..." comment lines, "Key = Value" lines (invariant culture, enums by name).
 //
 // Host-only members:
-//   Paths.ConfigPath / Paths.PluginPath  settable (default: <current directory>/BepInEx/config, .../plugins).
-//   ManualLogSource.WriteToConsole       false silences the console (default true; writes to Console.Error).
+//   Paths.ConfigPath                     settable (default: <current directory>/BepInEx/config).
 //   ManualLogSource.OnLog                static event (level, source, text) for every line logged.
 using System;
 using System.Collections.Generic;
@@ -22,10 +21,7 @@ namespace BepInEx
 {
     public static class Paths
     {
-        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
-        public static string GameRootPath { get; set; } = Directory.GetCurrentDirectory();
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        public static string PluginPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "plugins");
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
@@ -45,28 +41,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
-        {
-            MinimumVersion = System.Version.TryParse(MinimumDependencyVersion, out var v) ? v : new Version(0, 0);
-        }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public Version MinimumVersion { get; } = new Version(0, 0);
-    }
-
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -75,12 +50,10 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>()
                        ?? throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute");
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), meta);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -91,13 +64,11 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Error = 2, Warning = 4, Info = 16
     }
 
     public class ManualLogSource
     {
-        public static bool WriteToConsole = true;
         public static event Action<LogLevel, string, string> OnLog;
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
@@ -107,15 +78,12 @@ namespace BepInEx.Logging
         {
             string text = data?.ToString() ?? "null";
             OnLog?.Invoke(level, SourceName, text);
-            if (WriteToConsole) Console.Error.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + text);
+            Console.Error.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + text);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -132,59 +100,13 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public abstract class AcceptableValueBase
-    {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue must be lower than maxValue");
-            MinValue = minValue; MaxValue = maxValue;
-        }
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public override object Clamp(object value)
-        {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
-            return value;
-        }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("no acceptable values");
-            AcceptableValues = acceptableValues;
-        }
-        public T[] AcceptableValues { get; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T t && AcceptableValues.Any(x => x.Equals(t));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
-    }
-
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description)
         {
             Description = description ?? "";
-            AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
     public abstract class ConfigEntryBase
@@ -192,7 +114,7 @@ namespace BepInEx.Configuration
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = configFile; Definition = definition; SettingType = settingType;
-            DefaultValue = defaultValue; Description = description ?? ConfigDescription.Empty;
+            DefaultValue = defaultValue; Description = description;
         }
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
@@ -206,18 +128,16 @@ namespace BepInEx.Configuration
             try { BoxedValue = ConfigFile.Deserialize(value, SettingType); }
             catch (Exception e) { Console.Error.WriteLine("[Warning:BepInEx] Config value of " + Definition + " (\"" + value + "\") not read: " + e.Message); }
         }
-        protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T m_value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description)
         {
-            m_value = (T)ClampValue(defaultValue);
+            m_value = defaultValue;
         }
 
         public T Value
@@ -225,10 +145,8 @@ namespace BepInEx.Configuration
             get => m_value;
             set
             {
-                value = (T)ClampValue(value);
                 if (Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -242,33 +160,20 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> m_orphans = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin m_owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             m_owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public int Count => m_entries.Count;
-        public IEnumerable<ConfigDefinition> Keys => m_entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => m_entries[key];
-        public ConfigEntryBase this[string section, string key] => m_entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => m_entries.ContainsKey(key);
-        public event EventHandler<EventArgs> ConfigReloaded;
-        public event EventHandler<EventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription)
         {
             if (m_entries.TryGetValue(configDefinition, out var existing))
                 return existing as ConfigEntry<T> ?? throw new ArgumentException("Setting " + configDefinition + " is already bound as " + existing.SettingType.Name);
@@ -287,15 +192,8 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entry = m_entries.TryGetValue(new ConfigDefinition(section, key), out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, EventArgs.Empty);
             if (SaveOnConfigSet) Save();
         }
 
@@ -322,7 +220,6 @@ namespace BepInEx.Configuration
                 }
                 else m_orphans[def] = value;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         // Writes every bound entry (and values read but not yet bound), grouped by section.
@@ -343,8 +240,7 @@ namespace BepInEx.Configuration
                         foreach (string l in e.Description.Description.Split('\n')) sb.Append("## ").Append(l.TrimEnd('\r')).Append('\n');
                     sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
                     sb.Append("# Default value: ").Append(Serialize(e.DefaultValue, e.SettingType)).Append('\n');
-                    if (e.Description.AcceptableValues != null) sb.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
-                    else if (e.SettingType.IsEnum) sb.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(e.SettingType))).Append('\n');
+                    if (e.SettingType.IsEnum) sb.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(e.SettingType))).Append('\n');
                     sb.Append(e.Definition.Key).Append(" = ").Append(e.GetSerializedValue()).Append("\n\n");
                 }
                 foreach (var kv in m_orphans.Where(o => o.Key.Section == section).OrderBy(o => o.Key.Key, StringComparer.Ordinal))

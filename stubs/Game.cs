@@ -7,33 +7,31 @@
 //   ZNet          Listen(port) / Connect(address, port, name, playerID) join a host and its clients in
 //                 separate processes over TCP, Poll() handles what arrived (call it every frame),
 //                 SendRPC(target, name, data), RpcReceived (the RPCs that came in);
-//                 SetServer(bool), SetWorld(name, uid), SetServerPeer(peer), AddPeer/RemovePeer(peer),
-//                 SetNetTime(double) moves world time (nothing else does), LastWorldSave/SaveCount
-//                 (what Save wrote), LoadWorld(byte[]) reads such a save back (time + ZDOs).
+//                 SetWorld(name, uid), AddPeer/RemovePeer(peer),
+//                 SetNetTime(double) moves world time (nothing else does), LastWorldSave (what Save
+//                 wrote), LoadWorld(byte[]) reads such a save back (time + ZDOs).
 //   ZDOMan        new ZDOMan(sessionID) (ZNet.Awake makes one when none exists; ZNet.OnDestroy drops it),
-//                 GetAllZDOs(), NrOfObjects(), SaveZDOs(ZPackage)/LoadZDOs(ZPackage), DestroyZDO(zdo).
+//                 GetAllZDOs(), SaveZDOs(ZPackage)/LoadZDOs(ZPackage), DestroyZDO(zdo).
 //   ZDO           Save(ZPackage)/Load(ZPackage) (used by ZDOMan.SaveZDOs/LoadZDOs).
 //   ZNetView      s_forceDisableInit (Awake makes no ZDO while set), EnsureZDO().
 //   ZNetScene     Destroy(GameObject) also drops the object's ZDO (the game does this too);
 //                 CreateObjects() makes the objects of loaded ZDOs whose prefab it knows.
 //   WorldGenerator Initialize(int seed) / Deinitialize().
 //   EnvMan        GetDayFraction() (0 = midnight, 0.5 = noon; night before 0.25 and after 0.75).
-//   ZoneSystem    m_groundHeight / GroundHeightFunc decide GetGroundHeight; SetGlobalKey/RemoveGlobalKey.
+//   ZoneSystem    m_groundHeight decides GetGroundHeight; SetGlobalKey.
 //   RandEventSystem StartRandomEvent(name) / ResetRandomEvent().
 //   Localization  Initialize(language), SetLanguage(language), AddWord(key, text) (English table).
 //                 Unknown $tokens come out as [token]; "$KEY_Use" gives "E".
-//   Player        SetLocalPlayer(), SetPlayerID(id, name), m_controlledShip, TakeMessages() /
-//                 TakeMessageEntries() drain what Message() showed, GetSkills(), GetAllPlayers().
+//   Player        SetLocalPlayer(), SetPlayerID(id, name), m_controlledShip, TakeMessages() drains what
+//                 Message() showed, GetSkills().
 //   Character     Damage(HitData) (sets m_lastHit, kills at 0 health), m_dead/m_health/m_boss/m_tamed/
 //                 m_inInterior fields, SetTamed(bool).
 //   HitData       SetAttacker(Character).
-//   Skills        SetSkillLevel(skill, level), s_raiseFactor (rule: each RaiseSkill(amount) adds
-//                 amount * IncreaseStep * s_raiseFactor to an accumulator; the level goes up by 1 each
-//                 time the accumulator passes 1 + level/2, capped at 100).
-//   SEMan         Update(dt) ages effects and drops expired ones; ModifyStaminaRegen/ModifyHealthRegen.
-//   ZInput        Press(key) marks a key down for this frame (and held), Release(key), EndFrame(),
-//                 pointerPosition is settable.
-//   Trader        m_lastBought (set by OnBought). BaseAI: IsAlerted() (SetAlerted is protected).
+//   Skills        SetSkillLevel(skill, level) (rule: each RaiseSkill(amount) adds amount * IncreaseStep to
+//                 an accumulator; the level goes up by 1 each time the accumulator passes 1 + level/2,
+//                 capped at 100).
+//   SEMan         Update(dt) ages effects and drops expired ones.
+//   ZInput        Press(key) marks a key down for this frame, Release(key) (no held state is kept), EndFrame().
 //   ZNetPeer      constructors (uid, name[, characterID]).
 //   GetStableHashCode is FNV-1a: stable, but its values are not the game's.
 // Prefabs: a GameObject with a ZNetView makes a ZDO in Awake when it is active and a ZDOMan exists, as
@@ -90,9 +88,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 // Values are written and read in order, little-endian, strings as UTF-8 with a length prefix.
@@ -104,28 +99,21 @@ public class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream, Encoding.UTF8, true); m_reader = new BinaryReader(m_stream, Encoding.UTF8, true); }
     public ZPackage(byte[] data) : this() { if (data != null) { m_stream.Write(data, 0, data.Length); m_stream.Position = 0; } }
-    public ZPackage(string base64) : this(string.IsNullOrEmpty(base64) ? null : Convert.FromBase64String(base64)) { }
 
     public void Write(byte data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
     public void Write(byte[] array) { array ??= Array.Empty<byte>(); m_writer.Write(array.Length); m_writer.Write(array); }
-    public void Write(ZPackage pkg) => Write(pkg == null ? Array.Empty<byte>() : pkg.GetArray());
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
 
     public byte ReadByte() => m_reader.ReadByte();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
@@ -136,17 +124,10 @@ public class ZPackage
         if (n < 0 || n > m_stream.Length - m_stream.Position) throw new EndOfStreamException("byte array length " + n);
         return m_reader.ReadBytes(n);
     }
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector3 ReadVector3() { float x = ReadSingle(), y = ReadSingle(), z = ReadSingle(); return new Vector3(x, y, z); }
-    public Quaternion ReadQuaternion() { var q = new Quaternion(); q.x = ReadSingle(); q.y = ReadSingle(); q.z = ReadSingle(); q.w = ReadSingle(); return q; }
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
-    public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
-    public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
 }
 
 // A networked object's data, kept by key hash. String keys are hashed with GetStableHashCode.
@@ -156,6 +137,7 @@ public class ZDO
     private int m_prefab;
     private long m_owner;
     private Vector3 m_position;
+    // Nothing sets ints, floats or vectors; Save/Load still carry them so world saves keep their format.
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
@@ -170,41 +152,17 @@ public class ZDO
     public void SetPrefab(int prefab) => m_prefab = prefab;
     public int GetPrefab() => m_prefab;
     public void SetOwner(long uid) => m_owner = uid;
-    public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
-    public void SetPosition(Vector3 pos) => m_position = pos;
     public Vector3 GetPosition() => m_position;
 
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, int value) => m_ints[hash] = value;
     public void Set(int hash, long value) => m_longs[hash] = value;
-    public void Set(int hash, float value) => m_floats[hash] = value;
-    public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => m_strings[hash] = value ?? "";
     public void Set(int hash, byte[] value) => m_byteArrays[hash] = value == null ? null : (byte[])value.Clone();
-    public void Set(int hash, Vector3 value) => m_vecs[hash] = value;
 
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
-    public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
-    public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out var v) ? v != 0 : defaultValue;
-    public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out var v) && v != null ? (byte[])v.Clone() : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out var v) ? v : defaultValue;
 
     public void Save(ZPackage pkg)
     {
@@ -232,10 +190,7 @@ public class ZDO
 public static class ZDOVars
 {
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_overrideHoverName = "override_hover_name".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
 }
 
 public class ZDOMan
@@ -297,7 +252,6 @@ public class ZDOMan
     }
 
     public IReadOnlyList<ZDO> GetAllZDOs() => m_objects;
-    public int NrOfObjects() => m_objects.Count;
 
     public void SaveZDOs(ZPackage pkg)
     {
@@ -327,8 +281,6 @@ public class ZNetPeer
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
-    public Vector3 m_refPos;
-    public ZNetPeer() { }
     public ZNetPeer(long uid, string playerName) { m_uid = uid; m_playerName = playerName ?? ""; }
     public ZNetPeer(long uid, string playerName, ZDOID characterID) : this(uid, playerName) { m_characterID = characterID; }
 }
@@ -346,7 +298,6 @@ public class ZNet : MonoBehaviour
     private ZDOMan m_zdoMan;
 
     public byte[] LastWorldSave { get; private set; }
-    public int SaveCount { get; private set; }
 
     private void Awake()
     {
@@ -365,18 +316,14 @@ public class ZNet : MonoBehaviour
     private static long NewSessionID() => BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue;
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public long GetUID() => ZDOMan.GetSessionID();
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_serverPeer;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public ZNetPeer GetPeer(long uid) { foreach (var p in m_peers) if (p.m_uid == uid) return p; return null; }
     public double GetTimeSeconds() => m_netTime;
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
 
-    public void SetServer(bool isServer) => m_isServer = isServer;
     public void SetWorld(string name, long uid) { m_worldName = name ?? ""; m_worldUID = uid; }
-    public void SetServerPeer(ZNetPeer peer) => m_serverPeer = peer;
     public void AddPeer(ZNetPeer peer) { if (peer != null && !m_peers.Contains(peer)) m_peers.Add(peer); }
     public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
     public void SetNetTime(double time) => m_netTime = time;
@@ -391,7 +338,6 @@ public class ZNet : MonoBehaviour
         pkg.Write(m_netTime);
         ZDOMan.instance.SaveZDOs(pkg);
         LastWorldSave = pkg.GetArray();
-        SaveCount++;
     }
 
     // ---- A host and its clients in separate processes, over TCP. Frames are a length, a kind
@@ -544,9 +490,6 @@ public class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
-    public bool IsValid() => m_zdo != null;
-    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     internal void ResetZDO() => m_zdo = null;
     internal void SetZDO(ZDO zdo) => m_zdo = zdo;
 }
@@ -639,17 +582,12 @@ public class EnvMan : MonoBehaviour
         return (float)f;
     }
 
-    public int GetDay(double time) => (int)(time / Math.Max(1L, m_dayLengthSec));
-    public int GetCurrentDay() => GetDay(ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0);
-
     public static bool IsNight()
     {
         if (instance == null) return false;
         float f = instance.GetDayFraction();
         return f < 0.25f || f > 0.75f;
     }
-
-    public static bool IsDay() => instance != null && !IsNight();
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -657,7 +595,6 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance { get; private set; }
     public float m_waterLevel = 30f;
     public float m_groundHeight = 35f;
-    public Func<Vector3, float> GroundHeightFunc;
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
     private void Awake() { instance = this; }
@@ -665,23 +602,18 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = GroundHeightFunc != null ? GroundHeightFunc(p) : m_groundHeight;
+        height = m_groundHeight;
         return true;
     }
 
-    public float GetGroundHeight(Vector3 p) { GetGroundHeight(p, out float h); return h; }
     public bool GetGlobalKey(string name) => name != null && m_globalKeys.Contains(name);
     public void SetGlobalKey(string name) { if (!string.IsNullOrEmpty(name)) m_globalKeys.Add(name); }
-    public void RemoveGlobalKey(string name) { if (name != null) m_globalKeys.Remove(name); }
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
 
 public class RandomEvent
 {
     public string m_name = "";
-    public float m_duration = 60f;
-    public float m_time;
-    public Vector3 m_pos;
 }
 
 public class RandEventSystem : MonoBehaviour
@@ -710,7 +642,6 @@ public class Heightmap : MonoBehaviour
 public class BiomeSector
 {
     public Heightmap.Biome Biome;
-    public BiomeSector() { }
     public BiomeSector(Heightmap.Biome biome) { Biome = biome; }
 }
 
@@ -726,7 +657,6 @@ public class Localization
     private string m_language = "English";
 
     public static void Initialize(string language = "English") { instance = new Localization(); instance.SetLanguage(language); }
-    public static void Deinitialize() => instance = null;
 
     public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = string.IsNullOrEmpty(language) ? "English" : language;
@@ -765,31 +695,19 @@ public class MessageHud : MonoBehaviour
 public static class ZInput
 {
     private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
-    public static Vector2 pointerPosition { get; set; }
+    public static Vector2 pointerPosition { get; }
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => s_down.Contains(key);
-    public static bool GetKey(KeyCode key, bool logWarning = true) => s_held.Contains(key);
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => s_up.Contains(key);
 
-    public static void Press(KeyCode key) { s_down.Add(key); s_held.Add(key); }
-    public static void Release(KeyCode key) { if (s_held.Remove(key)) s_up.Add(key); }
-    public static void EndFrame() { s_down.Clear(); s_up.Clear(); }
+    public static void Press(KeyCode key) => s_down.Add(key);
+    public static void Release(KeyCode key) { }
+    public static void EndFrame() => s_down.Clear();
 }
 
-public interface Hoverable
-{
-    string GetHoverText();
-    string GetHoverName();
-}
+public interface Hoverable { }
 
-public interface Interactable
-{
-    bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
-}
+public interface Interactable { }
 
 // ------------------------------------------------------------------ items
 
@@ -835,34 +753,18 @@ public class ItemDrop : MonoBehaviour
         }
 
         public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetWeight() => m_shared.m_weight * m_stack;
 
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
-            public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
-            public bool m_teleportable = true;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodRegen;
             public StatusEffect m_consumeStatusEffect;
-        }
-
-        public enum ItemType
-        {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6,
-            Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14,
-            Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21,
-            TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24
         }
     }
 }
@@ -870,20 +772,14 @@ public class ItemDrop : MonoBehaviour
 // Items by slot; a stack holds up to m_shared.m_maxStackSize. Free slots = width * height - items.
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
-    public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => Math.Max(0, m_width * m_height - m_inventory.Count);
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
@@ -893,8 +789,6 @@ public class Inventory
             if (it.m_shared.m_name == name && (quality < 0 || it.m_quality == quality)) n += it.m_stack;
         return n;
     }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
 
     private static int MaxStack(ItemDrop.ItemData item) => Math.Max(1, item.m_shared.m_maxStackSize);
 
@@ -1022,16 +916,7 @@ public class Inventory
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
-    }
-
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
-
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
 
     private void Changed() => m_onChanged?.Invoke();
 }
@@ -1052,12 +937,6 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public GameObject GetItemPrefab(int hash)
-    {
-        foreach (var p in m_items) if (p != null && p.name.GetStableHashCode() == hash) return p;
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (var se in m_StatusEffects) if (se != null && se.NameHash() == nameHash) return se;
@@ -1074,7 +953,6 @@ public class StatusEffect : ScriptableObject
     public Sprite m_icon;
     public float m_ttl;
     public float m_time;
-    protected Character m_character;
 
     public int NameHash() => name.GetStableHashCode();
     public StatusEffect Clone()
@@ -1083,23 +961,16 @@ public class StatusEffect : ScriptableObject
         c.name = name;   // the name hash identifies the effect
         return c;
     }
-    public virtual void Setup(Character character) { m_character = character; m_time = 0f; }
+    public virtual void Setup(Character character) { m_time = 0f; }
     public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
     public virtual bool IsDone() => m_ttl > 0f && m_time >= m_ttl;
     public void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl > 0f ? Math.Max(0f, m_ttl - m_time) : 0f;
-    public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
-    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
 }
 
 public class SE_Stats : StatusEffect
 {
     public float m_staminaRegenMultiplier = 1f;
     public float m_healthRegenMultiplier = 1f;
-    public float m_eitrRegenMultiplier = 1f;
-
-    public override void ModifyStaminaRegen(ref float staminaRegen) { staminaRegen *= m_staminaRegenMultiplier; }
-    public override void ModifyHealthRegen(ref float regenMultiplier) { regenMultiplier *= m_healthRegenMultiplier; }
 }
 
 public class SEMan
@@ -1108,8 +979,6 @@ public class SEMan
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
     public SEMan(Character character) { m_character = character; }
-
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
@@ -1147,33 +1016,23 @@ public class SEMan
         return se != null && m_statusEffects.Remove(se);
     }
 
-    public void RemoveAllStatusEffects(bool quiet = false) => m_statusEffects.Clear();
-
     public void Update(float dt)
     {
         foreach (var se in m_statusEffects.ToArray()) se.UpdateStatusEffect(dt);
         m_statusEffects.RemoveAll(se => se.IsDone());
     }
-
-    public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref staminaMultiplier); }
-    public void ModifyHealthRegen(ref float regenMultiplier) { foreach (var se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier); }
 }
 
 public class Skills
 {
     public enum SkillType
     {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
-        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Ride = 110, All = 999
+        None = 0
     }
 
     public class SkillDef
     {
         public SkillType m_skill;
-        public string m_name = "";
-        public string m_description = "";
-        public Sprite m_icon;
         public float m_increaseStep = 1f;
     }
 
@@ -1187,32 +1046,29 @@ public class Skills
 
     // Skill definitions registered from outside (Jotunn's SkillManager); unknown skills step by 1.
     internal static readonly Dictionary<SkillType, SkillDef> s_defs = new Dictionary<SkillType, SkillDef>();
-    public static float s_raiseFactor = 1f;
 
-    private readonly Player m_player;
     private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
 
-    public Skills(Player player) { m_player = player; }
+    public Skills(Player player) { }
 
     public Skill GetSkill(SkillType skillType)
     {
         if (!m_skillData.TryGetValue(skillType, out var s))
         {
-            if (!s_defs.TryGetValue(skillType, out var def)) def = new SkillDef { m_skill = skillType, m_name = skillType.ToString() };
+            if (!s_defs.TryGetValue(skillType, out var def)) def = new SkillDef { m_skill = skillType };
             m_skillData[skillType] = s = new Skill { m_info = def };
         }
         return s;
     }
 
     public float GetSkillLevel(SkillType skillType) => skillType == SkillType.None ? 0f : (m_skillData.TryGetValue(skillType, out var s) ? s.m_level : 0f);
-    public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
 
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
         if (skillType == SkillType.None || factor <= 0f) return;
         var s = GetSkill(skillType);
         if (s.m_level >= 100f) return;
-        s.m_accumulator += factor * s.m_info.m_increaseStep * s_raiseFactor;
+        s.m_accumulator += factor * s.m_info.m_increaseStep;
         while (s.m_level < 100f && s.m_accumulator >= s.GetNextLevelRequirement())
         {
             s.m_accumulator -= s.GetNextLevelRequirement();
@@ -1236,15 +1092,11 @@ public class Skills
 public class HitData
 {
     public float m_damage;
-    public Vector3 m_point;
-    public ZDOID m_attacker = ZDOID.None;
     private Character m_attackerCharacter;
 
     public void SetAttacker(Character attacker)
     {
         m_attackerCharacter = attacker;
-        var nview = attacker != null ? attacker.GetComponent<ZNetView>() : null;
-        m_attacker = nview != null && nview.GetZDO() != null ? nview.GetZDO().m_uid : ZDOID.None;
     }
 
     public Character GetAttacker() => m_attackerCharacter;
@@ -1254,7 +1106,6 @@ public class Character : MonoBehaviour
 {
     public string m_name = "";
     public float m_health = 100f;
-    public int m_level = 1;
     public bool m_boss;
     public bool m_tamed;
     public bool m_dead;
@@ -1275,9 +1126,7 @@ public class Character : MonoBehaviour
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) => m_tamed = tamed;
     public bool InInterior() => m_inInterior;
-    public void SetLevel(int level) => m_level = Math.Max(1, level);
-    public int GetLevel() => m_level;
-    public float GetHealth() => m_health;
+    public void SetLevel(int level) { }   // nothing reads a level here
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
 
     public virtual float GetSkillLevel(Skills.SkillType skill) => 0f;
@@ -1334,16 +1183,9 @@ public class Humanoid : Character
 
 public class Player : Humanoid
 {
-    public struct ShownMessage
-    {
-        public MessageHud.MessageType Type;
-        public string Text;
-        public override string ToString() => Type + ": " + Text;
-    }
-
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
-    private static readonly List<ShownMessage> s_messages = new List<ShownMessage>();
+    private static readonly List<string> s_messages = new List<string>();
 
     public Ship m_controlledShip;
     private long m_playerID;
@@ -1365,8 +1207,6 @@ public class Player : Humanoid
         if (ReferenceEquals(m_localPlayer, this)) m_localPlayer = null;
         base.OnDestroy();
     }
-
-    public static List<Player> GetAllPlayers() => s_players.FindAll(p => p != null);
 
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
@@ -1395,19 +1235,12 @@ public class Player : Humanoid
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         string text = Localization.instance != null ? Localization.instance.Localize(msg) : msg;
-        s_messages.Add(new ShownMessage { Type = type, Text = text });
+        s_messages.Add(text);
     }
 
     public static List<string> TakeMessages()
     {
-        var list = s_messages.ConvertAll(m => m.Text);
-        s_messages.Clear();
-        return list;
-    }
-
-    public static List<ShownMessage> TakeMessageEntries()
-    {
-        var list = new List<ShownMessage>(s_messages);
+        var list = new List<string>(s_messages);
         s_messages.Clear();
         return list;
     }
@@ -1468,20 +1301,15 @@ public class Trader : MonoBehaviour
 {
     public class TradeItem
     {
-        public ItemDrop m_prefab;
-        public int m_stack = 1;
         public int m_price = 1;
-        public string m_requiredGlobalKey = "";
     }
 
     public string m_name = "";
-    public List<TradeItem> m_items = new List<TradeItem>();
-    public TradeItem m_lastBought;
 
+    // Only the plug-in's patch does something here.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBought(TradeItem item)
     {
-        m_lastBought = item;
     }
 }
 
@@ -1507,11 +1335,10 @@ public class Tameable : MonoBehaviour
 public class BaseAI : MonoBehaviour
 {
     private bool m_huntPlayer;
-    private bool m_alerted;
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
     public bool HuntPlayer() => m_huntPlayer;
-    public bool IsAlerted() => m_alerted;
-    protected virtual void SetAlerted(bool alert) => m_alerted = alert;
+    // The plug-in calls it by reflection; nothing reads the alert.
+    protected virtual void SetAlerted(bool alert) { }
 }
 
 public class Ship : MonoBehaviour { }

@@ -10,16 +10,11 @@
 //
 // Host-only members:
 //   PrefabManager.Instance.RaiseVanillaPrefabsAvailable()  fires PrefabManager.OnVanillaPrefabsAvailable.
-//   PrefabManager.Instance.GetPrefabs()                    the prefabs registered through AddPrefab.
-//   PrefabManager.Cache.Add(Object) / Clear()              extra objects for Cache.GetPrefab<T>.
 //   PieceManager.Instance.GetPieces()                      all pieces added (PieceTable, Category on each).
-//   NetworkManager.Instance.GetRPC(name) / GetRPCs()
-//   CustomRPC.Sent (static event: rpc, target uid, package bytes), ReceiveAsServer/ReceiveAsClient(sender, pkg).
-//   LocalizationManager.Instance.GetLocalizations()
-//   SkillManager.Instance.GetSkill(identifier), ItemManager.Instance.GetStatusEffects().
-//   GUIManager.CreateCustomGUIFront() makes CustomGUIFront (null until then; fires OnCustomGUIAvailable),
-//   GUIManager.DestroyCustomGUIFront(), GUIManager.IsInputBlocked / InputBlockCount (BlockInput counts
-//   true up and false down).
+//   NetworkManager.Instance.GetRPC(name)
+//   CustomRPC.ReceiveAsServer/ReceiveAsClient(sender, pkg).
+//   GUIManager.CreateCustomGUIFront() makes CustomGUIFront (null until then),
+//   GUIManager.IsInputBlocked / InputBlockCount (BlockInput counts true up and false down).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,7 +31,6 @@ namespace Jotunn
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
-        public const string Version = "2.0.0";
         internal static readonly ManualLogSource Log = new ManualLogSource(ModName);
     }
 }
@@ -45,34 +39,22 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod, OnlySyncWhenInstalled
+        EveryoneMustHaveMod = 2
     }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { Minor = 2 }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
-        {
-            EnforceModOnClients = enforceMod;
-            EnforceVersion = enforceVersion;
-        }
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
     }
 }
 
 namespace Jotunn.Extensions
 {
-    public static class GameObjectExtensions
-    {
-        public static T GetOrAddComponent<T>(this GameObject gameObject) where T : Component
-        {
-            T c = gameObject.GetComponent<T>();
-            return c != null ? c : gameObject.AddComponent<T>();
-        }
-    }
+    // The plug-in imports this namespace but calls none of its extensions.
+    public static class GameObjectExtensions { }
 }
 
 namespace Jotunn.Configs
@@ -80,34 +62,25 @@ namespace Jotunn.Configs
     public static class PieceCategories
     {
         public static string Misc => "Misc";
-        public static string Crafting => "Crafting";
-        public static string Building => "Building";
-        public static string Furniture => "Furniture";
     }
 
     public class RequirementConfig
     {
-        public RequirementConfig() { }
-        public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
+        public RequirementConfig(string item, int amount, bool recover)
         {
-            Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover;
+            Item = item; Amount = amount;
         }
-        public string Item { get; set; } = "";
-        public int Amount { get; set; } = 1;
-        public int AmountPerLevel { get; set; }
-        public bool Recover { get; set; }
+        public string Item { get; set; }
+        public int Amount { get; set; }
     }
 
     public class PieceConfig
     {
         public string Name { get; set; }
         public string Description { get; set; }
-        public bool Enabled { get; set; } = true;
         public string PieceTable { get; set; } = "";
         public string Category { get; set; } = "";
         public string CraftingStation { get; set; } = "";
-        public string ExtendStation { get; set; } = "";
-        public bool? AllowedInDungeons { get; set; }
         public Sprite Icon { get; set; }
         public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
 
@@ -123,7 +96,6 @@ namespace Jotunn.Configs
             if (Name != null) piece.m_name = Name;
             if (Description != null) piece.m_description = Description;
             if (Icon != null) piece.m_icon = Icon;
-            if (AllowedInDungeons.HasValue) piece.m_allowedInDungeons = AllowedInDungeons.Value;
         }
     }
 
@@ -142,16 +114,14 @@ namespace Jotunn.Entities
 {
     public class CustomPrefab
     {
-        public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; FixReference = fixReference; }
+        public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; }
         public GameObject Prefab { get; }
-        public bool FixReference { get; set; }
     }
 
     public class CustomStatusEffect
     {
-        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference) { StatusEffect = statusEffect; FixReference = fixReference; }
+        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference) { StatusEffect = statusEffect; }
         public StatusEffect StatusEffect { get; }
-        public bool FixReference { get; set; }
     }
 
     public class CustomPiece
@@ -170,13 +140,6 @@ namespace Jotunn.Entities
             Config = pieceConfig ?? new PieceConfig();
             PiecePrefab = piecePrefab;
             FixReference = fixReference;
-            Setup();
-        }
-
-        public CustomPiece(string name, bool addZNetView, PieceConfig pieceConfig)
-        {
-            Config = pieceConfig ?? new PieceConfig();
-            PiecePrefab = Jotunn.Managers.PrefabManager.Instance.CreateEmptyPrefab(name, addZNetView);
             Setup();
         }
 
@@ -210,11 +173,6 @@ namespace Jotunn.Entities
             if (Registered) Localization.AddWords(language, tokenValue);
         }
 
-        public IEnumerable<string> GetLanguages() => m_map.Keys;
-
-        public IReadOnlyDictionary<string, string> GetTranslations(in string language) =>
-            m_map.TryGetValue(language, out var w) ? w : new Dictionary<string, string>();
-
         internal void PushAll()
         {
             foreach (var kv in m_map) Localization.AddWords(kv.Key, kv.Value);
@@ -223,8 +181,6 @@ namespace Jotunn.Entities
 
     public class CustomRPC
     {
-        public static event Action<CustomRPC, long, byte[]> Sent;
-
         private readonly Jotunn.Managers.NetworkManager.CoroutineHandler m_server, m_client;
 
         internal CustomRPC(string name, Jotunn.Managers.NetworkManager.CoroutineHandler serverReceive, Jotunn.Managers.NetworkManager.CoroutineHandler clientReceive)
@@ -239,7 +195,6 @@ namespace Jotunn.Entities
             var net = ZNet.instance;
             if (net == null || package == null) return;
             byte[] data = package.GetArray();
-            Sent?.Invoke(this, target, data);
             // A peer in another process gets it over the wire and runs the handler there.
             if (target != net.GetUID() && net.SendRPC(target, Name, data)) return;
             var server = net.GetServerPeer();
@@ -334,8 +289,6 @@ namespace Jotunn.Managers
             return go;
         }
 
-        public void AddPrefab(GameObject prefab) => AddPrefab(new CustomPrefab(prefab, false));
-
         public void AddPrefab(CustomPrefab customPrefab)
         {
             if (customPrefab?.Prefab == null) return;
@@ -350,19 +303,11 @@ namespace Jotunn.Managers
             if (prefab != null && !scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
         }
 
-        public GameObject GetPrefab(string name) => Cache.GetPrefab<GameObject>(name);
-        public IEnumerable<CustomPrefab> GetPrefabs() => m_prefabs.Values;
         internal GameObject GetRegistered(string name) => m_prefabs.TryGetValue(name, out var p) ? p.Prefab : null;
 
         public static class Cache
         {
-            private static readonly List<UnityEngine.Object> s_extra = new List<UnityEngine.Object>();
-
-            public static void Add(UnityEngine.Object obj) { if (obj != null) s_extra.Add(obj); }
-            public static void Clear() => s_extra.Clear();
-
-            // Registered prefabs first, then ZNetScene.m_prefabs, ObjectDB.m_items and status effects,
-            // then what the host added.
+            // Registered prefabs first, then ZNetScene.m_prefabs, ObjectDB.m_items and status effects.
             public static T GetPrefab<T>(string name) where T : UnityEngine.Object
             {
                 if (string.IsNullOrEmpty(name)) return null;
@@ -376,8 +321,6 @@ namespace Jotunn.Managers
                 if (ObjectDB.instance != null)
                     foreach (var se in ObjectDB.instance.m_StatusEffects)
                         if (se != null && se.name == name && se is T t) return t;
-                foreach (var o in s_extra)
-                    if (o != null && o.name == name && o is T t) return t;
                 return null;
             }
         }
@@ -431,7 +374,6 @@ namespace Jotunn.Managers
         }
 
         public CustomRPC GetRPC(string name) => m_rpcs.TryGetValue(name, out var r) ? r : null;
-        public IEnumerable<CustomRPC> GetRPCs() => m_rpcs.Values;
     }
 
     public class LocalizationManager
@@ -455,8 +397,6 @@ namespace Jotunn.Managers
             customLocalization.Registered = true;
             customLocalization.PushAll();
         }
-
-        public IEnumerable<CustomLocalization> GetLocalizations() => m_localizations;
     }
 
     public class SkillManager
@@ -474,13 +414,10 @@ namespace Jotunn.Managers
             m_skills[skillConfig.Identifier] = skillConfig;
             Skills.s_defs[id] = new Skills.SkillDef
             {
-                m_skill = id, m_name = skillConfig.Name ?? skillConfig.Identifier, m_description = skillConfig.Description ?? "",
-                m_icon = skillConfig.Icon, m_increaseStep = skillConfig.IncreaseStep
+                m_skill = id, m_increaseStep = skillConfig.IncreaseStep
             };
             return id;
         }
-
-        public SkillConfig GetSkill(string identifier) => identifier != null && m_skills.TryGetValue(identifier, out var s) ? s : null;
     }
 
     public class ItemManager
@@ -509,8 +446,6 @@ namespace Jotunn.Managers
         {
             if (se != null && db.GetStatusEffect(se.NameHash()) == null) db.m_StatusEffects.Add(se);
         }
-
-        public IEnumerable<CustomStatusEffect> GetStatusEffects() => m_statusEffects;
     }
 
     public class GUIManager
@@ -519,14 +454,11 @@ namespace Jotunn.Managers
         public static GUIManager Instance => s_instance ??= new GUIManager();
 
         public static GameObject CustomGUIFront { get; private set; }
-        public static event Action OnCustomGUIAvailable;
         public static int InputBlockCount { get; private set; }
         public static bool IsInputBlocked => InputBlockCount > 0;
 
-        private Font m_averiaSerif, m_averiaSerifBold, m_norse, m_norseBold;
-        public Font AveriaSerif => m_averiaSerif ??= MakeFont("AveriaSerifLibre-Regular");
+        private Font m_averiaSerifBold, m_norseBold;
         public Font AveriaSerifBold => m_averiaSerifBold ??= MakeFont("AveriaSerifLibre-Bold");
-        public Font Norse => m_norse ??= MakeFont("Norse");
         public Font NorseBold => m_norseBold ??= MakeFont("Norsebold");
 
         private static Font MakeFont(string name) => new Font(name);
@@ -534,17 +466,8 @@ namespace Jotunn.Managers
         public static GameObject CreateCustomGUIFront()
         {
             if (CustomGUIFront == null)
-            {
                 CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas));
-                OnCustomGUIAvailable?.Invoke();
-            }
             return CustomGUIFront;
-        }
-
-        public static void DestroyCustomGUIFront()
-        {
-            if (CustomGUIFront != null) UnityEngine.Object.Destroy(CustomGUIFront);
-            CustomGUIFront = null;
         }
 
         public static void BlockInput(bool block)

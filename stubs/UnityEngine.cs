@@ -4,19 +4,13 @@
 // is drawn, simulated or heard (lights, materials, meshes, colliders and canvases only hold their fields).
 //
 // Single-threaded, no scene loop: Awake/OnEnable run when a component becomes active (AddComponent,
-// SetActive, SetParent, Instantiate), OnDisable/OnDestroy on deactivation/destruction. Destroy is immediate
-// (Destroy(obj, t) with t > 0 waits for Time.Advance). Start and Update are not called by the engine.
+// SetActive, SetParent, Instantiate), OnDisable/OnDestroy on deactivation/destruction. Destroy is immediate.
+// Start and Update are not called by the engine.
 //
 // Host-only members (not in Unity):
-//   Time.Advance(float seconds)        one frame: sets deltaTime/unscaledDeltaTime, adds to time, unscaledTime
-//                                      and realtimeSinceStartup, frameCount++; then runs due Invoke/
-//                                      InvokeRepeating calls, resumes coroutines and does delayed Destroys.
-//   MonoBehaviour.CallPendingStarts()  calls Start once on every awake, enabled, active MonoBehaviour that
-//                                      has not had it yet (what Unity does before a script's first Update).
-//   LayerMask.DefineLayer(int, string) names a layer (built in: Default, TransparentFX, Ignore Raycast,
-//                                      Water, UI) so NameToLayer/LayerToName know it.
-// Screen.SetResolution (real Unity API) sets Screen.width/height (default 1920 x 1080), which the root
-// canvas rect and RectTransformUtility use.
+//   Time.Advance(float seconds)        one frame: sets deltaTime/unscaledDeltaTime, adds to unscaledTime and
+//                                      realtimeSinceStartup.
+// Screen.width/height are 1920 x 1080, which the root canvas rect and RectTransformUtility use.
 
 using System;
 using System.Collections;
@@ -37,54 +31,35 @@ namespace UnityEngine
 {
     // ------------------------------------------------------------------ attributes
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 
     // Honoured by AddComponent: the required components are added first.
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0, m_Type1;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
-
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     // ------------------------------------------------------------------ Object
     public class Object
     {
         private static int s_nextId;
-        // Scene objects live until destroyed (strong list); other objects (textures, materials...) are
-        // tracked weakly so FindObjectsOfType can see them without keeping them alive.
+        // Scene objects live until destroyed.
         internal static readonly List<GameObject> s_gameObjects = new List<GameObject>();
-        private static readonly List<WeakReference<Object>> s_assets = new List<WeakReference<Object>>();
-        private static int s_assetsPrune = 256;
-        private static readonly List<(Object obj, double due)> s_pendingDestroy = new List<(Object, double)>();
 
         private int m_InstanceID;
         private string m_Name = "";
         internal bool m_Destroyed;
-        public HideFlags hideFlags;
 
         public Object()
         {
             m_InstanceID = ++s_nextId;
-            if (!(this is GameObject) && !(this is Component)) TrackAsset(this);
-        }
-
-        private static void TrackAsset(Object o)
-        {
-            s_assets.Add(new WeakReference<Object>(o));
-            if (s_assets.Count <= s_assetsPrune) return;
-            s_assets.RemoveAll(w => !w.TryGetTarget(out var t) || t.m_Destroyed);
-            s_assetsPrune = Math.Max(256, s_assets.Count * 2);
         }
 
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => m_Name;
         internal virtual void SetName(string v) => m_Name = v ?? "";
-        public int GetInstanceID() => m_InstanceID;
         public override string ToString() => $"{name} ({GetType().FullName})";
         public override int GetHashCode() => m_InstanceID;
 
@@ -102,19 +77,12 @@ namespace UnityEngine
         }
         public static bool operator ==(Object x, Object y) => Compare(x, y);
         public static bool operator !=(Object x, Object y) => !Compare(x, y);
-        public static implicit operator bool(Object exists) => !Compare(exists, null);
 
         internal static bool Alive(Object o) => (object)o != null && !o.m_Destroyed;
 
         // ---- destruction
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t)
-        {
-            if (t <= 0f) { DestroyImmediate(obj); return; }
-            if (Alive(obj)) s_pendingDestroy.Add((obj, Time.timeAsDouble + t));
-        }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (!Alive(obj)) return;
             switch (obj)
@@ -122,77 +90,45 @@ namespace UnityEngine
                 case GameObject go: go.DestroyHierarchy(); break;
                 case Transform _: Debug.LogError("Can't destroy Transform component of '" + obj.name + "'. Destroy the GameObject instead."); break;
                 case Component c: c.DestroyComponent(); break;
-                case ScriptableObject so:
-                    MonoBehaviour.SendMessageTo(so, "OnDisable"); MonoBehaviour.SendMessageTo(so, "OnDestroy");
-                    so.m_Destroyed = true; break;
                 default: obj.m_Destroyed = true; break;
             }
         }
-        internal static void RunPendingDestroys()
-        {
-            double now = Time.timeAsDouble;
-            var due = s_pendingDestroy.Where(p => p.due <= now).ToList();
-            s_pendingDestroy.RemoveAll(p => p.due <= now);
-            foreach (var p in due) DestroyImmediate(p.obj);
-        }
-        public static void DontDestroyOnLoad(Object target) { } // one scene only
 
-        // ---- finding
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindAll(type, includeInactive).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => (T)FindAll(typeof(T), false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindAll(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => FindAll(type, false).FirstOrDefault();
+        // ---- finding (active objects only)
+        public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T)).Cast<T>().ToArray();
 
-        private static IEnumerable<Object> FindAll(Type type, bool includeInactive)
+        private static IEnumerable<Object> FindAll(Type type)
         {
             var result = new List<Object>();
             foreach (var go in s_gameObjects.ToArray())
             {
-                if (!Alive(go) || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (!Alive(go) || !go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) result.Add(go);
                 foreach (var c in go.m_Components) if (Alive(c) && type.IsInstanceOfType(c)) result.Add(c);
             }
-            foreach (var w in s_assets.ToArray())
-                if (w.TryGetTarget(out var o) && Alive(o) && type.IsInstanceOfType(o)) result.Add(o);
             return result;
         }
 
         // ---- instantiation
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation);
 
         private static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is Component comp)
-            {
-                var goClone = CloneGameObject(comp.gameObject, parent, worldStays, pos, rot);
-                return goClone.m_Components[comp.gameObject.m_Components.IndexOf(comp)];
-            }
             if (original is GameObject g) return CloneGameObject(g, parent, worldStays, pos, rot);
             var copy = original.CloneAsset();
             copy.name = original.name + "(Clone)";
             return copy;
         }
 
-        // Non-scene objects: a field copy (serialized data copied by value), fresh id. Material overrides.
-        internal virtual Object CloneAsset()
+        // Non-scene objects: a field copy (serialized data copied by value), fresh id.
+        private Object CloneAsset()
         {
             var c = (Object)MemberwiseClone();
             c.m_InstanceID = ++s_nextId;
             c.m_Destroyed = false;
-            TrackAsset(c);
             CloneUtil.CopyFields(c, null, 0);
             if (c is ScriptableObject) { MonoBehaviour.SendMessageTo(c, "Awake"); MonoBehaviour.SendMessageTo(c, "OnEnable"); }
             return c;
@@ -209,7 +145,6 @@ namespace UnityEngine
             var t = root.transform;
             if (pos.HasValue)
             {
-                if (parent != null) t.SetParent(parent, false);
                 t.position = pos.Value; t.rotation = rot.Value;
             }
             else if (parent != null)
@@ -305,7 +240,7 @@ namespace UnityEngine
     }
 
     // ------------------------------------------------------------------ GameObject
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube = 3 }
 
     public sealed class GameObject : Object
     {
@@ -313,9 +248,7 @@ namespace UnityEngine
         internal Transform m_Transform;
         private bool m_ActiveSelf = true;
         private int m_Layer;
-        public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -327,7 +260,6 @@ namespace UnityEngine
                 if (t != typeof(Transform)) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => m_Transform;
         public int layer
         {
@@ -336,7 +268,6 @@ namespace UnityEngine
         }
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => !m_Destroyed && m_ActiveSelf && (m_Transform.m_Parent == null || m_Transform.m_Parent.m_GameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -363,22 +294,8 @@ namespace UnityEngine
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
             go.AddComponent<MeshRenderer>().sharedMaterial = Material.Default;
-            switch (type)
-            {
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = Mesh.Primitive(type); break;
-            }
+            go.AddComponent<BoxCollider>();
             return go;
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in s_gameObjects.ToArray())
-                if (go.activeInHierarchy && go.name == name) return go;
-            return null;
         }
 
         // ---- components
@@ -393,7 +310,7 @@ namespace UnityEngine
             }
             if (typeof(RectTransform).IsAssignableFrom(componentType)) return ReplaceTransform(componentType);
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+                foreach (var req in new[] { rc.m_Type0, rc.m_Type1 })
                     if (req != null && GetComponent(req) == null) AddComponent(req);
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_GameObject = this;
@@ -422,16 +339,12 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in m_Components) if (c is T t && Alive(c)) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && Alive(c)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_Components.Where(Alive).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => m_Components.Where(c => Alive(c) && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var all = new List<T>(); Collect(this, includeInactive, all, true); return all.Count > 0 ? all[0] : default; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var all = new List<T>(); Collect(this, includeInactive, all, false); return all.ToArray(); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(this, includeInactive, results, false); }
 
         // Depth first, the object itself first; inactive objects are skipped unless asked for.
         private static bool Collect<T>(GameObject go, bool includeInactive, List<T> into, bool firstOnly)
@@ -444,19 +357,11 @@ namespace UnityEngine
             return false;
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = m_Transform; t != null; t = t.m_Parent)
                 if (includeInactive || t.m_GameObject.activeInHierarchy) { var c = t.m_GameObject.GetComponent<T>(); if (c != null) return c; }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var all = new List<T>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.m_GameObject.activeInHierarchy) all.AddRange(t.m_GameObject.GetComponents<T>());
-            return all.ToArray();
         }
 
         internal void DestroyHierarchy()
@@ -480,25 +385,13 @@ namespace UnityEngine
         internal GameObject m_GameObject;
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.m_Transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         internal override string GetName() => m_GameObject != null ? m_GameObject.name : "";
         internal override void SetName(string v) { if (m_GameObject != null) m_GameObject.name = v; }
-        public bool CompareTag(string t) => m_GameObject.tag == t;
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
-        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         internal void DestroyComponent()
         {
@@ -522,50 +415,14 @@ namespace UnityEngine
                     MonoBehaviour.SendMessageTo(this, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
-    }
-
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) { m_Seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    // Custom instructions are enumerators that keep the coroutine waiting while keepWaiting is true.
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float m_Until;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; m_Until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < m_Until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { private readonly Func<bool> m_P; public WaitUntil(Func<bool> predicate) { m_P = predicate; } public override bool keepWaiting => !m_P(); }
-    public sealed class WaitWhile : CustomYieldInstruction { private readonly Func<bool> m_P; public WaitWhile(Func<bool> predicate) { m_P = predicate; } public override bool keepWaiting => m_P(); }
-
-    public sealed class Coroutine : YieldInstruction
-    {
-        internal MonoBehaviour m_Owner;
-        internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
-        internal IEnumerator m_Root;
-        internal bool m_Done;
-        internal double m_WaitUntil;
-        internal Coroutine m_WaitFor;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool m_Awoken, m_Started;
+        internal bool m_Awoken;
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
-        private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-        private sealed class Invocation { public MonoBehaviour Owner; public string Method; public double Due; public float Repeat; }
-        private static readonly List<Invocation> s_invokes = new List<Invocation>();
 
-        internal void ResetLifecycle() { m_Awoken = false; m_Started = false; }
+        internal void ResetLifecycle() { m_Awoken = false; }
 
         // Calls a Unity message (Awake, OnEnable, ...) declared at any access level; like Unity, an exception
         // thrown by it is logged, not passed on.
@@ -592,7 +449,7 @@ namespace UnityEngine
                 if (!m_Awoken) { m_Awoken = true; SendMessageTo(this, "Awake"); }
                 if (Alive(this) && enabled && m_GameObject.activeInHierarchy) SendMessageTo(this, "OnEnable");
             }
-            else if (m_Awoken && enabled) { SendMessageTo(this, "OnDisable"); StopAllCoroutines(); }
+            else if (m_Awoken && enabled) SendMessageTo(this, "OnDisable");
         }
 
         internal void OnDestroyed(bool wasActive)
@@ -602,92 +459,6 @@ namespace UnityEngine
                 if (wasActive && enabled) SendMessageTo(this, "OnDisable");
                 SendMessageTo(this, "OnDestroy");
             }
-            StopAllCoroutines();
-            CancelInvoke();
-        }
-
-        /// <summary>Host-only: Start for every awake, enabled, active behaviour that has not had it.</summary>
-        public static void CallPendingStarts()
-        {
-            foreach (var go in s_gameObjects.ToArray())
-                foreach (var c in go.m_Components.ToArray())
-                    if (c is MonoBehaviour mb && Alive(mb) && mb.m_Awoken && !mb.m_Started && mb.isActiveAndEnabled)
-                    { mb.m_Started = true; SendMessageTo(mb, "Start"); }
-        }
-
-        // ---- Invoke
-        public void Invoke(string methodName, float time) => s_invokes.Add(new Invocation { Owner = this, Method = methodName, Due = Time.timeAsDouble + time, Repeat = -1f });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => s_invokes.Add(new Invocation { Owner = this, Method = methodName, Due = Time.timeAsDouble + time, Repeat = repeatRate });
-        public void CancelInvoke() => s_invokes.RemoveAll(i => ReferenceEquals(i.Owner, this));
-        public void CancelInvoke(string methodName) => s_invokes.RemoveAll(i => ReferenceEquals(i.Owner, this) && i.Method == methodName);
-        public bool IsInvoking() => s_invokes.Any(i => ReferenceEquals(i.Owner, this));
-        public bool IsInvoking(string methodName) => s_invokes.Any(i => ReferenceEquals(i.Owner, this) && i.Method == methodName);
-
-        // ---- coroutines: the first step runs at once, the rest on Time.Advance.
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            if (routine == null) throw new NullReferenceException("routine is null");
-            if (m_GameObject == null || !m_GameObject.activeInHierarchy)
-            {
-                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
-                return null;
-            }
-            var co = new Coroutine { m_Owner = this, m_Root = routine };
-            co.m_Stack.Push(routine);
-            Step(co);
-            if (!co.m_Done) s_coroutines.Add(co);
-            return co;
-        }
-        public void StopCoroutine(Coroutine routine) { if (routine != null && ReferenceEquals(routine.m_Owner, this)) routine.m_Done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in s_coroutines) if (ReferenceEquals(c.m_Owner, this) && c.m_Root == routine) c.m_Done = true; }
-        public void StopAllCoroutines() { foreach (var c in s_coroutines) if (ReferenceEquals(c.m_Owner, this)) c.m_Done = true; }
-
-        private static void Step(Coroutine co)
-        {
-            while (!co.m_Done)
-            {
-                var top = co.m_Stack.Peek();
-                bool moved;
-                try { moved = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); co.m_Done = true; return; }
-                if (!moved)
-                {
-                    co.m_Stack.Pop();
-                    if (co.m_Stack.Count == 0) co.m_Done = true;
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case IEnumerator nested: co.m_Stack.Push(nested); continue;
-                    case WaitForSeconds w: co.m_WaitUntil = Time.timeAsDouble + w.m_Seconds; return;
-                    case Coroutine other: co.m_WaitFor = other; return;
-                    default: return; // null and anything else: next frame
-                }
-            }
-        }
-
-        internal static void RunFrame()
-        {
-            double now = Time.timeAsDouble;
-            foreach (var inv in s_invokes.ToArray())
-            {
-                if (!s_invokes.Contains(inv)) continue;
-                if (!Alive(inv.Owner)) { s_invokes.Remove(inv); continue; }
-                if (inv.Due > now) continue;
-                if (inv.Repeat > 0f) { while (inv.Due <= now) inv.Due += inv.Repeat; }
-                else if (inv.Repeat == 0f) inv.Due = now;
-                else s_invokes.Remove(inv);
-                SendMessageTo(inv.Owner, inv.Method);
-            }
-            foreach (var co in s_coroutines.ToArray())
-            {
-                if (co.m_Done || !Alive(co.m_Owner) || !co.m_Owner.m_GameObject.activeInHierarchy) { co.m_Done = true; continue; }
-                if (co.m_WaitFor != null && !co.m_WaitFor.m_Done) continue;
-                if (co.m_WaitUntil > now) continue;
-                co.m_WaitFor = null;
-                Step(co);
-            }
-            s_coroutines.RemoveAll(c => c.m_Done);
         }
     }
 
@@ -716,10 +487,8 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.normalized; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
-        public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
+        public Transform parent => m_Parent;
         public int childCount => m_Children.Count;
         public Transform GetChild(int index)
         {
@@ -738,11 +507,8 @@ namespace UnityEngine
             get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -750,19 +516,6 @@ namespace UnityEngine
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Translate(Vector3 translation) => localPosition += m_Parent == null ? rotation * translation : Quaternion.Inverse(m_Parent.rotation) * (rotation * translation);
-        public void Rotate(Vector3 eulers) => localRotation = m_LocalRotation * Quaternion.Euler(eulers);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 worldPosition) { var d = worldPosition - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform target) => LookAt(target.position);
-
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, m_Parent)) return;
@@ -782,21 +535,6 @@ namespace UnityEngine
             bool nowActive = m_GameObject.activeInHierarchy;
             if (nowActive != wasActive) m_GameObject.PropagateActive(nowActive);
         }
-        public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
-
-        // Find("a/b") goes down by name, inactive children included.
-        public Transform Find(string n)
-        {
-            var t = this;
-            foreach (var part in n.Split('/'))
-            {
-                t = t.m_Children.FirstOrDefault(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
-        }
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_Parent) if (ReferenceEquals(t, p)) return true; return false; }
-        public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null) return;
@@ -812,12 +550,9 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
         public Vector2 anchorMin = new Vector2(0.5f, 0.5f), anchorMax = new Vector2(0.5f, 0.5f);
         public Vector2 pivot = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition, sizeDelta = new Vector2(100f, 100f);
-
-        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); } }
 
         // Lower-left corner relative to the lower-left anchor, upper-right relative to the upper-right one.
         public Vector2 offsetMin
@@ -832,7 +567,7 @@ namespace UnityEngine
         }
 
         private RectTransform ParentRect => m_Parent as RectTransform;
-        private bool IsRootCanvas => ParentRect == null && gameObject.GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace;
+        private bool IsRootCanvas => ParentRect == null && gameObject.GetComponent<Canvas>() != null;
 
         internal Vector2 Size
         {
@@ -845,14 +580,6 @@ namespace UnityEngine
         }
         // The rect in local space, relative to the pivot.
         public Rect rect { get { var s = Size; return new Rect(-pivot.x * s.x, -pivot.y * s.y, s.x, s.y); } }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var p = ParentRect; var ps = p == null ? Vector2.zero : p.Size;
-            int i = (int)axis; var sd = sizeDelta;
-            sd[i] = size - ps[i] * (anchorMax[i] - anchorMin[i]);
-            sizeDelta = sd;
-        }
 
         // Position of the pivot in root-canvas units (origin bottom-left of the screen); rotation and scale of
         // the UI are not taken into account.
@@ -870,12 +597,6 @@ namespace UnityEngine
             Transform t = this; while (t.parent is RectTransform pr) t = pr;
             return t.gameObject.GetComponent<Canvas>() is Canvas c ? c.scaleFactor : 1f;
         }
-
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            var r = rect; var pp = PivotInCanvas();
-            corners[0] = pp + r.min; corners[1] = pp + new Vector2(r.xMin, r.yMax); corners[2] = pp + r.max; corners[3] = pp + new Vector2(r.xMax, r.yMin);
-        }
     }
 
     // Plain maths for an overlay canvas: the screen point in the rect's pivot space; always on the plane.
@@ -889,55 +610,25 @@ namespace UnityEngine
             localPoint = screenPoint / s - rect.PivotInCanvas();
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-            => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var lp) && rect.rect.Contains(lp);
     }
 
     // ------------------------------------------------------------------ maths
     [Serializable]
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public float this[int i] { get => i == 0 ? x : i == 1 ? y : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else throw new IndexOutOfRangeException(); } }
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
-        public static Vector2 up => new Vector2(0f, 1f);
-        public static Vector2 down => new Vector2(0f, -1f);
-        public static Vector2 left => new Vector2(-1f, 0f);
-        public static Vector2 right => new Vector2(1f, 0f);
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public void Normalize() => this = normalized;
-        public void Set(float newX, float newY) { x = newX; y = newY; }
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
-        public static Vector2 LerpUnclamped(Vector2 a, Vector2 b, float t) => new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-        public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDelta) { var d = target - current; float m = d.magnitude; return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta; }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-        public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-        public static float Angle(Vector2 from, Vector2 to) { float d = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude); return d < 1e-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg; }
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public bool Equals(Vector2 o) => x == o.x && y == o.y;
-        public override bool Equals(object o) => o is Vector2 v && Equals(v);
-        public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     [Serializable]
@@ -945,48 +636,25 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
-        public float this[int i] { get => i == 0 ? x : i == 1 ? y : i == 2 ? z : throw new IndexOutOfRangeException(); set { if (i == 0) x = value; else if (i == 1) y = value; else if (i == 2) z = value; else throw new IndexOutOfRangeException(); } }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 down => new Vector3(0f, -1f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-        public void Normalize() => this = normalized;
-        public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
-        public static Vector3 Normalize(Vector3 v) => v.normalized;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta) { var d = target - current; float m = d.magnitude; return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta; }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-        public static Vector3 Project(Vector3 v, Vector3 n) { float s = Dot(n, n); return s < Mathf.Epsilon ? zero : n * (Dot(v, n) / s); }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 planeNormal) => v - Project(v, planeNormal);
-        public static Vector3 Reflect(Vector3 dir, Vector3 normal) => dir - 2f * Dot(normal, dir) * normal;
-        public static float Angle(Vector3 from, Vector3 to) { float d = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude); return d < 1e-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg; }
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) => Angle(from, to) * (Dot(axis, Cross(from, to)) >= 0f ? 1f : -1f);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
@@ -994,26 +662,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Vector2Int
-    {
-        public int x, y;
-        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-        public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
-        public override string ToString() => $"({x}, {y})";
-    }
-
-    [Serializable]
-    public struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
-    }
-
-    [Serializable]
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -1030,14 +679,10 @@ namespace UnityEngine
             var t = 2f * Vector3.Cross(u, v);
             return v + q.w * t + Vector3.Cross(u, t);
         }
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n > 0f ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : identity; }
         public Quaternion normalized { get { float n = (float)Math.Sqrt(Dot(this, this)); return n < Mathf.Epsilon ? identity : new Quaternion(x / n, y / n, z / n, w / n); } }
-        public static Quaternion Normalize(Quaternion q) => q.normalized;
-        public static float Angle(Quaternion a, Quaternion b) { float d = Math.Min(Math.Abs(Dot(a, b)), 1f); return d > 0.999999f ? 0f : 2f * (float)Math.Acos(d) * Mathf.Rad2Deg; }
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
@@ -1046,23 +691,6 @@ namespace UnityEngine
         }
         // Unity's order: z first, then x, then y (about the fixed axes).
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // From the rotation matrix of Ry * Rx * Rz.
-                float m12 = 2f * (y * z - w * x), m02 = 2f * (x * z + w * y), m22 = 1f - 2f * (x * x + y * y);
-                float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z), m00 = 1f - 2f * (y * y + z * z), m20 = 2f * (x * z - w * y);
-                float sx = Mathf.Clamp(-m12, -1f, 1f);
-                float ex = (float)Math.Asin(sx), ey, ez;
-                if (Math.Abs(sx) < 0.99999f) { ey = (float)Math.Atan2(m02, m22); ez = (float)Math.Atan2(m10, m11); }
-                else { ey = (float)Math.Atan2(-m20, m00); ez = 0f; }
-                return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
-            }
-            set => this = Euler(value);
-        }
-        private static float Wrap360(float a) { a %= 360f; return a < 0f ? a + 360f : a; }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -1085,36 +713,6 @@ namespace UnityEngine
             if (m11 > m22) { float s = (float)Math.Sqrt(1f + m11 - m00 - m22) * 2f; return new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s); }
             { float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f; return new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s); }
         }
-        public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-        {
-            var a = from.normalized; var b = to.normalized; float d = Vector3.Dot(a, b);
-            if (d > 0.999999f) return identity;
-            if (d < -0.999999f) { var ax = Vector3.Cross(Vector3.right, a); if (ax.sqrMagnitude < 1e-6f) ax = Vector3.Cross(Vector3.up, a); return AngleAxis(180f, ax); }
-            var c = Vector3.Cross(a, b);
-            return new Quaternion(c.x, c.y, c.z, 1f + d).normalized;
-        }
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-        }
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t); float d = Dot(a, b);
-            if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-            if (d > 0.9995f) return LerpUnclamped(a, b, t);
-            double th = Math.Acos(d), s = Math.Sin(th); float wa = (float)(Math.Sin((1 - t) * th) / s), wb = (float)(Math.Sin(t * th) / s);
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float a = Angle(from, to); return a == 0f ? to : Slerp(from, to, Math.Min(1f, maxDegreesDelta / a));
-        }
-        public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
-        public override bool Equals(object o) => o is Quaternion q && Equals(q);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     [Serializable]
@@ -1133,7 +731,6 @@ namespace UnityEngine
             set { switch (i) { case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break; case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break; case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break; case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break; default: throw new IndexOutOfRangeException(); } }
         }
         public static Matrix4x4 zero => new Matrix4x4();
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -1146,9 +743,6 @@ namespace UnityEngine
                 m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1f
             };
         }
-        public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-        public static Matrix4x4 Scale(Vector3 v) => TRS(Vector3.zero, Quaternion.identity, v);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -1160,14 +754,6 @@ namespace UnityEngine
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            var v = MultiplyPoint3x4(p); float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w != 0f ? v / w : v;
-        }
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-        public Matrix4x4 transpose { get { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = this[c, r]; return m; } }
 
         // Gauss-Jordan with partial pivoting; a singular matrix gives zero, as Unity's.
         public Matrix4x4 inverse
@@ -1192,39 +778,21 @@ namespace UnityEngine
                 return m;
             }
         }
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
     }
 
     [Serializable]
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         private float m_XMin, m_YMin, m_Width, m_Height;
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-        public float x { get => m_XMin; set => m_XMin = value; }
-        public float y { get => m_YMin; set => m_YMin = value; }
-        public float width { get => m_Width; set => m_Width = value; }
-        public float height { get => m_Height; set => m_Height = value; }
-        public Vector2 position { get => new Vector2(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
-        public Vector2 size { get => new Vector2(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
-        public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
+        public float x => m_XMin;
+        public float y => m_YMin;
+        public float width => m_Width;
+        public float height => m_Height;
+        public Vector2 size => new Vector2(m_Width, m_Height);
         public Vector2 min => new Vector2(xMin, yMin);
-        public Vector2 max => new Vector2(xMax, yMax);
-        public float xMin { get => m_XMin; set { float xm = xMax; m_XMin = value; m_Width = xm - m_XMin; } }
-        public float yMin { get => m_YMin; set { float ym = yMax; m_YMin = value; m_Height = ym - m_YMin; } }
-        public float xMax { get => m_XMin + m_Width; set => m_Width = value - m_XMin; }
-        public float yMax { get => m_YMin + m_Height; set => m_Height = value - m_YMin; }
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-        public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-        public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
-        public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
-        public override bool Equals(object o) => o is Rect r && Equals(r);
-        public override int GetHashCode() => HashCode.Combine(x, y, width, height);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+        public float xMin => m_XMin;
+        public float yMin => m_YMin;
     }
 
     [Serializable]
@@ -1232,298 +800,131 @@ namespace UnityEngine
     {
         private Vector3 m_Center, m_Extents;
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+        public Vector3 center => m_Center;
+        public Vector3 extents => m_Extents;
+        public Vector3 size => m_Extents * 2f;
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
         public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public void Expand(float amount) => m_Extents += Vector3.one * (amount * 0.5f);
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
-        public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
 
     [Serializable]
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color clear => new Color(0f, 0f, 0f, 0f);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(r, Math.Max(g, b));
-        public float this[int i] { get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() }; set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } } }
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float f) => new Color(x.r * f, x.g * f, x.b * f, x.a * f);
-        public static Color operator *(float f, Color x) => x * f;
-        public static Color operator /(Color x, float f) => new Color(x.r / f, x.g / f, x.b / f, x.a / f);
-        public static bool operator ==(Color x, Color y) { float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a; return dr * dr + dg * dg + db * db + da * da < 9.99999944E-11f; }
-        public static bool operator !=(Color x, Color y) => !(x == y);
         public static implicit operator Color32(Color c) => new Color32(To8(c.r), To8(c.g), To8(c.b), To8(c.a));
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
         private static byte To8(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-        public static void RGBToHSV(Color c, out float H, out float S, out float V)
-        {
-            float max = Math.Max(c.r, Math.Max(c.g, c.b)), min = Math.Min(c.r, Math.Min(c.g, c.b)), d = max - min;
-            V = max; S = max > 0f ? d / max : 0f;
-            if (d <= 0f) { H = 0f; return; }
-            float h = max == c.r ? (c.g - c.b) / d : max == c.g ? 2f + (c.b - c.r) / d : 4f + (c.r - c.g) / d;
-            h /= 6f; H = h < 0f ? h + 1f : h;
-        }
-        public static Color HSVToRGB(float H, float S, float V)
-        {
-            float h = (H - (float)Math.Floor(H)) * 6f; int i = (int)Math.Floor(h); float f = h - i;
-            float p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
-            return (i % 6) switch { 0 => new Color(V, t, p), 1 => new Color(q, V, p), 2 => new Color(p, V, t), 3 => new Color(p, q, V), 4 => new Color(t, p, V), _ => new Color(V, p, q) };
-        }
-        public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
-        public override bool Equals(object o) => o is Color c && Equals(c);
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     [Serializable]
-    public struct Color32 : IEquatable<Color32>
+    public struct Color32
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color32 Lerp(Color32 x, Color32 y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color32 LerpUnclamped(Color32 x, Color32 y, float t) => new Color32(
             (byte)(x.r + (y.r - x.r) * t), (byte)(x.g + (y.g - x.g) * t), (byte)(x.b + (y.b - x.b) * t), (byte)(x.a + (y.a - x.a) * t));
-        public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
-        public override bool Equals(object o) => o is Color32 c && Equals(c);
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public static class ColorUtility
     {
-        private static readonly Dictionary<string, string> s_names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["red"] = "ff0000", ["cyan"] = "00ffff", ["blue"] = "0000ff", ["darkblue"] = "0000a0", ["lightblue"] = "add8e6",
-            ["purple"] = "800080", ["yellow"] = "ffff00", ["lime"] = "00ff00", ["fuchsia"] = "ff00ff", ["white"] = "ffffff",
-            ["silver"] = "c0c0c0", ["grey"] = "808080", ["gray"] = "808080", ["black"] = "000000", ["orange"] = "ffa500",
-            ["brown"] = "a52a2a", ["maroon"] = "800000", ["green"] = "008000", ["olive"] = "808000", ["navy"] = "000080",
-            ["teal"] = "008080", ["aqua"] = "00ffff", ["magenta"] = "ff00ff",
-        };
-        // "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" or a colour name.
+        // "#RRGGBB" (opaque).
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = default;
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            string hex;
-            if (htmlString[0] == '#') hex = htmlString.Substring(1);
-            else if (!s_names.TryGetValue(htmlString, out hex)) return false;
-            if (hex.Length == 3 || hex.Length == 4) hex = string.Concat(hex.Select(ch => new string(ch, 2)));
-            if ((hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (hex.Length == 6) v = (v << 8) | 0xff;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            if (string.IsNullOrEmpty(htmlString) || htmlString[0] != '#') return false;
+            string hex = htmlString.Substring(1);
+            if (hex.Length != 6 || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            color = new Color32((byte)(v >> 16), (byte)(v >> 8), (byte)v, 0xff);
             return true;
         }
-        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
     }
 
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int i) => Math.Abs(i);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
-        public static float Min(params float[] v) => v.Length == 0 ? 0f : v.Min();
-        public static int Min(params int[] v) => v.Length == 0 ? 0 : v.Min();
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
-        public static float Max(params float[] v) => v.Length == 0 ? 0f : v.Max();
-        public static int Max(params int[] v) => v.Length == 0 ? 0 : v.Max();
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-        public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-        public static float MoveTowards(float current, float target, float maxDelta) => Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
-        public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
-        public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
         // Halves round to even, as in Unity (System.Math.Round underneath).
-        public static float Round(float f) => (float)Math.Round(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
-        public static float Floor(float f) => (float)Math.Floor(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static float Ceil(float f) => (float)Math.Ceiling(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Exp(float p) => (float)Math.Exp(p);
-        public static float Log(float f) => (float)Math.Log(f);
-        public static float Log(float f, float p) => (float)Math.Log(f, p);
-        public static float Log10(float f) => (float)Math.Log10(f);
         public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
-        public static float Asin(float f) => (float)Math.Asin(f);
-        public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-        public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) => SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-        // Critically damped spring (the usual closed-form approximation).
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            smoothTime = Math.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime, x = omega * deltaTime, exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float change = current - target, original = target, maxChange = maxSpeed * smoothTime;
-            change = Clamp(change, -maxChange, maxChange); target = current - change;
-            float temp = (currentVelocity + omega * change) * deltaTime;
-            currentVelocity = (currentVelocity - omega * temp) * exp;
-            float output = target + (change + temp) * exp;
-            if (original - current > 0f == output > original) { output = original; currentVelocity = (output - original) / deltaTime; }
-            return output;
-        }
     }
 
-    // Real pseudo-random numbers from System.Random; InitState reseeds.
+    // Real pseudo-random numbers from System.Random.
     public static class Random
     {
         private static System.Random s_rng = new System.Random();
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
         // [0, 1] with both ends included.
         public static float value => s_rng.Next(0, (1 << 24) + 1) / (float)(1 << 24);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-        public static int Range(int minInclusive, int maxExclusive)
-        {
-            if (minInclusive == maxExclusive) return minInclusive;
-            return minInclusive < maxExclusive ? s_rng.Next(minInclusive, maxExclusive) : s_rng.Next(maxExclusive + 1, minInclusive + 1);
-        }
         public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(value * 2f - 1f, value * 2f - 1f); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(value * 2f - 1f, value * 2f - 1f, value * 2f - 1f); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-6f); return v.normalized; } }
-        public static Quaternion rotation => Quaternion.Euler(value * 360f, value * 360f, value * 360f);
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 
     // Clocks moved only by the host (Time.Advance).
     public static class Time
     {
-        private static double s_time, s_unscaled, s_real;
+        private static double s_unscaled, s_real;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time => (float)s_time;
-        public static double timeAsDouble => s_time;
         public static float unscaledTime => (float)s_unscaled;
-        public static double unscaledTimeAsDouble => s_unscaled;
         public static float realtimeSinceStartup => (float)s_real;
-        public static double realtimeSinceStartupAsDouble => s_real;
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static float fixedTime => (float)s_time;
-        public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
 
-        /// <summary>Host-only: one frame of the given length; then due invokes, coroutines and delayed destroys run.</summary>
+        /// <summary>Host-only: one frame of the given length.</summary>
         public static void Advance(float seconds)
         {
             if (seconds < 0f || float.IsNaN(seconds)) throw new ArgumentOutOfRangeException(nameof(seconds));
             unscaledDeltaTime = seconds;
-            deltaTime = seconds * timeScale;
-            s_unscaled += seconds; s_real += seconds; s_time += deltaTime;
-            frameCount++;
-            MonoBehaviour.RunFrame();
-            Object.RunPendingDestroys();
+            deltaTime = seconds;
+            s_unscaled += seconds; s_real += seconds;
         }
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        public static bool isPlaying => true;
-        public static bool isBatchMode => true;
-        internal static void Raise(string msg, string trace, LogType t) => logMessageReceived?.Invoke(msg, trace, t);
-    }
+    public enum LogType { Error = 0, Exception = 4 }
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         private static void Write(LogType t, object message)
         {
             string s = message?.ToString() ?? "Null";
-            (t == LogType.Log ? Console.Out : Console.Error).WriteLine($"[Unity {t}] {s}");
-            Application.Raise(s, message is Exception e ? e.StackTrace ?? "" : "", t);
+            Console.Error.WriteLine($"[Unity {t}] {s}");
         }
     }
 
     public struct LayerMask
     {
-        private static readonly string[] s_names = new string[32];
-        static LayerMask() { s_names[0] = "Default"; s_names[1] = "TransparentFX"; s_names[2] = "Ignore Raycast"; s_names[4] = "Water"; s_names[5] = "UI"; }
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-        public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
-        public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
-        /// <summary>Host-only: gives layer a name (the game's project settings are not here).</summary>
-        public static void DefineLayer(int layer, string layerName) => s_names[layer] = layerName;
+        // No layers are named here: every name is unknown (-1).
+        public static int NameToLayer(string layerName) => -1;
     }
 
     // ------------------------------------------------------------------ assets
@@ -1531,13 +932,10 @@ namespace UnityEngine
     {
         // No shader database: Find gives a shader of that name.
         public static Shader Find(string name) => string.IsNullOrEmpty(name) ? null : new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
     {
-        private Dictionary<string, object> m_Props = new Dictionary<string, object>();
-        private HashSet<string> m_Keywords = new HashSet<string>();
         public Shader shader;
         public int renderQueue = -1;
         internal static readonly Material Default = new Material(Shader.Find("Standard")) { name = "Default-Material" };
@@ -1547,29 +945,10 @@ namespace UnityEngine
         {
             if ((object)source == null) return;
             shader = source.shader; renderQueue = source.renderQueue; name = source.name;
-            m_Props = new Dictionary<string, object>(source.m_Props);
-            m_Keywords = new HashSet<string>(source.m_Keywords);
         }
-        internal override Object CloneAsset() => new Material(this);
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool HasProperty(string n) => m_Props.ContainsKey(n);
-        public void SetFloat(string n, float v) => m_Props[n] = v;
-        public float GetFloat(string n) => m_Props.TryGetValue(n, out var v) && v is float f ? f : 0f;
-        public void SetInt(string n, int v) => m_Props[n] = (float)v;
-        public int GetInt(string n) => (int)GetFloat(n);
-        public void SetInteger(string n, int v) => SetInt(n, v);
-        public int GetInteger(string n) => GetInt(n);
-        public void SetColor(string n, Color v) => m_Props[n] = v;
-        public Color GetColor(string n) => m_Props.TryGetValue(n, out var v) && v is Color c ? c : default;
-        public void SetVector(string n, Vector4 v) => m_Props[n] = v;
-        public Vector4 GetVector(string n) => m_Props.TryGetValue(n, out var v) && v is Vector4 c ? c : default;
-        public void SetTexture(string n, Texture t) => m_Props[n] = t;
-        public Texture GetTexture(string n) => m_Props.TryGetValue(n, out var v) ? v as Texture : null;
-        public void EnableKeyword(string k) => m_Keywords.Add(k);
-        public void DisableKeyword(string k) => m_Keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => m_Keywords.Contains(k);
+        // Properties are not kept: nothing reads them back.
+        public void SetInt(string n, int v) { }
     }
 
     public class Font : Object
@@ -1577,46 +956,23 @@ namespace UnityEngine
         public Material material;
         public Font() { material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" }; }
         public Font(string name) : this() { this.name = name; }
-        public bool dynamic => true;
-        public int fontSize;
     }
 
     public class Mesh : Object
     {
-        public Vector3[] vertices = new Vector3[0];
-        public int[] triangles = new int[0];
-        public Vector3[] normals = new Vector3[0];
-        public Vector2[] uv = new Vector2[0];
         public Bounds bounds;
-        public int vertexCount => vertices.Length;
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = new Bounds(); return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-        public void RecalculateNormals() { }
-        public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; bounds = new Bounds(); }
 
         private static readonly Dictionary<PrimitiveType, Mesh> s_primitives = new Dictionary<PrimitiveType, Mesh>();
         internal static Mesh Primitive(PrimitiveType t)
         {
             if (s_primitives.TryGetValue(t, out var m)) return m;
-            var size = t switch
-            {
-                PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
-                PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
-                PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
-                _ => Vector3.one
-            };
-            return s_primitives[t] = new Mesh { name = t.ToString(), bounds = new Bounds(Vector3.zero, size) };
+            return s_primitives[t] = new Mesh { name = t.ToString(), bounds = new Bounds(Vector3.zero, Vector3.one) };
         }
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture : Object
     {
@@ -1625,71 +981,26 @@ namespace UnityEngine
         public virtual int height => m_Height;
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-        public int anisoLevel = 1;
     }
 
-    // Keeps its pixels; 8-bit formats store values rounded to 1/255 as the GPU format would.
+    // Keeps its pixels (RGBA32: values rounded to 1/255 as the GPU format would).
     public class Texture2D : Texture
     {
         private Color[] m_Pixels;
-        public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
-        public bool isReadable => true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
-            m_Width = width; m_Height = height; format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(width, height), 2)) : 1;
+            m_Width = width; m_Height = height;
             m_Pixels = new Color[width * height];
         }
-        private bool EightBit => format != TextureFormat.RHalf && format != TextureFormat.RGHalf && format != TextureFormat.RGBAHalf
-                                 && format != TextureFormat.RFloat && format != TextureFormat.RGFloat && format != TextureFormat.RGBAFloat;
-        private Color Store(Color c)
-        {
-            if (format == TextureFormat.RGB24 || format == TextureFormat.RGB565) c.a = 1f;
-            return EightBit ? (Color)(Color32)c : c;
-        }
-        // Coordinates outside the texture clamp, repeat or mirror according to wrapMode.
-        private int Wrap(int v, int n)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Clamp: return Math.Clamp(v, 0, n - 1);
-                case TextureWrapMode.Mirror:
-                case TextureWrapMode.MirrorOnce: { int p = (v % (2 * n) + 2 * n) % (2 * n); return p >= n ? 2 * n - 1 - p : p; }
-                default: return (v % n + n) % n;
-            }
-        }
+        private static Color Store(Color c) => (Color32)c;
+        // Coordinates outside the texture clamp or repeat according to wrapMode.
+        private int Wrap(int v, int n) => wrapMode == TextureWrapMode.Clamp ? Math.Clamp(v, 0, n - 1) : (v % n + n) % n;
         private int Index(int x, int y) => Wrap(y, m_Height) * m_Width + Wrap(x, m_Width);
 
         public void SetPixel(int x, int y, Color color) => m_Pixels[Index(x, y)] = Store(color);
-        public Color GetPixel(int x, int y) => m_Pixels[Index(x, y)];
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f; int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy); float tx = fx - x0, ty = fy - y0;
-            return Color.LerpUnclamped(Color.LerpUnclamped(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx), Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx), ty);
-        }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = Store(colors[i]);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
-        public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
@@ -1697,150 +1008,73 @@ namespace UnityEngine
         }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int width, int height) { m_Width = width; m_Height = height; m_Pixels = new Color[width * height]; return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; } // in pixels, as Unity's
-        public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
-        // pivot is given normalised (0..1 of the rect).
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        // Only the name is kept: nothing reads a sprite's texture, rect or pivot back.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             if ((object)texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { name = texture.name };
         }
     }
 
     // ------------------------------------------------------------------ scene components (hold fields only)
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
 
     public sealed class Light : Behaviour
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float range = 10f, intensity = 1f, spotAngle = 30f, shadowStrength = 1f, bounceIntensity = 1f;
+        public float range = 10f, intensity = 1f, spotAngle = 30f;
         public LightShadows shadows = LightShadows.None;
-        public LightRenderMode renderMode;
-        public int cullingMask = -1;
     }
 
     public class Renderer : Component
     {
         public bool enabled = true;
         private Material[] m_Shared = new Material[0];
-        private bool m_Instanced;
-        public Material[] sharedMaterials { get => (Material[])m_Shared.Clone(); set { m_Shared = value == null ? new Material[0] : (Material[])value.Clone(); m_Instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])m_Shared.Clone(); set => m_Shared = value == null ? new Material[0] : (Material[])value.Clone(); }
         public Material sharedMaterial
         {
             get => m_Shared.Length > 0 ? m_Shared[0] : null;
-            set { if (m_Shared.Length == 0) m_Shared = new Material[1]; m_Shared[0] = value; m_Instanced = false; }
-        }
-        // Like Unity, the first use of material(s) gives this renderer its own copies.
-        public Material[] materials
-        {
-            get { Instance(); return (Material[])m_Shared.Clone(); }
-            set { sharedMaterials = value; m_Instanced = true; }
-        }
-        public Material material { get { Instance(); return sharedMaterial; } set { sharedMaterial = value; m_Instanced = true; } }
-        private void Instance()
-        {
-            if (m_Instanced) return;
-            m_Shared = m_Shared.Select(m => (object)m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
-            m_Instanced = true;
+            set { if (m_Shared.Length == 0) m_Shared = new Material[1]; m_Shared[0] = value; }
         }
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public int sortingOrder;
-        public bool isVisible => false;
-        public Bounds bounds
-        {
-            get
-            {
-                var mf = GetComponent<MeshFilter>();
-                var mesh = this is SkinnedMeshRenderer s ? s.sharedMesh : mf != null ? mf.sharedMesh : null;
-                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                var m = transform.localToWorldMatrix; var lb = mesh.bounds; Bounds b = default; bool first = true;
-                for (int i = 0; i < 8; i++)
-                {
-                    var p = m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-                    if (first) { b = new Bounds(p, Vector3.zero); first = false; } else b.Encapsulate(p);
-                }
-                return b;
-            }
-        }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public Transform[] bones = new Transform[0]; public Transform rootBone; }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0f; }
     }
     public class LODGroup : Component
     {
-        private LOD[] m_LODs = new LOD[0];
-        public bool enabled = true;
-        public int lodCount => m_LODs.Length;
-        public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
-        public void SetLODs(LOD[] lods) => m_LODs = lods == null ? new LOD[0] : (LOD[])lods.Clone();
-        public void RecalculateBounds() { }
+        // Nothing sets LODs here.
+        public LOD[] GetLODs() => new LOD[0];
     }
 
     public class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
     public class BoxCollider : Collider { public Vector3 center; public Vector3 size = Vector3.one; }
     public class SphereCollider : Collider { public Vector3 center; public float radius = 0.5f; }
     public class CapsuleCollider : Collider { public Vector3 center; public float radius = 0.5f; public float height = 2f; public int direction = 1; }
     public class MeshCollider : Collider { public Mesh sharedMesh; public bool convex; }
 
-    public enum ForceMode { Force, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    // No physics: a body only holds its values.
-    public class Rigidbody : Component
-    {
-        public Vector3 velocity, angularVelocity;
-        public float mass = 1f, drag, angularDrag = 0.05f;
-        public bool useGravity = true, isKinematic;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            switch (mode)
-            {
-                case ForceMode.Impulse: velocity += force / mass; break;
-                case ForceMode.VelocityChange: velocity += force; break;
-                case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-                default: velocity += force / mass * Time.fixedDeltaTime; break;
-            }
-        }
-    }
-
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextAlignment { Left, Center, Right }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft }
+    public enum TextAlignment { Left, Center }
+    public enum FontStyle { Normal = 0, Italic = 2 }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 
@@ -1850,74 +1084,41 @@ namespace UnityEngine
         public string text = "";
         public Font font;
         public int fontSize;
-        public float characterSize = 1f, lineSpacing = 1f, offsetZ;
+        public float characterSize = 1f;
         public TextAnchor anchor = TextAnchor.UpperLeft;
         public TextAlignment alignment = TextAlignment.Left;
-        public FontStyle fontStyle;
-        public bool richText = true;
         public Color color = Color.white;
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera;
-        public float scaleFactor = 1f, planeDistance = 100f;
-        public int sortingOrder;
-        public bool overrideSorting, pixelPerfect;
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
-        public Canvas rootCanvas { get { Canvas r = this; for (var t = transform.parent; t != null; t = t.parent) if (t.GetComponent<Canvas>() is Canvas c) r = c; return r; } }
+        public float scaleFactor = 1f;
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
+        public bool interactable = true, blocksRaycasts = true;
     }
 
-    public sealed class CanvasRenderer : Component
-    {
-        public bool cull;
-        private Color m_Color = Color.white;
-        public void SetColor(Color c) => m_Color = c;
-        public Color GetColor() => m_Color;
-        public void SetAlpha(float a) => m_Color.a = a;
-        public float GetAlpha() => m_Color.a;
-    }
+    public sealed class CanvasRenderer : Component { }
 
-    public sealed class Camera : Behaviour
-    {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, orthographicSize = 5f, depth;
-        public bool orthographic;
-        public int cullingMask = -1;
-        public Color backgroundColor = Color.black;
-        // The first enabled, active camera tagged "MainCamera".
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-    }
+    public sealed class Camera : Behaviour { }
 
+    // The keys a player would bind (the config reads a key by name), in Unity's numbering.
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
-        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        None = 0, Tab = 9, Return = 13, Escape = 27, Space = 32,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
-        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
-        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312,
-        AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
-        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
-        JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9,
     }
 
     // ------------------------------------------------------------------ JsonUtility
@@ -2007,122 +1208,50 @@ namespace UnityEngine
             try { return JsonSerializer.Deserialize(json, type, s_compact); }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
-        // Fields named in the JSON are overwritten; nested [Serializable] objects are overwritten in place.
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            try
-            {
-                using var doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true });
-                Overwrite(doc.RootElement, objectToOverwrite);
-            }
-            catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
-        }
-        private static void Overwrite(JsonElement e, object target)
-        {
-            if (e.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-            var fields = Fields(target.GetType());
-            foreach (var prop in e.EnumerateObject())
-            {
-                var f = fields.FirstOrDefault(x => x.Name == prop.Name);
-                if (f == null) continue;
-                var cur = f.GetValue(target);
-                bool nested = cur != null && prop.Value.ValueKind == JsonValueKind.Object && !f.FieldType.IsArray
-                              && !(f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>));
-                if (nested) { Overwrite(prop.Value, cur); if (f.FieldType.IsValueType) f.SetValue(target, cur); }
-                else f.SetValue(target, prop.Value.Deserialize(f.FieldType, s_compact));
-            }
-        }
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum CompareFunction { LessEqual = 4 }
+    public enum ShadowCastingMode { On = 1 }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     // Runtime listeners only (no persistent, inspector-made ones). Invoke calls a snapshot of the listeners,
     // in the order they were added; an exception from a listener passes on.
-    public abstract class UnityEventBase
-    {
-        public int GetPersistentEventCount() => 0;
-        public abstract void RemoveAllListeners();
-        internal abstract int ListenerCount { get; }
-    }
+    public abstract class UnityEventBase { }
     public class UnityEvent : UnityEventBase
     {
         private readonly List<UnityAction> m_Calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_Calls.Add(call ?? throw new ArgumentNullException(nameof(call)));
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
-        public override void RemoveAllListeners() => m_Calls.Clear();
-        internal override int ListenerCount => m_Calls.Count;
         public void Invoke() { foreach (var c in m_Calls.ToArray()) c(); }
     }
     public class UnityEvent<T0> : UnityEventBase
     {
         private readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_Calls.Add(call ?? throw new ArgumentNullException(nameof(call)));
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
-        public override void RemoveAllListeners() => m_Calls.Clear();
-        internal override int ListenerCount => m_Calls.Count;
         public void Invoke(T0 arg0) { foreach (var c in m_Calls.ToArray()) c(arg0); }
-    }
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        private readonly List<UnityAction<T0, T1>> m_Calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => m_Calls.Add(call ?? throw new ArgumentNullException(nameof(call)));
-        public void RemoveListener(UnityAction<T0, T1> call) => m_Calls.Remove(call);
-        public override void RemoveAllListeners() => m_Calls.Clear();
-        internal override int ListenerCount => m_Calls.Count;
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var c in m_Calls.ToArray()) c(arg0, arg1); }
     }
 }
 
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
+    // Nothing sends events here: a handler's methods are only called directly.
+    public interface IScrollHandler : IEventSystemHandler { }
 
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        public virtual bool IsActive() => isActiveAndEnabled;
-    }
+    public abstract class UIBehaviour : MonoBehaviour { }
 
-    public class EventSystem : UIBehaviour
-    {
-        public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-    }
-
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() => used = true;
-    }
+    public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position, delta, scrollDelta, pressPosition;
-        public InputButton button;
-        public int clickCount;
-        public GameObject pointerEnter, pointerPress;
+        public Vector2 scrollDelta;
     }
 }
 
@@ -2136,17 +1265,11 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
-        public Material material;
         public RectTransform rectTransform => transform as RectTransform;
         // The nearest canvas up the hierarchy.
         public Canvas canvas => GetComponentInParent<Canvas>(true);
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
-        public virtual Texture mainTexture => null;
-        public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => color = new Color(color.r, color.g, color.b, alpha);
     }
-    public abstract class MaskableGraphic : Graphic { public bool maskable = true; }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Text : MaskableGraphic
     {
@@ -2156,7 +1279,7 @@ namespace UnityEngine.UI
         public int fontSize = 14;
         public FontStyle fontStyle = FontStyle.Normal;
         public TextAnchor alignment = TextAnchor.UpperLeft;
-        public bool supportRichText = true, alignByGeometry;
+        public bool supportRichText = true;
         public HorizontalWrapMode horizontalOverflow = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow = VerticalWrapMode.Truncate;
         public bool resizeTextForBestFit;
@@ -2184,135 +1307,77 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public Sprite sprite, overrideSprite;
-        public Type type = Type.Simple;
-        public FillMethod fillMethod = FillMethod.Radial360;
-        public float fillAmount = 1f;
-        public bool preserveAspect, fillCenter = true, fillClockwise = true;
-        public int fillOrigin;
-        public override Texture mainTexture => sprite != null ? sprite.texture : null;
+        public Sprite sprite;
+        public bool preserveAspect;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture;
-        public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture;
     }
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = new Color(1f, 1f, 1f, 1f), highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            pressedColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 1f), selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            disabledColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 0.5019608f), colorMultiplier = 1f, fadeDuration = 0.1f
-        };
+        public Color highlightedColor;
     }
 
     public class Selectable : UIBehaviour
     {
         public bool interactable = true;
         public Graphic targetGraphic;
-        public ColorBlock colors = ColorBlock.defaultColorBlock;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        // Interactable also needs every CanvasGroup above to allow it.
-        public virtual bool IsInteractable()
-        {
-            if (!interactable) return false;
-            for (var t = transform; t != null; t = t.parent)
-            {
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                {
-                    if (g.enabled && !g.interactable) return false;
-                    if (g.enabled && g.ignoreParentGroups) return true;
-                }
-            }
-            return true;
-        }
-        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
+        public ColorBlock colors;
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
-        // A left click on an active, interactable button fires onClick (onClick.Invoke() fires it directly).
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsActive() && IsInteractable()) onClick.Invoke();
-        }
-        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) onClick.Invoke(); }
     }
 
-    public class InputField : Selectable, ISubmitHandler
+    public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum InputType { Standard, AutoCorrect, Password }
-        public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
+        public enum ContentType { Standard = 0, IntegerNumber = 2, DecimalNumber = 3 }
+        public enum CharacterValidation { None, Integer, Decimal }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
-        public class EndEditEvent : UnityEvent<string> { }
 
         private string m_Text = "";
-        private ContentType m_ContentType = ContentType.Standard;
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public SubmitEvent onEndEdit = new SubmitEvent();
-        public SubmitEvent onSubmit = new SubmitEvent();
         public int characterLimit;
-        public LineType lineType = LineType.SingleLine;
-        public InputType inputType = InputType.Standard;
         public CharacterValidation characterValidation = CharacterValidation.None;
-        public bool readOnly;
         public Text textComponent;
         public Graphic placeholder;
-        public Color caretColor = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f), selectionColor = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
-        public bool isFocused { get; private set; }
-        public bool multiLine => lineType != LineType.SingleLine;
+        public bool isFocused => false;   // nothing focuses a field here
 
         public ContentType contentType
         {
-            get => m_ContentType;
             set
             {
-                m_ContentType = value;
                 characterValidation = value switch
                 {
-                    ContentType.IntegerNumber or ContentType.Pin => CharacterValidation.Integer,
+                    ContentType.IntegerNumber => CharacterValidation.Integer,
                     ContentType.DecimalNumber => CharacterValidation.Decimal,
-                    ContentType.Alphanumeric => CharacterValidation.Alphanumeric,
-                    ContentType.Name => CharacterValidation.Name,
-                    ContentType.EmailAddress => CharacterValidation.EmailAddress,
-                    ContentType.Custom => characterValidation,
                     _ => CharacterValidation.None
                 };
-                if (value != ContentType.Custom && value != ContentType.Standard && value != ContentType.Autocorrected && value != ContentType.Password) lineType = LineType.SingleLine;
-                inputType = value == ContentType.Password || value == ContentType.Pin ? InputType.Password : InputType.Standard;
             }
         }
 
         // Setting text cleans the value (single line, the validation of the content type, characterLimit)
         // and fires onValueChanged when it changes.
-        public string text { get => m_Text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-        private void SetText(string value, bool notify)
+        public string text { get => m_Text; set => SetText(value); }
+        private void SetText(string value)
         {
             value = Clean(value ?? "");
             if (value == m_Text) return;
             m_Text = value;
-            if (textComponent != null) textComponent.text = inputType == InputType.Password ? new string('*', value.Length) : value;
+            if (textComponent != null) textComponent.text = value;
             if (placeholder != null) placeholder.enabled = value.Length == 0;
-            if (notify) onValueChanged.Invoke(m_Text);
+            onValueChanged.Invoke(m_Text);
         }
         private string Clean(string v)
         {
-            if (lineType == LineType.SingleLine) v = v.Replace("\n", "").Replace("\r", "").Replace("\t", "");
+            v = v.Replace("\n", "").Replace("\r", "").Replace("\t", "");
             if (characterValidation != CharacterValidation.None)
             {
                 var sb = new System.Text.StringBuilder();
@@ -2327,32 +1392,20 @@ namespace UnityEngine.UI
             {
                 case CharacterValidation.Integer: return char.IsDigit(ch) || (ch == '-' && sofar.Length == 0);
                 case CharacterValidation.Decimal: return char.IsDigit(ch) || (ch == '-' && sofar.Length == 0) || (ch == '.' && !sofar.Contains('.'));
-                case CharacterValidation.Alphanumeric: return char.IsLetterOrDigit(ch);
-                case CharacterValidation.Name: return char.IsLetter(ch) || ch == ' ' || ch == '\'' || ch == '-';
-                case CharacterValidation.EmailAddress: return char.IsLetterOrDigit(ch) || "@.!#$%&'*+-/=?^_`{|}~".IndexOf(ch) >= 0;
                 default: return true;
             }
         }
-
-        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
-        public void DeactivateInputField() => isFocused = false;
-        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) onSubmit.Invoke(m_Text); }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IScrollHandler
+    public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
-        public class ScrollRectEvent : UnityEvent<Vector2> { }
+        public enum MovementType { Elastic = 1, Clamped = 2 }
 
         public RectTransform content, viewport;
         public bool horizontal = true, vertical = true, inertia = true;
         public MovementType movementType = MovementType.Elastic;
-        public float elasticity = 0.1f, decelerationRate = 0.135f, scrollSensitivity = 1f;
-        public Vector2 velocity;
-        public ScrollRectEvent onValueChanged = new ScrollRectEvent();
-        public void StopMovement() => velocity = Vector2.zero;
+        public float scrollSensitivity = 1f;
 
         // Normalised positions from the content rect against the viewport rect (0 = bottom/left edge shown).
         private RectTransform View => viewport != null ? viewport : transform as RectTransform;
@@ -2373,62 +1426,18 @@ namespace UnityEngine.UI
             var p = content.anchoredPosition;
             p[axis] -= (v - Norm(axis)) * hidden;
             content.anchoredPosition = p;
-            onValueChanged.Invoke(normalizedPosition);
         }
-        public float horizontalNormalizedPosition { get => Norm(0); set => SetNorm(0, value); }
-        public float verticalNormalizedPosition { get => Norm(1); set => SetNorm(1, value); }
-        public Vector2 normalizedPosition { get => new Vector2(Norm(0), Norm(1)); set { SetNorm(0, value.x); SetNorm(1, value.y); } }
-
-        // Wheel up shows content further up; Clamped keeps the content inside the viewport.
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!IsActive() || content == null) return;
-            var d = data.scrollDelta;
-            if (vertical && !horizontal && Math.Abs(d.x) > Math.Abs(d.y)) d.y = d.x;
-            if (horizontal && !vertical && Math.Abs(d.y) > Math.Abs(d.x)) d.x = d.y;
-            var p = content.anchoredPosition;
-            if (horizontal) p.x += d.x * scrollSensitivity;
-            if (vertical) p.y -= d.y * scrollSensitivity;
-            content.anchoredPosition = p;
-            if (movementType == MovementType.Clamped)
-                for (int axis = 0; axis < 2; axis++)
-                {
-                    float n = Norm(axis), hidden = Hidden(axis);
-                    if (hidden > 0f && (n < 0f || n > 1f)) SetNorm(axis, Mathf.Clamp01(n));
-                }
-            onValueChanged.Invoke(normalizedPosition);
-        }
+        public float verticalNormalizedPosition { set => SetNorm(1, value); }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour { public Vector4 padding; public Vector2Int softness; }
+    public class RectMask2D : UIBehaviour { }
 
-    public abstract class BaseMeshEffect : UIBehaviour { protected Graphic graphic => GetComponent<Graphic>(); }
+    public abstract class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance = new Vector2(1f, -1f);
-        public bool useGraphicAlpha = true;
     }
     public class Outline : Shadow { }
-
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout;
-        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
-        public int layoutPriority = 1;
-    }
-    public class ContentSizeFitter : UIBehaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
-    }
-    public class CanvasScaler : UIBehaviour
-    {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public ScaleMode uiScaleMode;
-        public Vector2 referenceResolution = new Vector2(800f, 600f);
-        public float scaleFactor = 1f, matchWidthOrHeight;
-    }
-    public class GraphicRaycaster : UIBehaviour { public bool ignoreReversedGraphics = true; }
 }

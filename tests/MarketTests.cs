@@ -25,6 +25,9 @@ public class MarketTests : HostTest
     [Fact]
     public void OnExDaysThePriceOpensLowerByTheDividend()
     {
+        // Night moves blur one gap, so the average over a year of one fixed world is read.
+        H.Quit();
+        H = Enter("Dividends", CharName);
         M.EnsureTo(96 * 300);
         var def = Stocks.All[Hald];
         double Gap(long day) => Math.Log(M.Price(Hald, day * 96 + 24) / M.Price(Hald, day * 96 - 25));
