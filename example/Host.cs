@@ -76,15 +76,16 @@ namespace YggdrasilExchange
             }
             else { _worldUid = NewId(); _seed = _worldName.GetStableHashCode(); }
             znet.SetWorld(_worldName, _worldUid);
-            // A new world starts on day 1 at 06:00.
             WorldGenerator.Initialize(_seed);
+            // A new world starts on day 1 at 06:00.
             znet.SetNetTime(Make<EnvMan>("_EnvMan").m_dayLengthSec * 1.25);
             Make<ZoneSystem>("_ZoneSystem");
             Make<RandEventSystem>("_RandEventSystem");
             foreach (var k in keys) ZoneSystem.instance.SetGlobalKey(k);
             if (save != null) znet.LoadWorld(save);
             ZNetScene.instance.CreateObjects();
-            EnterPlayer();
+            MakePlayer();
+            Begin();
         }
 
         /// Joins the world of a host in another process instead: its world, seed and time.
@@ -92,27 +93,23 @@ namespace YggdrasilExchange
         {
             var znet = Make<ZNet>("_NetScene");
             _client = true;
-            var go = new GameObject("Player");
-            _scene.Add(go);
-            Me = go.AddComponent<Player>();
-            LoadCharacter();
+            MakePlayer();
             if (!znet.Connect(address, port, _charName, Me.GetPlayerID())) return false;
             Make<EnvMan>("_EnvMan");
             Make<ZoneSystem>("_ZoneSystem");
             Make<RandEventSystem>("_RandEventSystem");
-            EnterPlayer();
+            Begin();
             return true;
         }
 
-        private void EnterPlayer()
+        private void MakePlayer()
         {
-            if (Me == null)
-            {
-                var go = new GameObject("Player");
-                _scene.Add(go);
-                Me = go.AddComponent<Player>();
-                LoadCharacter();
-            }
+            Me = Make<Player>("Player");
+            LoadCharacter();
+        }
+
+        private void Begin()
+        {
             Me.SetLocalPlayer();
             Running = true;
             Frame();
@@ -242,7 +239,7 @@ namespace YggdrasilExchange
             var sb = new StringBuilder();
             var front = GUIManager.CustomGUIFront;
             if (front != null) Walk(front.transform, sb);
-            foreach (var m in Player.TakeMessages()) sb.Append("> ").AppendLine(Plain(m));
+            foreach (var m in Player.TakeMessages()) sb.Append("* ").AppendLine(Plain(m));
             return sb.ToString();
         }
 

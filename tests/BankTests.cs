@@ -41,8 +41,7 @@ public class BankTests : HostTest
 
         // Each new day adds 12%.
         WaitUntilHour(1);
-        Assert.Equal(13L, Acc.loan.owed);
-        Assert.Equal(1, Acc.loansDefaulted + (Acc.loan.active ? 1 : 0));
+        Assert.Equal((true, 13L), (Acc.loan.active, Acc.loan.owed));
     }
 
     [Fact]
