@@ -309,13 +309,11 @@ namespace YggdrasilExchange
             var piece = PieceManager.Instance.GetPieces().FirstOrDefault(p => p.Name == Desk && p.PieceTable == "Hammer" && p.Category == "Misc");
             if (piece == null) return "no desk in the hammer's Misc tab";
             var inv = Me.GetInventory();
-            foreach (var r in piece.Config.Requirements)
-            {
-                var item = ObjectDB.instance.GetItemPrefab(r.Item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-                if (inv.CountItems(item) < r.Amount) return Localization.instance.Localize("Missing: " + item + " x" + r.Amount);
-            }
-            foreach (var r in piece.Config.Requirements)
-                inv.RemoveItem(ObjectDB.instance.GetItemPrefab(r.Item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, r.Amount);
+            var needs = piece.Config.Requirements
+                .Select(r => (item: ObjectDB.instance.GetItemPrefab(r.Item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, r.Amount)).ToList();
+            foreach (var (item, amount) in needs)
+                if (inv.CountItems(item) < amount) return Localization.instance.Localize("Missing: " + item + " x" + amount);
+            foreach (var (item, amount) in needs) inv.RemoveItem(item, amount);
             var at = Me.transform.position + Me.transform.forward * 2f;
             return Me.PlacePiece(piece.Piece, at, Quaternion.identity, true) ? "" : "can't build here";
         }

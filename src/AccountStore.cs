@@ -132,15 +132,18 @@ namespace YggdrasilExchange
     {
         private static AccountData _acc;
         private static string _file;
+        private static (long world, long player) _key;
 
         internal static AccountData Get()
         {
             var p = Player.m_localPlayer;
             var net = ZNet.instance;
             if (p == null || net == null) return null;
-            string file = Path.Combine(Paths.ConfigPath, "YggdrasilExchange", net.GetWorldUID() + "_" + p.GetPlayerID() + ".json");
-            if (file == _file) return _acc;
-            _file = file;
+            // Called every frame: the file is looked for only when the world or character changes.
+            var key = (net.GetWorldUID(), p.GetPlayerID());
+            if (_acc != null && key == _key) return _acc;
+            _key = key;
+            string file = _file = Path.Combine(Paths.ConfigPath, "YggdrasilExchange", key.Item1 + "_" + key.Item2 + ".json");
             _acc = null;
             try { if (File.Exists(file)) _acc = JsonUtility.FromJson<AccountData>(File.ReadAllText(file)); }
             catch (Exception e) { Plugin.Log.LogError("Account file is unreadable, opening a new one: " + e.Message); }
