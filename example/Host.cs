@@ -88,15 +88,16 @@ namespace YggdrasilExchange
             Begin();
         }
 
-        /// Joins the world of a host in another process instead: its world, seed and time.
+        /// Joins the world of a host in another process instead: its world, seed, time and global keys.
         public bool Join(string address, int port)
         {
             var znet = Make<ZNet>("_NetScene");
             _client = true;
             MakePlayer();
+            // The host's global keys come right after its welcome.
+            Make<ZoneSystem>("_ZoneSystem");
             if (!znet.Connect(address, port, _charName, Me.GetPlayerID())) return false;
             Make<EnvMan>("_EnvMan");
-            Make<ZoneSystem>("_ZoneSystem");
             Make<RandEventSystem>("_RandEventSystem");
             Begin();
             return true;

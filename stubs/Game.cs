@@ -18,7 +18,8 @@
 //                 CreateObjects() makes the objects of loaded ZDOs whose prefab it knows.
 //   WorldGenerator Initialize(int seed) / Deinitialize().
 //   EnvMan        GetDayFraction() (0 = midnight, 0.5 = noon; night before 0.25 and after 0.75).
-//   ZoneSystem    m_groundHeight decides GetGroundHeight; SetGlobalKey.
+//   ZoneSystem    m_groundHeight decides GetGroundHeight; SetGlobalKey (on a client it goes to the host,
+//                 which sets it and sends its keys to every client, as in the game).
 //   RandEventSystem StartRandomEvent(name) / ResetRandomEvent().
 //   Localization  Initialize(language), SetLanguage(language), AddWord(key, text) (English table).
 //                 Unknown $tokens come out as [token]; "$KEY_Use" gives "E".
@@ -341,7 +342,8 @@ public class ZNet : MonoBehaviour
     }
 
     // ---- A host and its clients in separate processes, over TCP. Frames are a length, a kind
-    // (1 hello, 2 welcome, 3 time, 4 RPC) and a package; they are handled in Poll, on the main thread.
+    // (1 hello, 2 welcome, 3 time, 4 RPC, 5 global keys) and a package; they are handled in Poll, on
+    // the main thread.
     public static Action<string, long, ZPackage> RpcReceived;   // RPC name, sender, package
     private sealed class Link { public TcpClient Tcp; public ZNetPeer Peer; }
     private TcpListener m_listener;
@@ -398,6 +400,16 @@ public class ZNet : MonoBehaviour
         catch (Exception) { }   // the reader sees the link go
     }
 
+    // Global keys: the host sends all of its keys to a client that joins and to every client after a
+    // change; a client sends a key it sets to the host.
+    internal void SendGlobalKeys(List<string> keys)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(keys.Count);
+        foreach (var k in keys) pkg.Write(k);
+        lock (m_links) foreach (var l in m_links) if (l.Peer != null) Send(l, 5, pkg);
+    }
+
     // Sends an RPC to a peer in another process; false when no link leads to it.
     public bool SendRPC(long target, string name, byte[] data)
     {
@@ -429,6 +441,7 @@ public class ZNet : MonoBehaviour
                 w.Write(GetUID()); w.Write(m_worldUID); w.Write(m_worldName);
                 w.Write(WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0); w.Write(m_netTime);
                 Send(link, 2, w);
+                if (ZoneSystem.instance != null) SendGlobalKeys(ZoneSystem.instance.GetGlobalKeys());
             }
             else if (kind == 2)
             {
@@ -440,6 +453,8 @@ public class ZNet : MonoBehaviour
             }
             else if (kind == 3) m_netTime = pkg.ReadDouble();
             else if (kind == 4 && link.Peer != null) RpcReceived?.Invoke(pkg.ReadString(), link.Peer.m_uid, new ZPackage(pkg.ReadByteArray()));
+            else if (kind == 5 && ZoneSystem.instance != null)
+                for (int n = pkg.ReadInt(), i = 0; i < n; i++) ZoneSystem.instance.TakeGlobalKey(pkg.ReadString());
         }
         if (!m_isServer) return;
         var t = new ZPackage();
@@ -607,7 +622,19 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(string name) => name != null && m_globalKeys.Contains(name);
-    public void SetGlobalKey(string name) { if (!string.IsNullOrEmpty(name)) m_globalKeys.Add(name); }
+    // The keys belong to the host: a client's key goes to the host, which sets it and passes its keys on.
+    public void SetGlobalKey(string name)
+    {
+        if (string.IsNullOrEmpty(name)) return;
+        if (ZNet.instance != null && !ZNet.instance.IsServer()) ZNet.instance.SendGlobalKeys(new List<string> { name });
+        else if (m_globalKeys.Add(name)) ZNet.instance?.SendGlobalKeys(GetGlobalKeys());
+    }
+    // A key that came over the network: the host sets it, a client keeps the host's.
+    internal void TakeGlobalKey(string name)
+    {
+        if (ZNet.instance.IsServer()) SetGlobalKey(name);
+        else m_globalKeys.Add(name);
+    }
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using YggdrasilExchange;
@@ -87,6 +88,21 @@ public class NetworkTests : HostTest
         var shown = c.Do("give Coins 100", "give FineWood 10", "place", "use", "click World Pulse", "show");
         Assert.Contains("Bjorn" + WorldName + ": trolls slain: 2", shown);
         Assert.Equal(Ticker(OpenDesk()), Ticker(shown));
+    }
+
+    [Fact]
+    public void ABossKeySetOnTheClientListsHildOnBothSidesWithOneBossRecord()
+    {
+        using var c = Join("Astrid" + WorldName);
+        c.Do("boss defeated_gdking");
+        H.Wait(40);
+        Assert.Single(WorldData.Records, r => r.Kind == WKind.BossDown);
+
+        static string Hild(string shown) => shown.Split('\n').First(l => l.StartsWith("[HILD "));
+        var mine = Hild(OpenDesk("Exchange"));
+        Assert.DoesNotContain("IPO", mine);
+        Assert.Equal(mine, Hild(c.Do("give Coins 100", "give FineWood 10", "place", "use", "click Exchange", "show")));
+        Assert.Single(Regex.Matches(c.Do("click World Pulse", "show"), "BOSS DOWN  Day"));
     }
 
     [Fact]
