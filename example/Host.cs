@@ -36,7 +36,7 @@ namespace YggdrasilExchange
 
         // ------------------------------------------------------------ start
 
-        /// Once per process: the game's prefabs, the GUI, then the plug-in as BepInEx loads it.
+        /// Once per process: the game's prefabs, then the plug-in as BepInEx loads it.
         public static void LoadPlugin(string root)
         {
             if (_plugin != null) return;
@@ -45,7 +45,6 @@ namespace YggdrasilExchange
             BepInEx.Logging.ManualLogSource.OnLog += (level, source, text) => { lock (_log) _log.Add(level + ": " + text); };
             Localization.Initialize("English");
             Prefabs.Make();
-            GUIManager.CreateCustomGUIFront();
             _plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             _update = typeof(Plugin).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);
             PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
@@ -111,6 +110,8 @@ namespace YggdrasilExchange
 
         private void Begin()
         {
+            // Jotunn's GUI front comes with the game's scene and goes with it at Quit.
+            GUIManager.CreateCustomGUIFront();
             Me.SetLocalPlayer();
             Running = true;
             Frame();
@@ -196,6 +197,7 @@ namespace YggdrasilExchange
             Save();
             foreach (var go in _scene) Object.Destroy(go);
             foreach (var v in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(v.gameObject);
+            Object.Destroy(GUIManager.CustomGUIFront);
             _scene.Clear();
             WorldGenerator.Deinitialize();
             Running = false;

@@ -2096,8 +2096,9 @@ namespace YggdrasilExchange
             Label(t, T("Руководство", "Guide"), lx, 106f, lw, 30f, 22, Gold, TextAnchor.MiddleLeft);
             Label(t, T("Всё о бирже Хальдора", "Everything about Haldor's exchange"), lx, 134f, lw, 18f, 12, Grey, TextAnchor.MiddleLeft);
 
-            // Table of contents.
+            // Table of contents. The page is new too, so the chapter is rendered again.
             _tocButtons.Clear();
+            _guideBuilt = -1;
             // Rows shrink to fit every chapter into 582 px: 20 chapters get 29.1 px each, and 13
             // or fewer keep 42 px.
             float step = Math.Min(42f, 582f / _guide.Count);

@@ -48,6 +48,9 @@ public class PluginTests : HostTest
         // The second visit opens where the player left off, not on the guide.
         Do("use");
         Assert.DoesNotContain("Getting started", Do("click Exchange", "show"));
+        // The panel is built anew in the next world, and the guide's page with it.
+        Restart();
+        Assert.Contains("chapter 1 of", Do("use", "click Guide", "show"));
     }
 
     [Fact]
