@@ -378,8 +378,10 @@ internal static class WorldRules
         }
         return false;
     }
-    static bool FiredSince(List<WorldRecord> L, ChainType t, int since)
+    static bool FiredSince(List<WorldRecord> L, ChainType t, int since, List<ChainProgress> res = null)
     {
+        // A chain due in this same pass counts as fired too.
+        if (res != null && res.Exists(p => p.Type == t)) return true;
         for (int i = L.Count - 1; i >= 0; i--)
         {
             var r = L[i];
@@ -428,7 +430,7 @@ internal static class WorldRules
                         Check(res, L, ChainType.Feast, c, Sum(L, WKind.Activity, (int)Act.Mead, c.Tick, Math.Min(now, c.Tick + 24)), 3, c.Tick + 24, now, fire);
                     }
                     // three deaths within a day bring the ravens
-                    if (c.Kind == WKind.Death && fire && !FiredSince(L, ChainType.Ravens, c.Tick - Day) &&
+                    if (c.Kind == WKind.Death && fire && !FiredSince(L, ChainType.Ravens, c.Tick - Day, res) &&
                         Sum(L, WKind.Death, -1, c.Tick - Day, c.Tick) >= 3)
                         Check(res, L, ChainType.Ravens, c, 3, 3, c.Tick, now, true);
                     break;
@@ -440,13 +442,13 @@ internal static class WorldRules
                     // This is checked only when firing. Have equals need and the deadline is the
                     // record's own tick, so Check accepts it only while now is at most one tick
                     // past that record. Ravens and Heroes work the same way.
-                    if (c.A == (byte)Act.Mine && fire && !FiredSince(L, ChainType.OreRush, c.Tick - 2 * Day) &&
+                    if (c.A == (byte)Act.Mine && fire && !FiredSince(L, ChainType.OreRush, c.Tick - 2 * Day, res) &&
                         Sum(L, WKind.Activity, (int)Act.Mine, c.Tick - Day, c.Tick) >= 150)
                         Check(res, L, ChainType.OreRush, c, 150, 150, c.Tick, now, true);
                     break;
                 case WKind.Kills:
                     // 60 slain and none fallen within a day
-                    if (fire && !FiredSince(L, ChainType.Heroes, c.Tick - 2 * Day) &&
+                    if (fire && !FiredSince(L, ChainType.Heroes, c.Tick - 2 * Day, res) &&
                         Sum(L, WKind.Kills, -1, c.Tick - Day, c.Tick) >= 60 &&
                         Sum(L, WKind.Death, -1, c.Tick - Day, c.Tick) == 0)
                         Check(res, L, ChainType.Heroes, c, 60, 60, c.Tick, now, true);

@@ -31,6 +31,16 @@ public class WorldPulseTests : HostTest
     }
 
     [Fact]
+    public void KillsOfTwoFactionsInOneWindowBringOneHeroesChain()
+    {
+        for (int i = 0; i < 60; i++) Do("kill Troll");
+        Do("kill Draugr");
+        H.Wait(Day / 96 * 12);
+        Assert.Equal(2, WorldData.Records.Count(r => r.Kind == WKind.Kills));
+        Assert.Single(WorldData.Records, r => r.Kind == WKind.Chain && r.A == (byte)ChainType.Heroes);
+    }
+
+    [Fact]
     public void NewRecordsShowAsCardsUnlessSwitchedOff()
     {
         Do("die Draugr");
