@@ -10,6 +10,8 @@ namespace YggdrasilExchange
     /// </summary>
     internal class BankAmbience : MonoBehaviour
     {
+        private Material _mat;
+
         private void Start()
         {
             try
@@ -38,7 +40,7 @@ namespace YggdrasilExchange
                 tm.color = new Color(1.0f, 0.78f, 0.25f);
 
                 // копия материала шрифта с обычной проверкой глубины
-                var mat = new Material(font.material);
+                var mat = _mat = new Material(font.material);
                 // The copy leaves the shared font material unchanged; LessEqual lets nearer
                 // geometry hide the sign.
                 mat.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.LessEqual);
@@ -64,5 +66,8 @@ namespace YggdrasilExchange
                 Plugin.Log.LogWarning($"Bank sign failed: {e.Message}");
             }
         }
+
+        // The sign's material copy is this instance's own, so it goes with it.
+        private void OnDestroy() { if (_mat != null) Destroy(_mat); }
     }
 }

@@ -198,7 +198,8 @@ namespace YggdrasilExchange
             b.transform.localScale = size;
             if (mat != null) b.GetComponent<MeshRenderer>().sharedMaterial = mat;
             Collider c = b.GetComponent<Collider>();
-            if (c == null) b.AddComponent<BoxCollider>();
+            if (!solid) Object.DestroyImmediate(c);
+            else if (c == null) b.AddComponent<BoxCollider>();
         }
 
         /// <summary>

@@ -780,7 +780,7 @@ namespace YggdrasilExchange
             {
                 int lv = Levs[i];
                 // Changing leverage re-derives the quantity from the amount already entered.
-                var b = Btn(dt, lv + "x", 30 + i * 78, 230f, 70f, 32f, () => { _lev = lv; OrderFromAmount(); });
+                var b = Btn(dt, lv + "x", 30 + i * 78, 230f, 70f, 32f, () => { _lev = Math.Min(lv, Engine.MaxLeverage(Engine.Skill)); OrderFromAmount(); });
                 _levLabels[i] = b.GetComponentInChildren<Text>();
             }
 
@@ -915,8 +915,8 @@ namespace YggdrasilExchange
             {
                 bool allowed = Levs[i] <= maxLev;
                 _levLabels[i].text = Levs[i] + "x";
-                // Over-limit buttons turn grey but still accept clicks. The clamp above undoes
-                // such a choice on the next update.
+                // Over-limit buttons turn grey but still accept clicks; a click on one picks the
+                // highest leverage the skill allows.
                 _levLabels[i].color = !allowed ? Grey : (Levs[i] == _lev ? Gold : Beige);
             }
 
