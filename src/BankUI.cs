@@ -329,6 +329,8 @@ namespace YggdrasilExchange
             _dSlogan.fontStyle = FontStyle.Italic;
 
             _dPrice = Label(t, "", rx, 188f, 240f, 40f, 32, Beige, TextAnchor.MiddleLeft);
+            // The label is new, so the selected stock's price is shown at once again.
+            _pxSel = -1;
             _dChange = Label(t, "", rx + 240f, 188f, 230f, 40f, 17, Beige, TextAnchor.MiddleLeft);
 
             // Range selector

@@ -48,9 +48,20 @@ public class PluginTests : HostTest
         // The second visit opens where the player left off, not on the guide.
         Do("use");
         Assert.DoesNotContain("Getting started", Do("click Exchange", "show"));
-        // The panel is built anew in the next world, and the guide's page with it.
+    }
+
+    [Fact]
+    public void TheWindowBuiltAfterARestartShowsTheStockPriceAndTheGuidePage()
+    {
+        OpenDesk("Exchange");
+        WaitUntilHour(20);
+        // The price line follows the stock's slogan; at night it stays where it was.
+        string Price() => Do("click HALD", "show").Split('\n').SkipWhile(l => !l.StartsWith("«")).ElementAt(1);
+        string price = Price();
         Restart();
-        Assert.Contains("chapter 1 of", Do("use", "click Guide", "show"));
+        Do("use");
+        Assert.Equal(price, Price());
+        Assert.Contains("chapter 1 of", Do("click Guide", "show"));
     }
 
     [Fact]
