@@ -2202,7 +2202,7 @@ namespace YggdrasilExchange
             {
                 switch (b.Kind)
                 {
-                    case GB.Quote:
+                    case GuideBlockKind.Quote:
                     {
                         var q = Label(_guidePage, b.Text, x + 40f, y, w - 80f, 10f, 14, new Color(0.8f, 0.74f, 0.62f), TextAnchor.UpperCenter);
                         q.fontStyle = FontStyle.Italic;
@@ -2211,7 +2211,7 @@ namespace YggdrasilExchange
                         y += qh + 22f;
                         break;
                     }
-                    case GB.H:
+                    case GuideBlockKind.H:
                     {
                         y += 6f;
                         Box(_guidePage, x, y + 4f, 4f, 22f, Gold);
@@ -2219,13 +2219,13 @@ namespace YggdrasilExchange
                         y += Fit(hl) + 10f;
                         break;
                     }
-                    case GB.P:
+                    case GuideBlockKind.P:
                     {
                         var p = Label(_guidePage, b.Text, x, y, w, 10f, 15, Ink, TextAnchor.UpperLeft);
                         y += Fit(p) + 12f;
                         break;
                     }
-                    case GB.Steps:
+                    case GuideBlockKind.Steps:
                     {
                         for (int k = 0; k < b.Items.Length; k++)
                         {
@@ -2241,16 +2241,16 @@ namespace YggdrasilExchange
                         y += 6f;
                         break;
                     }
-                    case GB.Tip:
+                    case GuideBlockKind.Tip:
                         y = Callout(T("Совет", "Tip"), b.Text, new Color(0.45f, 0.88f, 0.42f), x, y, w);
                         break;
-                    case GB.Warn:
+                    case GuideBlockKind.Warn:
                         y = Callout(T("Осторожно", "Careful"), b.Text, new Color(1f, 0.42f, 0.32f), x, y, w);
                         break;
-                    case GB.Example:
+                    case GuideBlockKind.Example:
                         y = Callout(T("Пример", "Example"), b.Text, new Color(0.43f, 0.78f, 1f), x, y, w);
                         break;
-                    case GB.Table:
+                    case GuideBlockKind.Table:
                     {
                         float keyW = w * 0.32f;
                         for (int k = 0; k < b.Rows.Length; k++)

@@ -16,7 +16,7 @@ namespace YggdrasilExchange
             var chapters = new List<GuideChapter>();
 
             // ====================================================== 1
-            chapters.Add(new B(T("С чего начать", "Getting started"), T("старт", "start"))
+            chapters.Add(new ChapterBuilder(T("С чего начать", "Getting started"), T("старт", "start"))
                 .Q(T("«Монета, что лежит в сундуке, спит. Монета на бирже работает. Иногда против тебя.» — Хальдор",
                      "'A coin in a chest sleeps. A coin on the exchange works. Sometimes against you.' — Haldor"))
                 .P(T("Это биржа Вальхейма. Ты покупаешь " + G("акции") + " викингских компаний: тролльей логистики, медоварни, драугровой ипотеки и других. Если цена потом вырастет, ты продашь дороже и заработаешь. Если упадёт, потеряешь часть монет.",
@@ -39,7 +39,7 @@ namespace YggdrasilExchange
                         "The market is random. There is no guaranteed profit: any stock can fall. Start with small amounts.")).C);
 
             // ====================================================== 2
-            chapters.Add(new B(T("Словарик", "Glossary"), T("слова", "words"))
+            chapters.Add(new ChapterBuilder(T("Словарик", "Glossary"), T("слова", "words"))
                 .Q(T("Не знаешь слова — спроси. Не спросил — заплатишь.", "Don't know a word? Ask. Didn't ask? You'll pay."))
                 .Table(
                     (T("Акция", "Share"), T("Доля компании. Её цена всё время меняется.", "A piece of a company. Its price keeps changing.")),
@@ -58,7 +58,7 @@ namespace YggdrasilExchange
                     (T("IPO", "IPO"), T("Компания выходит на биржу. У нас — после победы над боссом.", "A company gets listed. Here: after a boss is defeated."))).C);
 
             // ====================================================== 3
-            chapters.Add(new B(T("Биржа и график", "Exchange & chart"), T("график", "chart"))
+            chapters.Add(new ChapterBuilder(T("Биржа и график", "Exchange & chart"), T("график", "chart"))
                 .Q(T("Солнце встаёт — торги открыты. Солнце садится — считай монеты.",
                      "The sun rises, trading opens. The sun sets, count your coins."))
                 .H(T("Часы работы", "Opening hours"))
@@ -91,7 +91,7 @@ namespace YggdrasilExchange
                        "The " + G("YGGD") + " index is the average of the whole market. " + G("ODIN") + " bonds barely move: they're a safe harbour.")).C);
 
             // ====================================================== 4
-            chapters.Add(new B(T("Первая сделка", "Your first trade"), T("сделка", "trade"))
+            chapters.Add(new ChapterBuilder(T("Первая сделка", "Your first trade"), T("сделка", "trade"))
                 .Q(T("Купи дешевле, продай дороже. Всё остальное — подробности.",
                      "Buy low, sell high. The rest is details."))
                 .Steps(
@@ -116,7 +116,7 @@ namespace YggdrasilExchange
                 .Warn(T("Одновременно можно держать не больше 12 сделок.", "You can hold at most 12 trades at once.")).C);
 
             // ====================================================== 5
-            chapters.Add(new B(T("Шорт, плечо, стопы", "Shorts, leverage, stops"), T("риск", "risk"))
+            chapters.Add(new ChapterBuilder(T("Шорт, плечо, стопы", "Shorts, leverage, stops"), T("риск", "risk"))
                 .Q(T("Плечо — как боевой топор: в умелых руках чудо, в неумелых — без ноги.",
                      "Leverage is a battle axe: a marvel in skilled hands, a lost leg in clumsy ones."))
                 .H(T("Шорт: заработать на падении", "Short: profit from a fall"))
@@ -139,7 +139,7 @@ namespace YggdrasilExchange
                       "Stake 200, stop-loss 25, take-profit 50. The trade closes itself when it has lost 50 coins or made 100.")).C);
 
             // ====================================================== 6
-            chapters.Add(new B(T("Дивиденды", "Dividends"), T("доход", "income"))
+            chapters.Add(new ChapterBuilder(T("Дивиденды", "Dividends"), T("доход", "income"))
                 .Q(T("Терпеливый викинг кормится круглый год.", "A patient viking eats all year round."))
                 .P(T("Семь компаний платят дивиденды: " + G("HALD, MEAD, DRGR, RAVN, LOX, FULN, FADR") + ". Каждая — по своему расписанию, раз в несколько дней. Пометка «див.» в списке компаний — это они.",
                      "Seven companies pay dividends: " + G("HALD, MEAD, DRGR, RAVN, LOX, FULN, FADR") + ". Each on its own schedule, every few days. The 'div' tag in the company list marks them."))
@@ -156,7 +156,7 @@ namespace YggdrasilExchange
                         "A short on such a company pays the dividend out of its stake instead.")).C);
 
             // ====================================================== 7
-            chapters.Add(new B(T("Новости, слухи, фонды", "News, rumours, funds"), T("слухи", "rumours"))
+            chapters.Add(new ChapterBuilder(T("Новости, слухи, фонды", "News, rumours, funds"), T("слухи", "rumours"))
                 .Q(T("Вороны знают всё. Но не все вороны говорят правду.",
                      "Ravens know everything. Not every raven tells the truth."))
                 .H(T("Новости", "News"))
@@ -175,7 +175,7 @@ namespace YggdrasilExchange
                        "The market mood gauge (from 'Ragnarök terror' to 'Gold fever') tells you whether the crowd panics or gets greedy.")).C);
 
             // ====================================================== 8
-            chapters.Add(new B(T("Пульс мира", "World Pulse"), T("мир", "world"))
+            chapters.Add(new ChapterBuilder(T("Пульс мира", "World Pulse"), T("мир", "world"))
                 .Q(T("Убил тролля — продай акции троллей. Погиб от тролля — купи.",
                      "Killed a troll? Sell troll stock. Killed by a troll? Buy."))
                 .P(T("Рынок живёт вашей игрой. Всё, что вы с друзьями делаете в мире, попадает в общую " + G("летопись") + ", и цены на это отвечают. У всех игроков одни и те же события и одни и те же цены.",
@@ -206,7 +206,7 @@ namespace YggdrasilExchange
                        "On-screen news cards can be turned off in Settings. Full rules: the 'How does it work?' button on the World Pulse tab.")).C);
 
             // ====================================================== 9
-            chapters.Add(new B(T("Банк и кредиты", "Bank & loans"), T("кредит", "loans"))
+            chapters.Add(new ChapterBuilder(T("Банк и кредиты", "Bank & loans"), T("кредит", "loans"))
                 .Q(T("Хальдор даёт в долг охотно. Забирает — ещё охотнее.",
                      "Haldor lends gladly. He collects even more gladly."))
                 .H(T("Счёт", "Your account"))
@@ -239,7 +239,7 @@ namespace YggdrasilExchange
                        "Collectors and item seizure can be turned off in the mod config (runesmith.yggdrasil.exchange.cfg) if hardcore isn't your thing.")).C);
 
             // ====================================================== 10
-            chapters.Add(new B(T("Ломбард", "Pawnshop"), T("ломбард", "pawn"))
+            chapters.Add(new ChapterBuilder(T("Ломбард", "Pawnshop"), T("ломбард", "pawn"))
                 .Q(T("Меч в залоге лучше меча в болоте.", "A sword in pawn beats a sword in the swamp."))
                 .P(T("На вкладке " + G("Ломбард") + " слева твой инвентарь. Любую вещь можно продать или заложить.",
                      "On the " + G("Pawnshop") + " tab your inventory is on the left. Any item can be sold or pawned."))
@@ -256,7 +256,7 @@ namespace YggdrasilExchange
                         "Not redeemed within 5 days? The item stays with Haldor forever.")).C);
 
             // ====================================================== 11
-            chapters.Add(new B(T("Навык и звания", "Skill & titles"), T("навык", "skill"))
+            chapters.Add(new ChapterBuilder(T("Навык и звания", "Skill & titles"), T("навык", "skill"))
                 .Q(T("Каждая сделка чему-то учит. Особенно плохая.", "Every trade teaches something. Especially a bad one."))
                 .P(T("Навык " + G("Торговля") + " растёт, когда открываешь и закрываешь сделки. Прибыльные учат больше, но и убыточные немного учат.",
                      "The " + G("Trading") + " skill grows when you open and close trades. Profitable ones teach more, but losing ones teach a little too."))
@@ -272,7 +272,7 @@ namespace YggdrasilExchange
                      "Market cabin boy → Moneychanger's apprentice (10) → Trading Viking (25) → Wolf of Haldor Street (45) → Jarl of the Exchange (70) → " + G("Jarl of Yggdrasil") + " (90 and 50,000 coins of lifetime profit). Default three loans and you're Haldor's outcast.")).C);
 
             // ====================================================== 12
-            chapters.Add(new B(T("Настройки и мультиплеер", "Settings & multiplayer"), T("настройки", "settings"))
+            chapters.Add(new ChapterBuilder(T("Настройки и мультиплеер", "Settings & multiplayer"), T("настройки", "settings"))
                 .Q(T("Вместе грабить веселее. И торговать тоже.", "Raiding is more fun together. So is trading."))
                 .H(T("Настройки", "Settings"))
                 .Steps(
@@ -288,7 +288,7 @@ namespace YggdrasilExchange
             );
 
             // ====================================================== 13
-            chapters.Add(new B(T("Советы новичку", "Beginner tips"), T("советы", "tips"))
+            chapters.Add(new ChapterBuilder(T("Советы новичку", "Beginner tips"), T("советы", "tips"))
                 .Q(T("Хальдор никогда не проигрывает. Он берёт комиссию.",
                      "Haldor never loses. He takes the fee."))
                 .Steps(
@@ -315,18 +315,18 @@ namespace YggdrasilExchange
             return chapters;
         }
 
-        private sealed class B
+        private sealed class ChapterBuilder
         {
             public readonly GuideChapter C;
-            public B(string title, string icon) { C = new GuideChapter { Title = title, Icon = icon }; }
-            public B H(string t) { C.Blocks.Add(new GuideBlock { Kind = GB.H, Text = t }); return this; }
-            public B P(string t) { C.Blocks.Add(new GuideBlock { Kind = GB.P, Text = t }); return this; }
-            public B Q(string t) { C.Blocks.Add(new GuideBlock { Kind = GB.Quote, Text = t }); return this; }
-            public B Tip(string t) { C.Blocks.Add(new GuideBlock { Kind = GB.Tip, Text = t }); return this; }
-            public B Warn(string t) { C.Blocks.Add(new GuideBlock { Kind = GB.Warn, Text = t }); return this; }
-            public B Ex(string t) { C.Blocks.Add(new GuideBlock { Kind = GB.Example, Text = t }); return this; }
-            public B Steps(params string[] s) { C.Blocks.Add(new GuideBlock { Kind = GB.Steps, Items = s }); return this; }
-            public B Table(params (string term, string def)[] r) { C.Blocks.Add(new GuideBlock { Kind = GB.Table, Rows = r }); return this; }
+            public ChapterBuilder(string title, string icon) { C = new GuideChapter { Title = title, Icon = icon }; }
+            public ChapterBuilder H(string t) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.H, Text = t }); return this; }
+            public ChapterBuilder P(string t) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.P, Text = t }); return this; }
+            public ChapterBuilder Q(string t) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.Quote, Text = t }); return this; }
+            public ChapterBuilder Tip(string t) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.Tip, Text = t }); return this; }
+            public ChapterBuilder Warn(string t) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.Warn, Text = t }); return this; }
+            public ChapterBuilder Ex(string t) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.Example, Text = t }); return this; }
+            public ChapterBuilder Steps(params string[] s) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.Steps, Items = s }); return this; }
+            public ChapterBuilder Table(params (string term, string def)[] r) { C.Blocks.Add(new GuideBlock { Kind = GuideBlockKind.Table, Rows = r }); return this; }
         }
     }
 }

@@ -8,7 +8,7 @@ internal sealed class GuideBlock
     /// <summary>
     /// Kind tells which of Text, Items or Rows the block uses.
     /// </summary>
-    public GB Kind;
+    public GuideBlockKind Kind;
     public string Text;
     public string[] Items;
     public (string, string)[] Rows;
