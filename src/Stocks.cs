@@ -83,17 +83,17 @@ namespace YggdrasilExchange
             // double, so it must be written as a double literal such as 0.20 or 1.0. A bare int
             // like 1 would throw InvalidCastException inside the static initializer, and first use
             // of Stocks would then fail with TypeInitializationException.
-            void X(string sym, double beta, double liq, params object[] links)
+            void Link(string sym, double beta, double liq, params object[] links)
             {
                 var d = s.Find(e => e.Sym == sym);
                 // A misspelled ticker is skipped without any error. So is a ticker whose Add comes
-                // after the call, which is why every X and D call sits below the last Add.
+                // after the call, which is why every Link and Pays call sits below the last Add.
                 if (d == null) return;
                 d.Beta = beta;
                 d.Liquidity = liq;
                 if (links.Length > 0)
                 {
-                    // A new dictionary replaces any earlier Links, so a second X call for the same
+                    // A new dictionary replaces any earlier Links, so a second Link call for the same
                     // ticker overwrites rather than merges. A call with no pairs leaves existing
                     // Links as they were.
                     d.Links = new Dictionary<string, double>();
@@ -108,8 +108,8 @@ namespace YggdrasilExchange
 
             // Sets DivYield and DivEvery for an added ticker. The Dividend value from the
             // initializer is kept alongside and not replaced. Unknown tickers are skipped, as in
-            // X.
-            void D(string sym, double yld, int every)
+            // Link.
+            void Pays(string sym, double yld, int every)
             {
                 var d = s.Find(e => e.Sym == sym);
                 if (d == null) return;
@@ -142,7 +142,7 @@ namespace YggdrasilExchange
             });
 
             // No UnlockKey, so this stock is listed from the start, as are MEAD, GREY, TROL, RAVN
-            // and NECK. It has a Dividend here and also gets DivYield and DivEvery from D below.
+            // and NECK. It has a Dividend here and also gets DivYield and DivEvery from Pays below.
             s.Add(new StockDef
             {
                 Sym = "HALD",
@@ -441,48 +441,48 @@ namespace YggdrasilExchange
             });
 
             // --- Связи между секторами и бета к рынку ---
-            X("ODIN", 0.05, 400000);
+            Link("ODIN", 0.05, 400000);
             // Arguments are ticker, beta, liquidity, then pairs of link ticker and weight. Links
             // are one-way: HALD→HILD (0.25) and HILD→HALD (0.20) are set separately. Link targets
             // are not checked against the catalogue, so each must match a Sym exactly. Ungated
             // stocks may link to gated ones, as HALD links to HILD.
-            X("YGGD", 0.5, 250000);
+            Link("YGGD", 0.5, 250000);
             // This call yields Beta 0.6, Liquidity 120000 and Links {HILD: 0.25, MEAD: 0.15}.
-            X("HALD", 0.6, 120000, "HILD", 0.25, "MEAD", 0.15);
-            X("MEAD", 0.45, 80000, "LOX", 0.20, "HALD", 0.10);
-            X("GREY", 0.5, 40000, "TROL", 0.3, "FULN", 0.15);
-            X("TROL", 0.65, 50000, "HALD", 0.35, "GREY", 0.20, "HILD", 0.15);
-            X("HILD", 0.55, 60000, "HALD", 0.20, "ASKS", 0.15);
-            X("DRGR", 0.6, 70000, "ODIN", 0.05, "HALD", 0.15);
-            X("BOGW", 0.4, 50000, "MEAD", 0.15, "QUEN", 0.10);
-            X("SERP", 0.7, 45000, "HALD", 0.25, "TROL", 0.15);
+            Link("HALD", 0.6, 120000, "HILD", 0.25, "MEAD", 0.15);
+            Link("MEAD", 0.45, 80000, "LOX", 0.20, "HALD", 0.10);
+            Link("GREY", 0.5, 40000, "TROL", 0.3, "FULN", 0.15);
+            Link("TROL", 0.65, 50000, "HALD", 0.35, "GREY", 0.20, "HILD", 0.15);
+            Link("HILD", 0.55, 60000, "HALD", 0.20, "ASKS", 0.15);
+            Link("DRGR", 0.6, 70000, "ODIN", 0.05, "HALD", 0.15);
+            Link("BOGW", 0.4, 50000, "MEAD", 0.15, "QUEN", 0.10);
+            Link("SERP", 0.7, 45000, "HALD", 0.25, "TROL", 0.15);
             // No pairs are passed, so only Beta and Liquidity change and Links is left untouched.
-            X("RAVN", 0.5, 50000);
-            X("FULN", 0.55, 90000, "DVRG", 0.20, "GREY", 0.15);
-            X("LOX", 0.4, 60000, "MEAD", 0.25);
-            X("DVRG", 0.6, 120000, "QUEN", 0.25, "FADR", 0.20, "FULN", 0.10);
-            X("QUEN", 0.55, 80000, "DVRG", 0.20, "BOGW", 0.10);
-            X("ASKS", 0.5, 70000, "FADR", 0.30, "HILD", 0.10);
-            X("FADR", 0.7, 150000, "ASKS", 0.25, "DVRG", 0.15);
+            Link("RAVN", 0.5, 50000);
+            Link("FULN", 0.55, 90000, "DVRG", 0.20, "GREY", 0.15);
+            Link("LOX", 0.4, 60000, "MEAD", 0.25);
+            Link("DVRG", 0.6, 120000, "QUEN", 0.25, "FADR", 0.20, "FULN", 0.10);
+            Link("QUEN", 0.55, 80000, "DVRG", 0.20, "BOGW", 0.10);
+            Link("ASKS", 0.5, 70000, "FADR", 0.30, "HILD", 0.10);
+            Link("FADR", 0.7, 150000, "ASKS", 0.25, "DVRG", 0.15);
             // A one-way link. RAVN gets no link back to NECK.
-            X("NECK", 0.35, 15000, "RAVN", 0.20);
-            X("BIFR", 0.4, 600000, "VALK", 0.15);
-            X("VALK", 0.6, 350000, "RGNK", 0.20, "BIFR", 0.10);
-            X("RGNK", 0.8, 500000, "VALK", 0.20);
+            Link("NECK", 0.35, 15000, "RAVN", 0.20);
+            Link("BIFR", 0.4, 600000, "VALK", 0.15);
+            Link("VALK", 0.6, 350000, "RGNK", 0.20, "BIFR", 0.10);
+            Link("RGNK", 0.8, 500000, "VALK", 0.20);
 
             // --- Кто платит дивиденды ---
-            D("HALD", .025, 5);
-            // Arguments are ticker, DivYield, then DivEvery. Stocks with no D call keep the
+            Pays("HALD", .025, 5);
+            // Arguments are ticker, DivYield, then DivEvery. Stocks with no Pays call keep the
             // StockDef defaults for both fields.
-            D("MEAD", .020, 4);
-            D("DRGR", .030, 6);
-            D("RAVN", .020, 6);
-            D("LOX", .025, 5);
+            Pays("MEAD", .020, 4);
+            Pays("DRGR", .030, 6);
+            Pays("RAVN", .020, 6);
+            Pays("LOX", .025, 5);
             // FADR has the highest DivYield here, at 0.040, with a DivEvery of 7.
-            D("FADR", .040, 7);
-            D("FULN", .015, 4);
-            D("BIFR", .035, 8);
-            D("VALK", .030, 8);
+            Pays("FADR", .040, 7);
+            Pays("FULN", .015, 4);
+            Pays("BIFR", .035, 8);
+            Pays("VALK", .030, 8);
 
             return s;
         }
