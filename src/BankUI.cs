@@ -186,7 +186,7 @@ namespace YggdrasilExchange
             {
                 acc.used = true;
                 AccountStore.Save();
-                _tab = 8;
+                _tab = GuideTab;
                 _guideCh = 0;
                 ShowTab();
             }
@@ -638,9 +638,9 @@ namespace YggdrasilExchange
                 case 4: if (full) RefreshNews(m, now); break;
                 case 5: if (full) RefreshHistory(acc); break;
                 case 6: if (full) RefreshFunds(acc, m, now); break;
-                case 7: if (full) RefreshPulse(m, now); break;
+                case PulseTab: if (full) RefreshPulse(m, now); break;
                 case GuideTab: RefreshGuide(); break;
-                case 9: if (full) RefreshSettings(acc, m, now); break;
+                case SettingsTab: if (full) RefreshSettings(acc, m, now); break;
             }
             // The ticker is rebuilt only on full passes, so the tape keeps scrolling between
             // ticks.
@@ -667,7 +667,7 @@ namespace YggdrasilExchange
                 if (listed)
                 {
                     // 96 ticks is the 24-hour change.
-                    double ch24 = m.Change(i, now, 96); // 24h move right on the list
+                    double ch24 = m.Change(i, now, Market.Day); // 24h move right on the list
                     // Compares with the price seen on the previous tick. It must run before
                     // _lastPxTick is updated below.
                     FlashRow(row, i, p, now);
@@ -694,7 +694,7 @@ namespace YggdrasilExchange
             _dSlogan.text = "«" + def.Slogan + "»";
             SetPrice(cur, sel_listed);
             // 96 ticks is one day and 672 is seven days.
-            double ch = m.Change(_sel, now, 96), ch7 = m.Change(_sel, now, 672);
+            double ch = m.Change(_sel, now, Market.Day), ch7 = m.Change(_sel, now, 672);
             _dChange.text = sel_listed
                 ? T("сутки ", "24h ") + Colored(ch) + "\n" + T("неделя ", "7d ") + Colored(ch7)
                 : T("Выйдет на биржу после ", "Lists after ") + (IsRu ? def.UnlockRu : def.UnlockEn);
@@ -896,8 +896,8 @@ namespace YggdrasilExchange
             // Lists the shorting unlock at level 5 and the stops unlock at level 15. The same
             // levels are shown on the History tab.
             _skillLine.text = T("Торговля ", "Trading ") + Mathf.FloorToInt(sk).ToString() + "\n"
-                + (sk < 5f ? T($"- Шорт с ур. {5}\n", $"- Shorts at level {5}\n") : "")
-                + (sk < 15f ? T($"- Стопы с ур. {15}\n", $"- Stops at level {15}\n") : "")
+                + (sk < Engine.ShortUnlock ? T($"- Шорт с ур. {Engine.ShortUnlock}\n", $"- Shorts at level {Engine.ShortUnlock}\n") : "")
+                + (sk < Engine.StopsUnlock ? T($"- Стопы с ур. {Engine.StopsUnlock}\n", $"- Stops at level {Engine.StopsUnlock}\n") : "")
                 + T("- Слухи за ", "- Rumours ") + Market.RumourLead(sk) + T(" ч до события", " h before events") + "\n"
                 + T("- Прибыльные сделки учат быстрее", "- Profitable trades teach faster");
             UpdateOrder();
@@ -938,9 +938,9 @@ namespace YggdrasilExchange
                     "Night: the exchange is closed. The order fills at 06:00 at the opening price; coins are reserved now. Figures below are estimates.\n") + "</color>";
             // Below the 10-coin minimum stake only the hint shows, and no liquidation figures are
             // computed.
-            if (stake < 10)
-            { _preview.text = after + T($"Введи количество акций или сумму (минимум {10L} монет ставки). Комиссия считается сама и входит в сумму.",
-                $"Enter a quantity or an amount (minimum stake {10L} coins). The fee is calculated for you and included in the total."); return; }
+            if (stake < Engine.MinTrade)
+            { _preview.text = after + T($"Введи количество акций или сумму (минимум {Engine.MinTrade} монет ставки). Комиссия считается сама и входит в сумму.",
+                $"Enter a quantity or an amount (minimum stake {Engine.MinTrade} coins). The fee is calculated for you and included in the total."); return; }
             // Liquidation is set at a 90% loss of the stake, divided by leverage. With a 100 fill
             // at 5x, a long liquidates at 82 and a short at 118.
             double liqLong = fill * (1 - 0.9 / _lev), liqShort = fill * (1 + 0.9 / _lev);
@@ -1300,7 +1300,7 @@ namespace YggdrasilExchange
                 long left = Math.Max(0, pawn.dueTick - now);
                 Label(row, pawn.displayName + (pawn.stack > 1 ? " x" + pawn.stack : ""), 50f, 2f, 250f, 24f, 14, Beige, TextAnchor.MiddleLeft);
                 Label(row, T("выкуп ", "redeem ") + Coins(pawn.buyback) + " · " + T("осталось ", "left ") + Span(left), 50f, 28f, 250f, 30f, 12,
-                    left < 96 ? Red : Grey, TextAnchor.MiddleLeft);
+                    left < Market.Day ? Red : Grey, TextAnchor.MiddleLeft);
                 Btn(row, T("Выкупить", "Redeem"), 300f, 14f, 110f, 34f, () => Msg(_pawnMsg, Engine.Redeem(pawn), true));
                 y += 64f;
             }
@@ -1510,7 +1510,7 @@ namespace YggdrasilExchange
                 for (int c = 0; c < w; c++) px[levy * w + c] = hourline;
             }
             // Day separators, or month separators on the long ranges.
-            long dayTicks = _range <= MonthTicks ? 96 : MonthTicks;
+            long dayTicks = _range <= MonthTicks ? Market.Day : MonthTicks;
             // Walks every tick in the window, up to 34561 on the 1-year range. Only ticks on a day
             // or month boundary draw.
             for (long t2 = from; t2 <= now; t2++)
@@ -1750,7 +1750,7 @@ namespace YggdrasilExchange
             double prev = idx > 0 ? _chartVals[idx - 1] : v;
             // 96 samples back is one in-game day. Inside the first day of the window it compares
             // with the first sample instead.
-            double dayAgo = idx >= 96 ? _chartVals[idx - 96] : _chartVals[0];
+            double dayAgo = idx >= Market.Day ? _chartVals[idx - Market.Day] : _chartVals[0];
             _hoverText.text = "<color=#ffc850>" + Clock(tick) + "</color>" + (Market.IsOpen(tick) ? "" : "  <color=#9aa8ff>" + T("ночь", "night") + "</color>")
                 + "\n<size=17>" + Price(v) + "</size>  " + Colored(prev > 0 ? v / prev - 1 : 0)
                 + "\n" + T("за сутки ", "24h ") + Colored(dayAgo > 0 ? v / dayAgo - 1 : 0);
@@ -2360,7 +2360,7 @@ namespace YggdrasilExchange
         private static void AnimatePulse(float dt)
         {
             // Gauges glide toward the world's percentages.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < WorldRules.IdxCount; i++)
             {
                 if (_gFill[i] == null) continue;
                 // Framerate-independent easing toward the target.
@@ -2402,10 +2402,10 @@ namespace YggdrasilExchange
         private static void DrawEcg(float dt)
         {
             if (_ecgTex == null) return;
-            // Gauge 0 sets the pace and colour. The other three together set the amplitude,
-            // saturating at a sum of 180.
-            float severity = _gShown[0] / 100f;
-            float act = Mathf.Clamp01((_gShown[1] + _gShown[2] + _gShown[3]) / 180f);
+            // The Threat gauge sets the pace and colour. The other three together set the
+            // amplitude, saturating at a sum of 180.
+            float severity = _gShown[WorldRules.Threat] / 100f;
+            float act = Mathf.Clamp01((_gShown[WorldRules.Prosperity] + _gShown[WorldRules.Expansion] + _gShown[WorldRules.Glory]) / 180f);
             // Beat length runs from 1.3 s (about 46 bpm) at rest to 0.55 s (about 109 bpm) at full
             // severity.
             float cycleSec = Mathf.Lerp(1.3f, 0.55f, severity);                 // seconds per beat
@@ -2446,7 +2446,7 @@ namespace YggdrasilExchange
                         - 0.30f * Mathf.Exp(-Mathf.Pow((ph - 0.36f) / 0.014f, 2f))
                         + 0.22f * Mathf.Exp(-Mathf.Pow((ph - 0.55f) / 0.05f, 2f));
                 float gain = _spikeLeft > 0f ? Mathf.Max(spike, _spikeAmp) : spike;
-                _ecgY[EcgW - 1] = 23.519999f + v * gain * EcgH * 0.52f;
+                _ecgY[EcgW - 1] = EcgH * 0.42f + v * gain * EcgH * 0.52f;
                 // The event colour covers only the wave part of the beat, phase 0.15 to 0.6.
                 _ecgCol[EcgW - 1] = _spikeLeft > 0f && ph > 0.15f && ph < 0.6f ? _spikeCol : traceCol;
             }
@@ -2534,9 +2534,9 @@ namespace YggdrasilExchange
         private static readonly Dictionary<int, double> _lastPx = new Dictionary<int, double>();
         private static long _lastPxTick = -1;
         private static readonly Dictionary<int, float> _arrived = new Dictionary<int, float>();
-        private static readonly Image[] _gFill = new Image[4];
-        private static readonly Text[] _gValue = new Text[4], _gHint = new Text[4];
-        private static readonly float[] _gShown = new float[4], _gTarget = new float[4];
+        private static readonly Image[] _gFill = new Image[WorldRules.IdxCount];
+        private static readonly Text[] _gValue = new Text[WorldRules.IdxCount], _gHint = new Text[WorldRules.IdxCount];
+        private static readonly float[] _gShown = new float[WorldRules.IdxCount], _gTarget = new float[WorldRules.IdxCount];
         private static readonly List<(Image bar, float target, bool neg)> _infBars =
             new List<(Image, float, bool)>();
         private static readonly List<(Image row, float t, float life, float peak)> _flashes =
@@ -2586,7 +2586,7 @@ namespace YggdrasilExchange
             for (int x = 0; x < EcgW; x++) { _ecgY[x] = 28f; _ecgCol[x] = new Color32(110, 200, 255, 255); }
             _ecgLabel = Label(t, "", left + 8f, 162f, wide - 16f, 20f, 12, Grey, TextAnchor.UpperRight);
             // Four gauges: a track that fills with the world index's percentage.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < WorldRules.IdxCount; i++)
             {
                 float y = 266f + i * 46;
                 ColorUtility.TryParseHtmlString(WorldText.IdxHex[i], out Color col);
@@ -2660,12 +2660,12 @@ Threat, Prosperity, Expansion and Glory build up from your deeds and cool down s
         {
             var recs = WorldData.Records;
             var idx = WorldRules.IndexAt(recs, (int)now);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < WorldRules.IdxCount; i++)
             {
                 _gTarget[i] = (float)WorldRules.Gauge(idx[i]);
                 // tanh saturates the index: 80 gives 0.76. A premium of 0.1 then moves prices by
                 // e^0.076 - 1 ≈ 7.9%.
-                double strength = Math.Tanh(idx[i] / 80d);
+                double strength = Math.Tanh(idx[i] / WorldRules.IdxScale);
                 var hint = WorldRules.IndexPremium[i].Select(p =>
                 {
                     string who = p.Item1 == "*" ? T("рынок", "market") : p.Item1;
@@ -2676,7 +2676,7 @@ Threat, Prosperity, Expansion and Glory build up from your deeds and cool down s
             }
 
             // 96 ticks is one day.
-            int today = recs.Count(x => x.Tick > now - 96 && x.Tick <= now);
+            int today = recs.Count(x => x.Tick > now - Market.Day && x.Tick <= now);
             _pulseSummary.text = WorldData.Synced
                 ? T($"Событий за сутки: {today} · всего в летописи: {recs.Count}", $"Events in the last day: {today} · in the chronicle: {recs.Count}")
                 : T("Летопись синхронизируется с хостом...", "Syncing the chronicle with the host...");
@@ -2874,7 +2874,7 @@ Threat, Prosperity, Expansion and Glory build up from your deeds and cool down s
             {
                 var s = Stocks.All[i];
                 if (!Stocks.IsListed(s)) continue; // locked stocks are not shown in the tape either
-                double ch = m.Change(i, now, 96), p = m.Price(i, now);
+                double ch = m.Change(i, now, Market.Day), p = m.Price(i, now);
                 parts.Add("<color=#ffc850>" + s.Sym + "</color> " + Price(p) + " " + Colored(ch));
             }
             // The newest world cards run alongside the tape, coloured and headlined.

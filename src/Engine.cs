@@ -164,7 +164,7 @@ internal static class Engine
         var v = new Valuation();
         // Elapsed time in days, at 96 ticks a day, so funding accrues per day held. Ticks before
         // openTick count as zero.
-        double hours = Math.Max(0, tick - pos.openTick) / 96.0;
+        double hours = Math.Max(0, tick - pos.openTick) / (double)Market.Day;
         v.Price = price;
         v.Notional = pos.margin * (double)pos.lev;
         // With entry 10, price 11 and a long notional of 300, this gives 300 × 0.1 = 30. A short
@@ -458,8 +458,8 @@ internal static class Engine
         {
             active = true, principal = amount,
             owed = (long)Math.Ceiling(amount * (1.0 + term.Rate)),
-            takenTick = now, dueTick = now + term.Days * 96L,
-            lastPenaltyDay = (now + term.Days * 96L) / 96L
+            takenTick = now, dueTick = now + term.Days * Market.Day,
+            lastPenaltyDay = (now + term.Days * Market.Day) / Market.Day
         };
         acc.balance += amount;
         AccountStore.Save();
@@ -507,7 +507,7 @@ internal static class Engine
     /// Any overdue tick counts as day 1. One to 95 ticks past due is day 1, and 96 past due is day
     /// 2.
     /// </summary>
-    internal static int DaysOverdue(AccountData acc, long now) => IsOverdue(acc, now) ? (int)((now - acc.loan.dueTick) / 96L) + 1 : 0;
+    internal static int DaysOverdue(AccountData acc, long now) => IsOverdue(acc, now) ? (int)((now - acc.loan.dueTick) / Market.Day) + 1 : 0;
 
     // ------------- продажа и ломбард -------------
 
@@ -722,8 +722,8 @@ internal static class Engine
         }
         _lastOpen = open;
 
-        long tickOfDay = now % 96L;
-        long day = now / 96L;
+        long tickOfDay = now % Market.Day;
+        long day = now / Market.Day;
         // Once per day, from tick 64 of 96, during trading hours.
         if (engaged && acc.nDiv && open && tickOfDay >= 64 && _divRemindDay != day)
         {
@@ -752,7 +752,7 @@ internal static class Engine
         string msg = Texts.T("Торги открыты! Ночные гэпы: ", "Trading is open! Overnight gaps: ") + string.Join(", ", top);
         var soon = new List<string>();
         for (int i = 0; i < Stocks.All.Count; i++)
-            if (Stocks.IsListed(Stocks.All[i]) && m.IsExDay(i, now / 96L)) soon.Add(Stocks.All[i].Sym + " " + Texts.Pct(Stocks.All[i].DivYield, false));
+            if (Stocks.IsListed(Stocks.All[i]) && m.IsExDay(i, now / Market.Day)) soon.Add(Stocks.All[i].Sym + " " + Texts.Pct(Stocks.All[i].DivYield, false));
         if (soon.Count > 0) msg += Texts.T(". Отсечка дивидендов: ", ". Ex-dividend today: ") + string.Join(", ", soon);
         return msg;
     }
@@ -767,7 +767,7 @@ internal static class Engine
             int idx = Stocks.IndexOf(pos.sym);
             // A position opened on this tick or later gets no dividend for it.
             if (idx < 0 || pos.openTick >= t) continue;
-            long day = t / 96L;
+            long day = t / Market.Day;
             if (!m.IsExDay(idx, day))
                 continue;
             var def = Stocks.All[idx];
@@ -890,7 +890,7 @@ internal static class Engine
     private static bool ProcessTick(AccountData acc, Market m, long t)
     {
         bool changed = FillOrders(acc, m, t);
-        if (t % 96L == 24 && acc.positions.Count > 0)
+        if (t % Market.Day == Market.OpenTod && acc.positions.Count > 0)
         {
             // Dividends are handled only at tick 24 of the day. A change is detected by new lines
             // in the dividend news.
@@ -979,7 +979,7 @@ internal static class Engine
         if (!IsOverdue(acc, now)) return changed;
 
         int overdueDays = DaysOverdue(acc, now);
-        long day = now / 96L;
+        long day = now / Market.Day;
         if (!p.GetSEMan().HaveStatusEffect(Plugin.DebtorHash))
             p.GetSEMan().AddStatusEffect(Plugin.DebtorHash, true);
 
@@ -997,7 +997,7 @@ internal static class Engine
         }
 
         // визит коллекторов: раз в сутки, ночью, если ты не под крышей
-        long collectorDay = (now + 24) / 96L;
+        long collectorDay = (now + 24) / Market.Day;
         if (Plugin.CollectorsEnabled.Value && EnvMan.IsNight() && L.lastCollectorDay < collectorDay && !p.InInterior())
         {
             L.lastCollectorDay = collectorDay;

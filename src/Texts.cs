@@ -71,7 +71,7 @@ namespace YggdrasilExchange
         {
             // A day is 96 ticks of 15 minutes each: tick 100 gives day 1, minute 60, shown as "Day
             // 1 · 01:00".
-            long d = tick / 96L, m = (tick % 96L) * 15;
+            long d = tick / Market.Day, m = (tick % Market.Day) * 15;
             return T("День ", "Day ") + d + " · " + (m / 60).ToString("00") + ":" + (m % 60).ToString("00");
         }
 
@@ -79,11 +79,11 @@ namespace YggdrasilExchange
         {
             if (ticks < 0) ticks = 0;
 
-            long d = ticks / 96L;
+            long d = ticks / Market.Day;
 
             // Four ticks make an hour and any leftover quarter hours are dropped: 99 ticks gives
             // "1 d 0 h".
-            long h = (ticks % 96L) / 4;
+            long h = (ticks % Market.Day) / 4;
 
             if (d <= 0) return h + T(" ч", " h");
 

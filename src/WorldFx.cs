@@ -33,6 +33,7 @@ namespace YggdrasilExchange
         /// A card lives InTime + Hold + OutTime = 7.8 s.
         /// </summary>
         private const float InTime = 0.35f, Hold = 7.0f, OutTime = 0.45f;
+        private const float GlowAlpha = 0.45f;
 
         internal static void Init()
         {
@@ -128,7 +129,7 @@ namespace YggdrasilExchange
                 float pulse = 0.65f + 0.35f * Mathf.Pow(Mathf.Abs(Mathf.Sin(c.Age * 3.2f)), 6f);
                 Color sc = c.Stripe.color; sc.a = pulse; c.Stripe.color = sc;
                 // Glow alpha starts at 0.45 and reaches zero at Age 0.75 s.
-                Color gc = c.Glow.color; gc.a = Mathf.Clamp01(OutTime - c.Age * 0.6f); c.Glow.color = gc;
+                Color gc = c.Glow.color; gc.a = Mathf.Clamp01(GlowAlpha - c.Age * 0.6f); c.Glow.color = gc;
             }
         }
 
@@ -169,7 +170,7 @@ namespace YggdrasilExchange
 
                 // The glow is created before the stripe, so the stripe draws on top. Its starting
                 // alpha equals Update's glow value at Age 0.
-                Image glow = Box(rt, 0, 0, CardW, CardH, new Color(col.r, col.g, col.b, OutTime));
+                Image glow = Box(rt, 0, 0, CardW, CardH, new Color(col.r, col.g, col.b, GlowAlpha));
                 Image stripe = Box(rt, 0, 0, 6f, CardH, col);
 
                 Market m = Market.Get();

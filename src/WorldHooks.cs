@@ -53,7 +53,7 @@ namespace YggdrasilExchange
                 // The limit grows with the real tick length: an elapsed of 1.02 s allows up to
                 // 40.8 units. A larger move is dropped, but the position still updates below.
                 if (d < 40f * elapsed) // skip big jumps
-                    WorldLedger.Count(WKind.Activity, 2, d / 100d, Id(me), me.GetPlayerName());
+                    WorldLedger.Count(WKind.Activity, (byte)Act.Sail, d / 100d, Id(me), me.GetPlayerName());
             }
             _lastShipPos = pos;
             _hadShip = true;
@@ -93,12 +93,12 @@ namespace YggdrasilExchange
                     byte by;
                     // Reserved codes: 254 means no attacker, 253 another player, and 255 a
                     // creature with no known faction.
-                    if (attacker == null) by = 254;
-                    else if (attacker is Player) by = 253;
+                    if (attacker == null) by = WorldRules.EnvDeath;
+                    else if (attacker is Player) by = WorldRules.PvpDeath;
                     else
                     {
                         int f = WorldRules.Faction(Utils.GetPrefabName(attacker.gameObject));
-                        by = f >= 0 ? (byte)f : (byte)255;
+                        by = f >= 0 ? (byte)f : WorldRules.NoFaction;
                     }
                     WorldLedger.Report(WKind.Death, by, 1, Id(__instance), __instance.GetPlayerName());
                 }
@@ -122,8 +122,8 @@ namespace YggdrasilExchange
                     string prefab = Utils.GetPrefabName(go);
                     // A stack of zero still counts as one item.
                     int amt = Math.Max(1, d.m_itemData.m_stack);
-                    if (Ores.Contains(prefab)) __state = (1, amt);
-                    else if (prefab.Length > 4 && prefab.StartsWith("Fish") && char.IsDigit(prefab[4])) __state = (3, amt);
+                    if (Ores.Contains(prefab)) __state = ((int)Act.Mine, amt);
+                    else if (prefab.Length > 4 && prefab.StartsWith("Fish") && char.IsDigit(prefab[4])) __state = ((int)Act.Fish, amt);
                 }
                 catch { __state = (-1, 0); } // hooks never take the game down with them
             }
@@ -136,7 +136,7 @@ namespace YggdrasilExchange
                     // item.
                     if (!__result || __state.kind < 0) return;
                     Player p = __instance as Player;
-                    WorldLedger.Count((WKind)5, (byte)__state.kind, __state.amount,
+                    WorldLedger.Count(WKind.Activity, (byte)__state.kind, __state.amount,
                         Id(p), p != null ? p.GetPlayerName() : "");
                 }
                 catch (Exception ex) { Plugin.Verbose($"World Pulse pickup hook: {ex.Message}"); }
@@ -151,7 +151,7 @@ namespace YggdrasilExchange
                 try
                 {
                     if (__instance == Player.m_localPlayer)
-                        WorldLedger.Count(WKind.Activity, 0, 1, Id(__instance), __instance.GetPlayerName());
+                        WorldLedger.Count(WKind.Activity, (byte)Act.Build, 1, Id(__instance), __instance.GetPlayerName());
                 }
                 catch (Exception ex) { Plugin.Verbose($"World Pulse build hook: {ex.Message}"); }
             }
@@ -167,7 +167,7 @@ namespace YggdrasilExchange
                     if (!__result || __instance != Player.m_localPlayer || item?.m_dropPrefab == null) return;
                     // Base and variant mead all carry "Mead" in the name.
                     if (item.m_dropPrefab.name.IndexOf("Mead", StringComparison.OrdinalIgnoreCase) >= 0)
-                        WorldLedger.Count(WKind.Activity, 4, 1, Id(__instance), __instance.GetPlayerName());
+                        WorldLedger.Count(WKind.Activity, (byte)Act.Mead, 1, Id(__instance), __instance.GetPlayerName());
                 }
                 catch (Exception ex) { Plugin.Verbose($"World Pulse mead hook: {ex.Message}"); }
             }

@@ -294,12 +294,12 @@ namespace YggdrasilExchange
                 {
                     int deaths = WorldData.Records.Count(r => r.Kind == WKind.Death && r.Tick > OpenRaidStart);
                     int f = WorldRules.RaidFaction(OpenRaid);
-                    col.Add(new WorldRecord { Kind = WKind.RaidEnd, A = f < 0 ? (byte)255 : (byte)f, Amount = deaths, Name = OpenRaid });
+                    col.Add(new WorldRecord { Kind = WKind.RaidEnd, A = f < 0 ? WorldRules.NoFaction : (byte)f, Amount = deaths, Name = OpenRaid });
                 }
                 if (open != "")
                 {
                     int f = WorldRules.RaidFaction(open);
-                    col.Add(new WorldRecord { Kind = WKind.RaidStart, A = f < 0 ? (byte)255 : (byte)f, Name = open });
+                    col.Add(new WorldRecord { Kind = WKind.RaidStart, A = f < 0 ? WorldRules.NoFaction : (byte)f, Name = open });
                 }
                 OpenRaid = open; OpenRaidStart = open != "" ? now : -1;
                 if (col.Count > 0) Append(col, now);
@@ -406,9 +406,9 @@ namespace YggdrasilExchange
                 case WKind.Activity:
                 {
                     double cap = e.Kind == (byte)WKind.Kills ? 300
-                        : e.A == 1 ? 2000
-                        : e.A == 0 ? 500
-                        : e.A >= 5 ? 100000
+                        : e.A == (byte)Act.Mine ? 2000
+                        : e.A == (byte)Act.Build ? 500
+                        : e.A >= (byte)Act.TradeHaldor ? 100000
                         : 500;
                     double amt = Math.Max(0, Math.Min(cap, e.Amount));
                     if (amt <= 0 || double.IsNaN(amt)) return;

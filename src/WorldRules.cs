@@ -166,11 +166,11 @@ internal static class WorldRules
                     case 6: Add(l, "FADR", -0.20); Add(l, "ASKS", 0.05); AddMarket(l, 0.015); break;
                 }
                 // Slots: Threat -40, Glory +60, Expansion +25.
-                if (idx != null) { idx[0] = -40; idx[3] = 60; idx[2] = 25; }
+                if (idx != null) { idx[Threat] = -40; idx[Glory] = 60; idx[Expansion] = 25; }
                 break;
             case WKind.RaidStart:
                 AddFaction(l, f, 0.05); Add(l, "ODIN", 0.02); AddMarket(l, -0.015); Add(l, "RAVN", 0.02);
-                if (idx != null) idx[0] = 45;
+                if (idx != null) idx[Threat] = 45;
                 break;
             case WKind.RaidEnd:
                 // Whether Amount is zero decides which faction A names.
@@ -178,20 +178,20 @@ internal static class WorldRules
                 {   // A=attacker faction here
                     AddFaction(l, f, -0.09); AddMarket(l, 0.020);
                     Add(l, "MEAD", 0.03); Add(l, "ODIN", -0.015);
-                    if (idx != null) { idx[0] = -35; idx[3] = 25; }
+                    if (idx != null) { idx[Threat] = -35; idx[Glory] = 25; }
                 }
                 else
                 {   // A=raided faction here
                     AddFaction(l, f, 0.04); Add(l, "DRGR", 0.03);
                     AddMarket(l, -0.010); Add(l, "ODIN", 0.010);
-                    if (idx != null) idx[0] = 15;
+                    if (idx != null) idx[Threat] = 15;
                 }
                 break;
             case WKind.Death:
                 if (r.A == EnvDeath) { Add(l, "DRGR", 0.015); Add(l, "RAVN", 0.010); }
                 else if (r.A == PvpDeath) { Add(l, "RAVN", 0.020); Add(l, "MEAD", 0.010); }
                 else { AddFaction(l, f, 0.025); Add(l, "DRGR", 0.020); Add(l, "ODIN", 0.006); Add(l, "RAVN", 0.008); }
-                if (idx != null) idx[0] = 14;
+                if (idx != null) idx[Threat] = 14;
                 break;
             case WKind.Kills:
                 if (f == Wildlife) { Add(l, "MEAD", Math.Min(0.010, 0.003 * logv)); }
@@ -199,7 +199,7 @@ internal static class WorldRules
                 else { AddFaction(l, f, -Math.Min(0.015, 0.005 * logv)); }
                 // Kills add one Glory per kill, up to 30, and take 0.3 Threat per kill, up to 15.
                 // So 20 kills give Glory 20 and Threat -6.
-                if (idx != null) { idx[3] = Math.Min(30, amt); idx[0] = -Math.Min(15, amt * 0.3); }
+                if (idx != null) { idx[Glory] = Math.Min(30, amt); idx[Threat] = -Math.Min(15, amt * 0.3); }
                 break;
             case WKind.Activity:
                 switch ((Act)r.A)
@@ -207,25 +207,25 @@ internal static class WorldRules
                     case Act.Build:
                         Add(l, "GREY", Math.Min(0.012, 0.0035 * logv));
                         Add(l, "TROL", Math.Min(0.008, 0.0025 * logv));
-                        if (idx != null) idx[1] = Math.Min(30, amt * 0.4);
+                        if (idx != null) idx[Prosperity] = Math.Min(30, amt * 0.4);
                         break;
                     case Act.Mine:
                         Add(l, "HALD", Math.Min(0.008, 0.002 * logv));
                         Add(l, "DVRG", Math.Min(0.012, 0.003 * logv));
-                        if (idx != null) idx[1] = Math.Min(25, amt * 0.15);
+                        if (idx != null) idx[Prosperity] = Math.Min(25, amt * 0.15);
                         break;
                     case Act.Sail:
                         Add(l, "SERP", Math.Min(0.012, 0.0035 * logv));
                         Add(l, "HALD", Math.Min(0.005, 0.0015 * logv));
-                        if (idx != null) idx[2] = Math.Min(30, amt * 0.5);
+                        if (idx != null) idx[Expansion] = Math.Min(30, amt * 0.5);
                         break;
                     case Act.Fish:
                         Add(l, "LOX", Math.Min(0.01, 0.003 * logv));
-                        if (idx != null) idx[1] = Math.Min(10, amt * 0.8);
+                        if (idx != null) idx[Prosperity] = Math.Min(10, amt * 0.8);
                         break;
                     case Act.Mead:
                         Add(l, "MEAD", Math.Min(0.015, 0.005 * logv));
-                        if (idx != null) idx[3] = Math.Min(10, amt * 2);
+                        if (idx != null) idx[Glory] = Math.Min(10, amt * 2);
                         break;
                     case Act.TradeHaldor:
                     case Act.TradeHildir:
@@ -235,7 +235,7 @@ internal static class WorldRules
                         double g = Math.Log(1 + amt / 50.0);
                         string s = r.A == (byte)Act.TradeHaldor ? "HALD" : r.A == (byte)Act.TradeHildir ? "HILD" : "BOGW";
                         Add(l, s, Math.Min(0.015, 0.005 * g));
-                        if (idx != null) idx[1] = Math.Min(20, amt / 50.0);
+                        if (idx != null) idx[Prosperity] = Math.Min(20, amt / 50.0);
                         break;
                 }
                 break;
@@ -252,7 +252,7 @@ internal static class WorldRules
                     case 7: Add(l, "ODIN", 0.03); Add(l, "RAVN", 0.02); break;
                     case 8: Add(l, "SERP", 0.05); break;
                 }
-                if (idx != null) idx[2] = 35;
+                if (idx != null) idx[Expansion] = 35;
                 break;
             case WKind.Tame:
                 switch (r.A)
@@ -262,7 +262,7 @@ internal static class WorldRules
                     case 2: Add(l, "HILD", 0.015); break;
                     case 3: Add(l, "MEAD", 0.010); break;
                 }
-                if (idx != null) { idx[2] = 8; idx[1] = 4; }
+                if (idx != null) { idx[Expansion] = 8; idx[Prosperity] = 4; }
                 break;
             case WKind.Chain:
                 switch ((ChainType)r.A)
@@ -270,35 +270,35 @@ internal static class WorldRules
                     case ChainType.Vengeance:
                         // For a Vengeance record, Amount holds the faction index, not a quantity.
                         AddFaction(l, r.Amount, -0.07); Add(l, "MEAD", 0.03);
-                        if (idx != null) { idx[3] = 15; idx[0] = -10; }
+                        if (idx != null) { idx[Glory] = 15; idx[Threat] = -10; }
                         break;
                     case ChainType.Rebuild:
                         Add(l, "GREY", 0.04); Add(l, "TROL", 0.03); AddMarket(l, 0.010);
-                        if (idx != null) { idx[1] = 15; idx[0] = -15; }
+                        if (idx != null) { idx[Prosperity] = 15; idx[Threat] = -15; }
                         break;
                     case ChainType.Feast:
                         Add(l, "MEAD", 0.06); Add(l, "RAVN", 0.02);
-                        if (idx != null) idx[3] = 10;
+                        if (idx != null) idx[Glory] = 10;
                         break;
                     case ChainType.Ravens:
                         Add(l, "RAVN", 0.05); Add(l, "ODIN", 0.03); AddMarket(l, -0.025);
-                        if (idx != null) idx[0] = 20;
+                        if (idx != null) idx[Threat] = 20;
                         break;
                     case ChainType.OreRush:
                         Add(l, "DVRG", 0.05); Add(l, "HALD", 0.04); Add(l, "GREY", -0.03);
-                        if (idx != null) idx[1] = 20;
+                        if (idx != null) idx[Prosperity] = 20;
                         break;
                     case ChainType.Heroes:
                         AddMarket(l, 0.030); Add(l, "ODIN", -0.020); Add(l, "MEAD", 0.030);
-                        if (idx != null) { idx[0] = -25; idx[3] = 25; }
+                        if (idx != null) { idx[Threat] = -25; idx[Glory] = 25; }
                         break;
                     case ChainType.SeaRoute:
                         Add(l, "SERP", 0.06); Add(l, "HALD", 0.03);
-                        if (idx != null) idx[2] = 20;
+                        if (idx != null) idx[Expansion] = 20;
                         break;
                     case ChainType.Ragnarok:
                         AddMarket(l, -0.040); Add(l, "ODIN", 0.050); Add(l, "NECK", -0.080);
-                        if (idx != null) idx[0] = 10;
+                        if (idx != null) idx[Threat] = 10;
                         break;
                 }
                 break;
@@ -493,14 +493,14 @@ internal static class WorldRules
         if (L.Count == 0 || FiredSince(L, ChainType.Ragnarok, now - 3 * Day)) return null;
         // Raw 45 reads about 51 and raw 80 about 76. A gauge of 80 needs a raw Threat of about 88
         // (80 * atanh 0.8).
-        if (Gauge(IndexAt(L, now)[0]) < 80.0) return null;
+        if (Gauge(IndexAt(L, now)[Threat]) < 80.0) return null;
         var e = new double[IdxCount];
         for (int i = L.Count - 1; i >= 0; i--)
         {
             Effects(L[i], e);
             // This test comes before the age test, so the first record older than a day is still
             // examined and can be returned.
-            if (e[0] > 0) return L[i];               // most recent Threat-raising record
+            if (e[Threat] > 0) return L[i];               // most recent Threat-raising record
             if (L[i].Tick < now - Day) break;
         }
         return null;
@@ -521,7 +521,7 @@ internal static class WorldRules
             if (r.Tick <= openTick) break;
             // Records more than a day (96 ticks) after the opening are skipped, but the scan goes
             // on to older ones.
-            if (r.Tick - openTick > 96) continue;
+            if (r.Tick - openTick > Day) continue;
             if (Array.IndexOf(r.Actors, player) < 0) continue;
             // The 2% test is on the log impulse: a +3% effect gives 0.0296 and passes. dir is
             // compared with Math.Sign, so it must be -1 or 1 to match.

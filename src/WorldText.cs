@@ -39,8 +39,9 @@ namespace YggdrasilExchange
     internal static class WorldText
     {
         /// <summary>
-        /// FacRu and FacEn are parallel and must keep the same length and order. Headline hardcodes
-        /// 14 as their length, and the Kills branch relies on 12 and 13 being game and beasts.
+        /// FacRu and FacEn are parallel and must keep the same length and order. Headline takes
+        /// WorldRules.FactionCount as their length, and the Kills branch relies on 12 and 13 being
+        /// game and beasts.
         /// </summary>
         private static readonly string[] FacRu = { "грейдварфы", "тролли", "нежить", "болотные твари", "морские змеи", "фулинги", "локсы", "двергры", "искатели", "асксвины", "обугленные", "некки", "дичь", "звери" };
         private static readonly string[] FacEn = { "greydwarfs", "trolls", "the undead", "swamp horrors", "sea serpents", "fulings", "lox", "dvergr", "seekers", "asksvin", "the charred", "necks", "game animals", "beasts" };
@@ -120,7 +121,7 @@ namespace YggdrasilExchange
         {
             // A is shared across kinds, so values of 14 and above, like the death codes 253 and
             // 254, must not index the faction table. Here -1 forces the fallback wording.
-            int f = r.A < 14 ? r.A : -1;
+            int f = r.A < WorldRules.FactionCount ? r.A : -1;
             string fn = Faction(f);
             switch (r.Kind)
             {
@@ -140,18 +141,18 @@ namespace YggdrasilExchange
                 case WKind.Death:
                     // 254 and 253 are special death codes, not factions. They are tested before
                     // the faction wording is used.
-                    if (r.A == 254) return Texts.T(Who(r) + " погиб нелепой смертью. Вестник Хугина в восторге",
+                    if (r.A == WorldRules.EnvDeath) return Texts.T(Who(r) + " погиб нелепой смертью. Вестник Хугина в восторге",
                                                    Who(r) + " died a silly death. The Huginn Herald is thrilled");
-                    if (r.A == 253) return Texts.T(Who(r) + " пал в дуэли. Таверны принимают ставки",
+                    if (r.A == WorldRules.PvpDeath) return Texts.T(Who(r) + " пал в дуэли. Таверны принимают ставки",
                                                    Who(r) + " fell in a duel. Taverns take bets");
                     return Texts.T(Who(r) + " пал. Виновники: " + fn + ". Драугр-Ипотека открывает новый счёт",
                                    Who(r) + " has fallen to " + fn + ". Draugr Mortgage opens a new account");
                 case WKind.Kills:
                     // Faction indices 12 and 13 are prey, so kills there read as a hunt rather
                     // than lost workers.
-                    if (r.A == 12) return Texts.T(Who(r) + ": добыто дичи, голов: " + r.Amount + ". Пиры обеспечены",
+                    if (r.A == WorldRules.Wildlife) return Texts.T(Who(r) + ": добыто дичи, голов: " + r.Amount + ". Пиры обеспечены",
                                                   Who(r) + ": game hunted: " + r.Amount + ". Feasts are secured");
-                    if (r.A == 13) return Texts.T(Who(r) + ": добыто шкур зверей: " + r.Amount + ". Хильдир шьёт новую коллекцию",
+                    if (r.A == WorldRules.Beasts) return Texts.T(Who(r) + ": добыто шкур зверей: " + r.Amount + ". Хильдир шьёт новую коллекцию",
                                                   Who(r) + ": beast pelts taken: " + r.Amount + ". Hildir sews a new collection");
                     return Texts.T(Who(r) + ": убито " + r.Amount + " (" + fn + "). Минус рабочие руки",
                                    Who(r) + ": " + fn + " slain: " + r.Amount + ". Fewer hands at work");
