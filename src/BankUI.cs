@@ -224,11 +224,11 @@ namespace YggdrasilExchange
             if (_unblockNext) { _unblockNext = false; if (_inputBlocked) { _inputBlocked = false; GUIManager.BlockInput(false); } return; }
             if (!_open) return;
 
-            var maybePlayer = Player.m_localPlayer;
+            var player = Player.m_localPlayer;
             // Closes on death, on losing the building, at more than 8 m from it, or on the close
             // key.
-            if (_panel == null || maybePlayer == null || maybePlayer.IsDead()
-                || _anchor == null || Vector3.Distance(maybePlayer.transform.position, _anchor.position) > 8f
+            if (_panel == null || player == null || player.IsDead()
+                || _anchor == null || Vector3.Distance(player.transform.position, _anchor.position) > 8f
                 || ZInput.GetKeyDown(Plugin.CloseKey.Value, false))
             { Close(); return; }
 
@@ -560,11 +560,11 @@ namespace YggdrasilExchange
             int rows = 0;
             foreach (var pa in acc.alerts.ToList())
             {
-                var roww = Row(_alertList, ay, 40f, rows++ % 2 == 0 ? RowA : RowB);
-                Label(roww, "<color=#ffc850>" + pa.sym + "</color>  " + (pa.dir > 0 ? T("выше ", "above ") : T("ниже ", "below ")) + Price(pa.price),
+                var row = Row(_alertList, ay, 40f, rows++ % 2 == 0 ? RowA : RowB);
+                Label(row, "<color=#ffc850>" + pa.sym + "</color>  " + (pa.dir > 0 ? T("выше ", "above ") : T("ниже ", "below ")) + Price(pa.price),
                     10f, 0f, 380f, 40f, 15, Beige, TextAnchor.MiddleLeft);
                 // foreach gives each pass its own pa, so each Delete button removes its own alert.
-                Btn(roww, T("Удалить", "Delete"), 440f, 5f, 110f, 30f, () => Engine.RemoveAlert(pa));
+                Btn(row, T("Удалить", "Delete"), 440f, 5f, 110f, 30f, () => Engine.RemoveAlert(pa));
                 ay += 42f;
             }
             if (rows == 0) Label(_alertList, T("Оповещений нет.", "No alerts."), 10f, 6f, 400f, 26f, 14, Grey, TextAnchor.MiddleLeft);
@@ -687,15 +687,15 @@ namespace YggdrasilExchange
             _lastPxTick = now;
 
             var def = Stocks.All[_sel];
-            bool sel_listed = Stocks.IsListed(def);
+            bool selListed = Stocks.IsListed(def);
             double cur = m.Price(_sel, now);
             _dName.text = def.Name + "  <size=18><color=#bdb39d>" + def.Sym + "</color></size>";
             _dSector.text = def.Sector + " · " + T("риск: ", "risk: ") + def.RiskLabel;
             _dSlogan.text = "«" + def.Slogan + "»";
-            SetPrice(cur, sel_listed);
+            SetPrice(cur, selListed);
             // 96 ticks is one day and 672 is seven days.
             double ch = m.Change(_sel, now, Market.Day), ch7 = m.Change(_sel, now, 672);
-            _dChange.text = sel_listed
+            _dChange.text = selListed
                 ? T("сутки ", "24h ") + Colored(ch) + "\n" + T("неделя ", "7d ") + Colored(ch7)
                 : T("Выйдет на биржу после ", "Lists after ") + (IsRu ? def.UnlockRu : def.UnlockEn);
             for (int i = 0; i < _rangeLabels.Length; i++)
@@ -716,7 +716,7 @@ namespace YggdrasilExchange
                 notes.Add("<color=#ffc850>" + T("Дивиденд ", "Dividend ") + Pct(def.DivYield, false) + T(" раз в ", " every ") + def.DivEvery + T(" дн. · отсечка ", " d · ex-date ") + Clock(m.NextExTick(_sel, now)) + "</color>");
             // Overnight order flow is shown only when the exchange is shut, and never for an
             // index.
-            if (!m.IsOpenNow && sel_listed && !def.IsIndex)
+            if (!m.IsOpenNow && selListed && !def.IsIndex)
             {
                 double flow = m.PerceivedNightFlow(_sel, now, Engine.Skill);
                 // The result is balanced unless the flow passes ±0.5%.
@@ -731,10 +731,10 @@ namespace YggdrasilExchange
             _dExtra.text = string.Join("\n", notes);
 
             var news = new List<string>();
-            float wait = Engine.Skill;
+            float skill = Engine.Skill;
             // At most two rumours and five news items. Market-wide news (Stock < 0) counts for
             // every stock.
-            foreach (var r in m.Rumours(now, wait).Where(ru => ru.Event.Stock == _sel).Take(2))
+            foreach (var r in m.Rumours(now, skill).Where(ru => ru.Event.Stock == _sel).Take(2))
                 news.Add("<color=#c8a0ff>" + T("Слух: ", "Rumour: ") + RumourText(r) + "</color>");
             foreach (var e in m.RecentNews(now, 672).Where(ev => ev.Stock == _sel || ev.Stock < 0).Take(5))
                 news.Add("<color=#bdb39d>" + Clock(e.Tick) + "</color>  " + (e.Positive ? "<color=#73e06b>[+]</color> " : "<color=#ff6050>[-]</color> ") + e.Headline);
@@ -998,7 +998,7 @@ namespace YggdrasilExchange
         private static void RefreshPortfolio(AccountData acc, Market m, long now)
         {
             Clear(_posList);
-            double tradeable = 0, at_entry = 0;
+            double tradeable = 0, atEntry = 0;
             int rows = 0;
 
             // Orders placed while the exchange was closed wait for the 06:00 open.
@@ -1007,14 +1007,14 @@ namespace YggdrasilExchange
             foreach (var pend in acc.orders.ToList())
             {
                 PendingOrder plain = pend;
-                var orw = Row(_posList, yq, 44f, new Color(0.35f, 0.25f, 0.05f, 0.35f));
-                Label(orw, pend.sym, 8f, 0f, 130f, 44f, 17, Gold, TextAnchor.MiddleLeft);
-                Label(orw, (pend.dir > 0 ? T("Лонг ", "Long ") : T("Шорт ", "Short ")) + pend.lev + "x",
+                var orderRow = Row(_posList, yq, 44f, new Color(0.35f, 0.25f, 0.05f, 0.35f));
+                Label(orderRow, pend.sym, 8f, 0f, 130f, 44f, 17, Gold, TextAnchor.MiddleLeft);
+                Label(orderRow, (pend.dir > 0 ? T("Лонг ", "Long ") : T("Шорт ", "Short ")) + pend.lev + "x",
                     138f, 0f, 100f, 44f, 15, pend.dir > 0 ? Green : Red, TextAnchor.MiddleLeft);
-                Label(orw, T("ЗАЯВКА до открытия в 06:00", "ORDER until the 06:00 open"), 238f, 0f, 250f, 44f, 14, Gold, TextAnchor.MiddleLeft);
-                Label(orw, T("ставка ", "stake ") + Coins(pend.margin) + T(" + комиссия ", " + fee ") + Coins(pend.fee) + T(" зарезервированы", " reserved"),
+                Label(orderRow, T("ЗАЯВКА до открытия в 06:00", "ORDER until the 06:00 open"), 238f, 0f, 250f, 44f, 14, Gold, TextAnchor.MiddleLeft);
+                Label(orderRow, T("ставка ", "stake ") + Coins(pend.margin) + T(" + комиссия ", " + fee ") + Coins(pend.fee) + T(" зарезервированы", " reserved"),
                     488f, 0f, 430f, 44f, 14, Beige, TextAnchor.MiddleLeft);
-                Btn(orw, T("Отменить", "Cancel"), 1010f, 5f, 124f, 34f, () => { Engine.CancelOrder(plain); _dirty = true; });
+                Btn(orderRow, T("Отменить", "Cancel"), 1010f, 5f, 124f, 34f, () => { Engine.CancelOrder(plain); _dirty = true; });
                 yq += 46f;
                 rows++;
             }
@@ -1033,31 +1033,27 @@ namespace YggdrasilExchange
                 var p0 = lotsL[0];
                 int i = Stocks.IndexOf(p0.sym);
                 double price = m.Price(i, now);
-                double group_margin = 0, group_eq = 0, group_off = 0, group_notional = 0, weighted = 0;
-                double group_fund = 0, group_div = 0;
-                long group_now = 0;
+                double groupMargin = 0, groupNotional = 0, weighted = 0;
+                long groupPayout = 0;
                 foreach (var p in lotsL)
                 {
                     var v = Engine.Value(p, price, now);
-                    group_margin += p.margin;
-                    group_eq += v.Equity;
-                    group_fund += v.Funding;
-                    group_div += v.Dividends;
-                    group_now += Engine.PayoutNow(p, price, now);
-                    group_notional += v.Notional;
+                    groupMargin += p.margin;
+                    groupPayout += Engine.PayoutNow(p, price, now);
+                    groupNotional += v.Notional;
                     // Sums shares. Total notional / total shares is the share-weighted entry: 100
                     // at 10 plus 200 at 20 gives 20 shares and an average of 15.
                     weighted += v.Notional / p.entry;
                 }
-                tradeable += group_now;
-                at_entry += group_margin;
-                double avgEntry = weighted > 0 ? group_notional / weighted : price;
+                tradeable += groupPayout;
+                atEntry += groupMargin;
+                double avgEntry = weighted > 0 ? groupNotional / weighted : price;
                 // This is the raw price move. It is multiplied by the side at display, so a fall
                 // reads as a gain on a short.
                 double gMove = avgEntry > 0 ? price / avgEntry - 1 : 0;
                 // Payout now minus stake: 100 staked that would pay 130 shows +30, which is 30%.
-                long gPnl = group_now - (long)group_margin;
-                double gPct = group_margin > 0 ? gPnl / group_margin : 0;
+                long gPnl = groupPayout - (long)groupMargin;
+                double gPct = groupMargin > 0 ? gPnl / groupMargin : 0;
                 string label = g.Key;
                 // Only groups with more than one lot can expand. A stale key for a single lot is
                 // ignored.
@@ -1068,13 +1064,13 @@ namespace YggdrasilExchange
                 Label(row, (p0.dir > 0 ? T("Лонг ", "Long ") : T("Шорт ", "Short ")) + p0.lev + "x",
                     138f, 0f, 100f, 62f, 15, p0.dir > 0 ? Green : Red, TextAnchor.MiddleLeft);
                 Label(row, Num(weighted, "0.##") + T(" шт.", " sh."), 238f, 0f, 100f, 62f, 15, Beige, TextAnchor.MiddleLeft);
-                Label(row, Coins((long)group_margin) + "\n<size=12><color=#9a9080>" + T("в позиции ", "position ") + Coins((long)group_notional) + "</color></size>",
+                Label(row, Coins((long)groupMargin) + "\n<size=12><color=#9a9080>" + T("в позиции ", "position ") + Coins((long)groupNotional) + "</color></size>",
                     338f, 0f, 150f, 62f, 14, Beige, TextAnchor.MiddleLeft);
                 Label(row, Price(avgEntry) + " » " + Price(price) + "\n<size=12>" + Colored(gMove * p0.dir) + "<color=#9a9080> " + T("цена к входу", "price vs entry") + "</color></size>",
                     488f, 0f, 210f, 62f, 14, Beige, TextAnchor.MiddleLeft);
                 // What you get if you sell now.
                 Label(row, "<size=12><color=#9a9080>" + T("Если продать сейчас:", "If sold now:") + "</color></size>"
-                    + "\n<size=17><color=#ffc850>" + Coins(group_now) + "</color></size>"
+                    + "\n<size=17><color=#ffc850>" + Coins(groupPayout) + "</color></size>"
                     + "\n<size=13>" + (gPnl >= 0 ? "<color=#73e06b>+" : "<color=#ff6050>") + Coins(gPnl) + " (" + Pct(gPct, true) + ")</color></size>",
                     698f, 0f, 220f, 62f, 14, Beige, TextAnchor.MiddleLeft);
                 if (lotsL.Count > 1)
@@ -1131,10 +1127,10 @@ namespace YggdrasilExchange
             // would pay.
             _portSummary.text =
                 T("На счёте: ", "Balance: ") + Coins(acc.balance) + "   ·   "
-                + T("В позициях: ", "In positions: ") + Coins((long)at_entry)
+                + T("В позициях: ", "In positions: ") + Coins((long)atEntry)
                 + T(" (получишь при продаже ", " (you would get ") + Coins(net) + ")"
                 + "   ·   " + T("Итого капитал: ", "Net worth: ") + Coins(acc.balance + net) + "\n"
-                + T("Если продать всё сейчас: ", "If you sold everything now: ") + Colored((long)Math.Round(tradeable - at_entry))
+                + T("Если продать всё сейчас: ", "If you sold everything now: ") + Colored((long)Math.Round(tradeable - atEntry))
                 + "   ·   " + T("За всё время: ", "All-time: ") + Colored(acc.totalPnl);
         }
 
@@ -1319,9 +1315,9 @@ namespace YggdrasilExchange
                 + T($"(слышишь за {Market.RumourLead(Engine.Skill)} ч; слухи бывают ложными — чем выше Торговля, тем меньше обмана)",
                     $"(you hear them {Market.RumourLead(Engine.Skill)} h ahead; some are lies, higher Trading means fewer)") + "</color></size>",
                 8f, y, 1100f, 30f, 19, Gold, TextAnchor.MiddleLeft); y += 34f;
-            float wait = Engine.Skill;
+            float skill = Engine.Skill;
             // Keeps rumours about the whole market or listed stocks only.
-            var rumours = m.Rumours(now, wait).Where(r => r.Event.Stock < 0 || Stocks.IsListed(Stocks.All[r.Event.Stock])).ToList();
+            var rumours = m.Rumours(now, skill).Where(r => r.Event.Stock < 0 || Stocks.IsListed(Stocks.All[r.Event.Stock])).ToList();
             int rows = 0;
             foreach (var r in rumours)
             {
@@ -1358,9 +1354,9 @@ namespace YggdrasilExchange
             // 288 ticks is the three days named in the header.
             foreach (var e in m.RecentNews(now, 288).Where(ev => ev.Stock < 0 || Stocks.IsListed(Stocks.All[ev.Stock])))
             {
-                var rok = Row(_newsList, y, 34f, rows++ % 2 == 0 ? RowA : RowB);
+                var row = Row(_newsList, y, 34f, rows++ % 2 == 0 ? RowA : RowB);
                 string who = e.Stock < 0 ? T("ВЕСЬ РЫНОК", "WHOLE MARKET") : Stocks.All[e.Stock].Sym;
-                Label(rok, "<color=#bdb39d>" + Clock(e.Tick) + "</color>   " + (e.Positive ? "<color=#73e06b>[+]</color> " : "<color=#ff6050>[-]</color> ") +
+                Label(row, "<color=#bdb39d>" + Clock(e.Tick) + "</color>   " + (e.Positive ? "<color=#73e06b>[+]</color> " : "<color=#ff6050>[-]</color> ") +
                     "<color=#ffc850>" + who + "</color>  " + e.Headline + "  <color=#bdb39d>(" + (e.Positive ? "+" : "-") + Num(e.Size * 100, "0") + "%)</color>",
                     10f, 0f, 1100f, 34f, 15, Beige, TextAnchor.MiddleLeft);
                 y += 36f;
@@ -1494,7 +1490,7 @@ namespace YggdrasilExchange
 
             // Night shading up to the 3-month range, plus horizontal grid lines.
             var night = new Color32(30, 40, 90, 55);
-            var hourline = new Color32(255, 255, 255, 22);
+            var gridLine = new Color32(255, 255, 255, 22);
             for (int c = 0; c < w; c++)
             {
                 // Tick shown in column c. Night shading is drawn only up to the 3-month range
@@ -1506,18 +1502,18 @@ namespace YggdrasilExchange
             for (int row = 1; row < 4; row++)
             {
                 // Three horizontal lines at the quarter heights of the price area.
-                int levy = bottom + (top - bottom) * row / 4;
-                for (int c = 0; c < w; c++) px[levy * w + c] = hourline;
+                int gridY = bottom + (top - bottom) * row / 4;
+                for (int c = 0; c < w; c++) px[gridY * w + c] = gridLine;
             }
             // Day separators, or month separators on the long ranges.
-            long dayTicks = _range <= MonthTicks ? Market.Day : MonthTicks;
+            long separatorTicks = _range <= MonthTicks ? Market.Day : MonthTicks;
             // Walks every tick in the window, up to 34561 on the 1-year range. Only ticks on a day
             // or month boundary draw.
             for (long t2 = from; t2 <= now; t2++)
-                if (t2 % dayTicks == 0 && n >= 2)
+                if (t2 % separatorTicks == 0 && n >= 2)
                 {
                     int c = Col((int)(t2 - from));
-                    for (int b = 0; b < h; b += 3) px[b * w + c] = hourline;
+                    for (int b = 0; b < h; b += 3) px[b * w + c] = gridLine;
                 }
 
             // Volume under every bar, scaled to the busiest one in view.
@@ -1553,20 +1549,20 @@ namespace YggdrasilExchange
                 else { if (y < cLo[c]) cLo[c] = y; if (y > cHi[c]) cHi[c] = y; }
                 cClose[c] = y;
             }
-            // prevY holds the previous drawn column's x, and prevClose holds its close row. Until
+            // prevX holds the previous drawn column's x, and prevClose holds its close row. Until
             // a column is drawn, gaps are not filled.
-            int prevY = -1, prevClose = 0;
+            int prevX = -1, prevClose = 0;
             for (int c = 0; c < w; c++)
             {
                 if (!cHas[c])
                 {
                     int c2 = c + 1; while (c2 < w && !cHas[c2]) c2++;
-                    if (prevY >= 0 && c2 < w)
+                    if (prevX >= 0 && c2 < w)
                     {
                         // An empty column takes the fill height by straight interpolation between
                         // the closes of its drawn neighbours, using integer division. A gap before
                         // the first drawn column or after the last stays empty.
-                        int yGap = prevClose + (cClose[c2] - prevClose) * (c - prevY) / (c2 - prevY);
+                        int yGap = prevClose + (cClose[c2] - prevClose) * (c - prevX) / (c2 - prevX);
                         for (int b2 = bottom; b2 < yGap; b2++) px[b2 * w + c] = cFill;
                     }
                     continue;
@@ -1580,8 +1576,8 @@ namespace YggdrasilExchange
                     if (c + 1 < w) px[y * w + c + 1] = cUp;                          // 2 px wide so +/- is readable
                 }
                 // The close-to-close line is what reads as the price line when columns are sparse.
-                if (prevY >= 0) Line(px, w, h, prevY, prevClose, c, cClose[c], cUp); // body that links candles
-                prevY = c; prevClose = cClose[c];
+                if (prevX >= 0) Line(px, w, h, prevX, prevClose, c, cClose[c], cUp); // body that links candles
+                prevX = c; prevClose = cClose[c];
             }
 
             // Entry markers (horizontal dashes), only for this stock.
@@ -1725,12 +1721,12 @@ namespace YggdrasilExchange
             double v = _chartVals[idx];
             long tick = _chartFrom + idx;
             float x = count <= 1 ? chartW : idx * chartW / (count - 1);
-            float tex = _chartTex.height;
+            float texH = _chartTex.height;
             float frac = (float)((v - _chartMinV) / (_chartMaxV - _chartMinV));
             // Mirrors Y() in DrawChart. The bottom 48 texture rows are reserved, and the rest is
             // scaled from texture rows to rect height. With chartH 240 and a 240-row texture, y =
             // 48 + frac * 191. If DrawChart's bottom margin changes, change this 48 too.
-            float y = chartH * (48f + frac * (tex - 1 - 48f)) / tex;
+            float y = chartH * (48f + frac * (texH - 1 - 48f)) / texH;
 
             // The line, dot and box are siblings of the chart under the tab root, not its
             // children, so the chart's own anchored position is added to every offset.
@@ -2736,15 +2732,15 @@ Threat, Prosperity, Expansion and Glory build up from your deeds and cool down s
             // How far the world is moving each listed name right now.
             Clear(_influence);
             _infBars.Clear();
-            var rows_i = new List<(int stock, double pct)>();
+            var influences = new List<(int stock, double pct)>();
             for (int i = 0; i < Stocks.All.Count; i++)
             {
                 if (!Stocks.IsListed(Stocks.All[i]) || Stocks.All[i].IsIndex) continue;
                 // The world premium is a log value, so exp - 1 gives the percentage.
-                rows_i.Add((i, Math.Exp(m.WorldPremium(i)) - 1));
+                influences.Add((i, Math.Exp(m.WorldPremium(i)) - 1));
             }
             // Only moves of at least 0.05% are listed, the largest eight.
-            var shown = rows_i.Where(v => Math.Abs(v.pct) >= 0.0005).OrderByDescending(v => Math.Abs(v.pct)).Take(8).ToList();
+            var shown = influences.Where(v => Math.Abs(v.pct) >= 0.0005).OrderByDescending(v => Math.Abs(v.pct)).Take(8).ToList();
             // Bars start from a centre line at x 280 and reach up to 160 px either way. A 15% move
             // fills one side, and 3% gives 32 px.
             float rowH = 22f, track = 280f, scale = 160f;
@@ -2882,11 +2878,11 @@ Threat, Prosperity, Expansion and Glory build up from your deeds and cool down s
             // Adds the three newest world records after the quotes.
             for (int i = recs.Count - 1, k = 0; i >= 0 && k < 3; i--, k++)
                 parts.Add("<color=" + WorldText.Color(recs[i]) + ">" + WorldText.Tag(recs[i]) + ":</color> " + WorldText.Headline(recs[i]));
-            string near = string.Join("      ·      ", parts) + "      ·      ";
+            string tape = string.Join("      ·      ", parts) + "      ·      ";
             // Unchanged text keeps the current scroll position.
-            if (_tickerLabel.text.StartsWith(near)) return; // no change -> scroll continues unbroken
+            if (_tickerLabel.text.StartsWith(tape)) return; // no change -> scroll continues unbroken
             // Doubled for the seamless wrap in Animate.
-            _tickerLabel.text = near + near; // doubled so the loop reset is seamless
+            _tickerLabel.text = tape + tape; // doubled so the loop reset is seamless
             // Sized to the text so the wrap arithmetic matches, with a 400 px floor.
             _tickerText.sizeDelta = new Vector2(Mathf.Max(400f, _tickerLabel.preferredWidth + 20f), 30f);
         }

@@ -164,7 +164,7 @@ internal static class Engine
         var v = new Valuation();
         // Elapsed time in days, at 96 ticks a day, so funding accrues per day held. Ticks before
         // openTick count as zero.
-        double hours = Math.Max(0, tick - pos.openTick) / (double)Market.Day;
+        double days = Math.Max(0, tick - pos.openTick) / (double)Market.Day;
         v.Price = price;
         v.Notional = pos.margin * (double)pos.lev;
         // With entry 10, price 11 and a long notional of 300, this gives 300 × 0.1 = 30. A short
@@ -174,7 +174,7 @@ internal static class Engine
         // a short pays on the whole notional. Margin 100 at 3x gives a notional of 300. The long
         // pays on 200, 0.8 per day; the short pays on 300, 1.2 per day.
         double funded = pos.dir < 0 ? v.Notional : v.Notional - pos.margin;
-        v.Funding = funded * FundingPerDay * hours;
+        v.Funding = funded * FundingPerDay * days;
         v.Dividends = pos.dir > 0 ? pos.divGot : -pos.divOwed;
         // Dividends a long received are already on the balance, so only owed short dividends lower
         // equity. The Dividends field is for display only.
@@ -745,8 +745,8 @@ internal static class Engine
             if (d.IsIndex || !Stocks.IsListed(d)) continue;
             // The gap compares the first open tick with the tick just before it. Indexes are left
             // out, and the three largest moves in either direction are shown.
-            double wc = m.Price(i, now - 1);
-            if (wc > 0) gaps.Add(new KeyValuePair<string, double>(d.Sym, m.Price(i, now) / wc - 1));
+            double before = m.Price(i, now - 1);
+            if (before > 0) gaps.Add(new KeyValuePair<string, double>(d.Sym, m.Price(i, now) / before - 1));
         }
         var top = gaps.OrderByDescending(g => Math.Abs(g.Value)).Take(3).Select(g => g.Key + " " + Texts.Pct(g.Value, true));
         string msg = Texts.T("Торги открыты! Ночные гэпы: ", "Trading is open! Overnight gaps: ") + string.Join(", ", top);
@@ -958,8 +958,8 @@ internal static class Engine
 
     private static bool ProcessLoan(AccountData acc, Market m, long now, Player p)
     {
-        var L = acc.loan;
-        if (!L.active)
+        var loan = acc.loan;
+        if (!loan.active)
         {
             // A leftover debtor effect is removed once no loan is active.
             if (p.GetSEMan().HaveStatusEffect(Plugin.DebtorHash))
@@ -969,11 +969,11 @@ internal static class Engine
 
         bool changed = false;
         // The warning fires once, within the 48 ticks (half a day) before the due tick.
-        if (!L.warned && now >= L.dueTick - 48 && now <= L.dueTick)
+        if (!loan.warned && now >= loan.dueTick - 48 && now <= loan.dueTick)
         {
-            L.warned = true;
-            Notify(Texts.T("Ворон Хальдора: «До срока по кредиту меньше полудня. Долг: " + Texts.Coins(L.owed) + "»",
-                           "Haldor's raven: 'Less than half a day until your loan is due. Owed: " + Texts.Coins(L.owed) + "'"), true, true);
+            loan.warned = true;
+            Notify(Texts.T("Ворон Хальдора: «До срока по кредиту меньше полудня. Долг: " + Texts.Coins(loan.owed) + "»",
+                           "Haldor's raven: 'Less than half a day until your loan is due. Owed: " + Texts.Coins(loan.owed) + "'"), true, true);
             changed = true;
         }
         if (!IsOverdue(acc, now)) return changed;
@@ -985,11 +985,11 @@ internal static class Engine
 
         // Compounding catches up one step per missed day. lastPenaltyDay starts at the due day, so
         // the first 12% lands on the day after it. 1180 owed grows to 1322, then 1481.
-        while (L.lastPenaltyDay < day) { L.lastPenaltyDay++; L.owed = (long)Math.Ceiling(L.owed * 1.12); changed = true; }
+        while (loan.lastPenaltyDay < day) { loan.lastPenaltyDay++; loan.owed = (long)Math.Ceiling(loan.owed * 1.12); changed = true; }
 
-        if (L.lastSeizeDay < day)
+        if (loan.lastSeizeDay < day)
         {
-            L.lastSeizeDay = day;
+            loan.lastSeizeDay = day;
             Seize(acc, m, p);
             changed = true;
             // The seizure may have cleared the loan. Then there are no collectors.
@@ -998,10 +998,10 @@ internal static class Engine
 
         // визит коллекторов: раз в сутки, ночью, если ты не под крышей
         long collectorDay = (now + 24) / Market.Day;
-        if (Plugin.CollectorsEnabled.Value && EnvMan.IsNight() && L.lastCollectorDay < collectorDay && !p.InInterior())
+        if (Plugin.CollectorsEnabled.Value && EnvMan.IsNight() && loan.lastCollectorDay < collectorDay && !p.InInterior())
         {
-            L.lastCollectorDay = collectorDay;
-            Collectors.Send(p, overdueDays, L.owed);
+            loan.lastCollectorDay = collectorDay;
+            Collectors.Send(p, overdueDays, loan.owed);
             changed = true;
         }
         return changed;
@@ -1009,37 +1009,37 @@ internal static class Engine
 
     private static void Seize(AccountData acc, Market m, Player p)
     {
-        var L = acc.loan;
+        var loan = acc.loan;
         var taken = new List<string>();
 
-        long ofAccount = Math.Min(acc.balance, L.owed);
-        if (ofAccount > 0) { acc.balance -= ofAccount; L.owed -= ofAccount; taken.Add(Texts.T(Texts.Coins(ofAccount) + " монет со счёта", Texts.Coins(ofAccount) + " coins from the account")); }
+        long ofAccount = Math.Min(acc.balance, loan.owed);
+        if (ofAccount > 0) { acc.balance -= ofAccount; loan.owed -= ofAccount; taken.Add(Texts.T(Texts.Coins(ofAccount) + " монет со счёта", Texts.Coins(ofAccount) + " coins from the account")); }
 
         // затем закрываются все позиции, выручка идёт в счёт долга
-        if (L.owed > 0 && acc.positions.Count > 0)
+        if (loan.owed > 0 && acc.positions.Count > 0)
         {
             // Closing credits the payouts to the balance, and then as much as is owed is taken
             // from it.
             foreach (var pos in acc.positions.ToList()) Close(pos, "seized");
-            long ofPositions = Math.Min(acc.balance, L.owed);
-            acc.balance -= ofPositions; L.owed -= ofPositions;
+            long ofPositions = Math.Min(acc.balance, loan.owed);
+            acc.balance -= ofPositions; loan.owed -= ofPositions;
             taken.Add(Texts.T("все открытые позиции", "all open positions"));
         }
 
         // потом монеты из кармана
-        if (L.owed > 0)
+        if (loan.owed > 0)
         {
-            int pocket = (int)Math.Min(InventoryCoins(), L.owed);
+            int pocket = (int)Math.Min(InventoryCoins(), loan.owed);
             if (pocket > 0)
             {
                 p.GetInventory().RemoveItem("$item_coins", pocket);
-                L.owed -= pocket;
+                loan.owed -= pocket;
                 taken.Add(Texts.T(Texts.Coins(pocket) + " монет из кармана", Texts.Coins(pocket) + " coins from your pocket"));
             }
         }
 
         // наконец — что попадётся из инвентаря
-        if (L.owed > 0 && Plugin.InventorySeizureEnabled.Value)
+        if (loan.owed > 0 && Plugin.InventorySeizureEnabled.Value)
         {
             // самые ценные стопки первыми, в зачёт идёт половина оценки
             var candidates = p.GetInventory().GetAllItems()
@@ -1048,20 +1048,20 @@ internal static class Engine
             int bundles = 0;
             foreach (var it in candidates)
             {
-                if (L.owed <= 0) break;
+                if (loan.owed <= 0) break;
                 // At most eight stacks per seizure, the most valuable first.
                 if (bundles >= 8) break;                            // не больше восьми изъятий за визит
                 // Each item counts for half its appraised value. Owed 30 with unit value 8 gives 4
                 // per item, so 8 items are taken for 32.
-                double remainValue = Appraiser.UnitValue(it) * 0.50;
-                if (remainValue <= 0) continue;
-                int need = (int)Math.Min(it.m_stack, Math.Ceiling(L.owed / remainValue));
+                double unitCredit = Appraiser.UnitValue(it) * 0.50;
+                if (unitCredit <= 0) continue;
+                int need = (int)Math.Min(it.m_stack, Math.Ceiling(loan.owed / unitCredit));
                 string name = Localization.instance.Localize(it.m_shared.m_name);
-                long returned = (long)Math.Floor(remainValue * need);
+                long returned = (long)Math.Floor(unitCredit * need);
                 if (p.GetInventory().RemoveItem(it, need))
                 {
                     // Every removal reduces the debt by at least one coin.
-                    L.owed -= Math.Max(1, returned);
+                    loan.owed -= Math.Max(1, returned);
                     taken.Add(name + " x" + need);
                     bundles++;
                 }
@@ -1071,8 +1071,8 @@ internal static class Engine
         if (taken.Count > 0)
             Notify(Texts.T("Коллекторы Хальдора изъяли: ", "Haldor's collectors seized: ") + string.Join(", ", taken), true, true);
         // Clearing the debt by seizure always counts as a default.
-        if (L.owed <= 0) { L.owed = 0; FinishLoan(acc, m.NowTick, forced: true); }
-        else Notify(Texts.T("Остаток долга: " + Texts.Coins(L.owed) + ". Хальдор не забывает.",
-                            "Remaining debt: " + Texts.Coins(L.owed) + ". Haldor never forgets."));
+        if (loan.owed <= 0) { loan.owed = 0; FinishLoan(acc, m.NowTick, forced: true); }
+        else Notify(Texts.T("Остаток долга: " + Texts.Coins(loan.owed) + ". Хальдор не забывает.",
+                            "Remaining debt: " + Texts.Coins(loan.owed) + ". Haldor never forgets."));
     }
 }

@@ -306,14 +306,14 @@ internal static class WorldRules
         return l;
 
         // Impulses are stored as log returns, Imp = ln(1 + pct). A +5% becomes about 0.0488 and a
-        // -20% about -0.2231. A symbol that S cannot find, or a zero pct, adds nothing.
-        void Add(List<Fx> x, string sym, double pct) { int i = S(sym); if (i >= 0 && pct != 0) x.Add(new Fx { Stock = i, Imp = Math.Log(1 + pct) }); }
+        // -20% about -0.2231. A symbol that StockIndex cannot find, or a zero pct, adds nothing.
+        void Add(List<Fx> x, string sym, double pct) { int i = StockIndex(sym); if (i >= 0 && pct != 0) x.Add(new Fx { Stock = i, Imp = Math.Log(1 + pct) }); }
         void AddMarket(List<Fx> x, double pct) { if (pct != 0) x.Add(new Fx { Stock = -1, Imp = Math.Log(1 + pct) }); }
         // Out-of-range ids, including -1 and the sentinels, are dropped with no effect.
         void AddFaction(List<Fx> x, int fi, double pct) { if (fi >= 0 && fi < FactionCount) Add(x, FactionSym[fi], pct); }
     }
 
-    static int    S(string sym)     => Stocks.IndexOf(sym);
+    static int    StockIndex(string sym) => Stocks.IndexOf(sym);
     static double Cap(double v, double cap) => Math.Max(-cap, Math.Min(cap, v));
 
     // the decayed index levels at tick t
@@ -458,9 +458,9 @@ internal static class WorldRules
                     if (c.A != 0)
                     {
                         // This needs 20 units of sailing in the 24 ticks before the discovery.
-                        double mine = Sum(L, WKind.Activity, (int)Act.Sail, c.Tick - 24, c.Tick);
-                        if (mine >= 20)
-                            Check(res, L, ChainType.SeaRoute, c, mine, 20, c.Tick, now, fire);
+                        double sailed = Sum(L, WKind.Activity, (int)Act.Sail, c.Tick - 24, c.Tick);
+                        if (sailed >= 20)
+                            Check(res, L, ChainType.SeaRoute, c, sailed, 20, c.Tick, now, fire);
                     }
                     break;
             }
