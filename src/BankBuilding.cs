@@ -415,7 +415,7 @@ namespace YggdrasilExchange
             // A held key does nothing, so holding use does not reopen the window.
             if (hold) return false;
             // Only the local player can open the window. Any other humanoid gets false.
-            if (user != (Humanoid)Player.m_localPlayer) return false;
+            if (user != Player.m_localPlayer) return false;
             BankUI.Open(transform);
             return true;
         }

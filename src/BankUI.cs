@@ -336,10 +336,9 @@ namespace YggdrasilExchange
             // Range selector
             string[] rangeNames = { T("1 д", "1d"), T("3 д", "3d"), T("7 д", "7d"),
                 T("30 д", "30d"), T("3 мес", "3M"), T("6 мес", "6M"), T("1 год", "1Y") };
-            int[] ranges = Ranges;
-            for (int i = 0; i < ranges.Length; i++)
+            for (int i = 0; i < Ranges.Length; i++)
             {
-                int r = ranges[i];
+                int r = Ranges[i];
                 // 47 px buttons at 50 px steps. The seven end at rx + 347, just before the chart
                 // note.
                 var rb = Btn(t, rangeNames[i], rx + i * 50, 234f, 47f, 28f, () => { _range = r; _dirty = true; });
@@ -851,7 +850,7 @@ namespace YggdrasilExchange
             // that total can carry at this leverage and skill. Notional is stake × leverage: stake
             // 100 at 3x is 300 of stock, which is 6 shares at a 50 fill.
             long stake = Engine.MaxStake(ParseLong(_amount.text), _lev, Engine.Skill);
-            double notional = stake * (double)_lev;
+            double notional = stake * _lev;
             double fill = FillPrice(notional);
             _syncing = true;
             // The 1e-9 floor keeps the division finite when no market exists and the price reads
@@ -926,7 +925,7 @@ namespace YggdrasilExchange
             var st = Stocks.All[_sel];
             long stake = Engine.MaxStake(ParseLong(_amount.text), _lev, sk);
             long fee = Engine.FeeFor(stake, _lev, sk);
-            double notional = stake * (double)_lev;
+            double notional = stake * _lev;
             double slip = Engine.Slippage(st, notional);
             // Same formula as FillPrice, but based on the price read once above.
             double fill = rawPrice * (1 + _orderDir * slip);
@@ -984,7 +983,7 @@ namespace YggdrasilExchange
             // Takes the last position in the list as the one this order just opened.
             var p = acc.positions[acc.positions.Count - 1];
             string done = (_orderDir > 0 ? T("Куплено: ", "Bought: ") : T("Шорт открыт: ", "Short opened: "))
-                        + p.sym + (p.lev > 1 ? " " + p.lev + "x" : "") + ", " + Num(p.margin * (double)p.lev / p.entry, "0.##") + T(" шт. по ", " sh. at ") + Price(p.entry) + ".";
+                        + p.sym + (p.lev > 1 ? " " + p.lev + "x" : "") + ", " + Num(p.margin * p.lev / p.entry, "0.##") + T(" шт. по ", " sh. at ") + Price(p.entry) + ".";
             // The English text puts the amount before the phrase, so its leading part is just a
             // space.
             if (Engine.LastAutoDeposit > 0) done += T(" Из кармана на счёт перенесено ", " ") + Coins(Engine.LastAutoDeposit) + T(".", " moved from your pocket to the account.");
@@ -1006,7 +1005,6 @@ namespace YggdrasilExchange
             // Pending night orders are listed first, above the positions, on their own tint.
             foreach (var pend in acc.orders.ToList())
             {
-                PendingOrder plain = pend;
                 var orderRow = Row(_posList, yq, 44f, new Color(0.35f, 0.25f, 0.05f, 0.35f));
                 Label(orderRow, pend.sym, 8f, 0f, 130f, 44f, 17, Gold, TextAnchor.MiddleLeft);
                 Label(orderRow, (pend.dir > 0 ? T("Лонг ", "Long ") : T("Шорт ", "Short ")) + pend.lev + "x",
@@ -1014,7 +1012,7 @@ namespace YggdrasilExchange
                 Label(orderRow, T("ЗАЯВКА до открытия в 06:00", "ORDER until the 06:00 open"), 238f, 0f, 250f, 44f, 14, Gold, TextAnchor.MiddleLeft);
                 Label(orderRow, T("ставка ", "stake ") + Coins(pend.margin) + T(" + комиссия ", " + fee ") + Coins(pend.fee) + T(" зарезервированы", " reserved"),
                     488f, 0f, 430f, 44f, 14, Beige, TextAnchor.MiddleLeft);
-                Btn(orderRow, T("Отменить", "Cancel"), 1010f, 5f, 124f, 34f, () => { Engine.CancelOrder(plain); _dirty = true; });
+                Btn(orderRow, T("Отменить", "Cancel"), 1010f, 5f, 124f, 34f, () => { Engine.CancelOrder(pend); _dirty = true; });
                 yq += 46f;
                 rows++;
             }
@@ -1029,13 +1027,13 @@ namespace YggdrasilExchange
 
             foreach (var g in groups.ToList())
             {
-                var lotsL = g.ToList();
-                var p0 = lotsL[0];
+                var lots = g.ToList();
+                var p0 = lots[0];
                 int i = Stocks.IndexOf(p0.sym);
                 double price = m.Price(i, now);
                 double groupMargin = 0, groupNotional = 0, weighted = 0;
                 long groupPayout = 0;
-                foreach (var p in lotsL)
+                foreach (var p in lots)
                 {
                     var v = Engine.Value(p, price, now);
                     groupMargin += p.margin;
@@ -1057,10 +1055,10 @@ namespace YggdrasilExchange
                 string label = g.Key;
                 // Only groups with more than one lot can expand. A stale key for a single lot is
                 // ignored.
-                bool expand = _expanded.Contains(label) && lotsL.Count > 1;
+                bool expand = _expanded.Contains(label) && lots.Count > 1;
 
                 var row = Row(_posList, y, 62f, rows++ % 2 == 0 ? RowA : RowB);
-                Label(row, p0.sym + (lotsL.Count > 1 ? "  <color=#9a9080>×" + lotsL.Count + "</color>" : ""), 8f, 0f, 130f, 62f, 17, Gold, TextAnchor.MiddleLeft);
+                Label(row, p0.sym + (lots.Count > 1 ? "  <color=#9a9080>×" + lots.Count + "</color>" : ""), 8f, 0f, 130f, 62f, 17, Gold, TextAnchor.MiddleLeft);
                 Label(row, (p0.dir > 0 ? T("Лонг ", "Long ") : T("Шорт ", "Short ")) + p0.lev + "x",
                     138f, 0f, 100f, 62f, 15, p0.dir > 0 ? Green : Red, TextAnchor.MiddleLeft);
                 Label(row, Num(weighted, "0.##") + T(" шт.", " sh."), 238f, 0f, 100f, 62f, 15, Beige, TextAnchor.MiddleLeft);
@@ -1073,11 +1071,10 @@ namespace YggdrasilExchange
                     + "\n<size=17><color=#ffc850>" + Coins(groupPayout) + "</color></size>"
                     + "\n<size=13>" + (gPnl >= 0 ? "<color=#73e06b>+" : "<color=#ff6050>") + Coins(gPnl) + " (" + Pct(gPct, true) + ")</color></size>",
                     698f, 0f, 220f, 62f, 14, Beige, TextAnchor.MiddleLeft);
-                if (lotsL.Count > 1)
+                if (lots.Count > 1)
                     Btn(row, expand ? T("Скрыть", "Hide") : T("Лоты", "Lots"), 925f, 14f, 80f, 34f,
                         () => { if (!_expanded.Remove(label)) _expanded.Add(label); _dirty = true; });
-                var lots = lotsL;
-                Btn(row, lotsL.Count > 1 ? T("Закрыть все", "Close all") : T("Закрыть", "Close"), 1010f, 14f, 124f, 34f, () =>
+                Btn(row, lots.Count > 1 ? T("Закрыть все", "Close all") : T("Закрыть", "Close"), 1010f, 14f, 124f, 34f, () =>
                 {
                     string e = null;
                     // Closes lots in order and stops at the first error. Lots closed before it
@@ -1091,7 +1088,7 @@ namespace YggdrasilExchange
                 // One sub-row per lot, with its own risk levels.
                 if (expand)
                 {
-                    foreach (var pos in lotsL)
+                    foreach (var pos in lots)
                     {
                         var sv = Engine.Value(pos, price, now);
                         var lotRow = Row(_posList, y, 36f, new Color(0f, 0f, 0f, 0.28f));
@@ -1105,10 +1102,9 @@ namespace YggdrasilExchange
                             698f, 0f, 225f, 36f, 13, pnlLot >= 0 ? Green : Red, TextAnchor.MiddleLeft);
                         Label(lotRow, (pos.sl > 0 ? "SL " + pos.sl + "% " : "") + (pos.tp > 0 ? "TP " + pos.tp + "%" : ""),
                             925f, 0f, 85f, 36f, 12, Grey, TextAnchor.MiddleLeft);
-                        Position lotRef = pos;
                         Btn(lotRow, T("Закрыть", "Close"), 1010f, 3f, 124f, 30f, () =>
                         {
-                            string e = Engine.CloseManual(lotRef);
+                            string e = Engine.CloseManual(pos);
                             if (!string.IsNullOrEmpty(e)) Engine.Toast(e, true);
                             _dirty = true;
                         });

@@ -166,7 +166,7 @@ internal static class Engine
         // openTick count as zero.
         double days = Math.Max(0, tick - pos.openTick) / (double)Market.Day;
         v.Price = price;
-        v.Notional = pos.margin * (double)pos.lev;
+        v.Notional = pos.margin * pos.lev;
         // With entry 10, price 11 and a long notional of 300, this gives 300 × 0.1 = 30. A short
         // gets -30.
         v.Pnl = v.Notional * pos.dir * (price / pos.entry - 1.0);
@@ -219,7 +219,7 @@ internal static class Engine
             var def = Stocks.All[i];
             // Slippage at fill works against the order, like a direct trade: longs pay more,
             // shorts receive less.
-            double fill = m.Price(i, t) * (1.0 + o.dir * Slippage(def, o.margin * (double)o.lev));
+            double fill = m.Price(i, t) * (1.0 + o.dir * Slippage(def, o.margin * o.lev));
             acc.orders.Remove(o);
             // The fee was taken from the balance when queued but counts as paid only on fill. A
             // refund returns it.
@@ -315,7 +315,7 @@ internal static class Engine
         acc.balance -= margin + fee;
         acc.feesPaid += fee;
         double baseEntry = m.Price(stock, t);
-        double slip = Slippage(def, margin * (double)lev);
+        double slip = Slippage(def, margin * lev);
         double entry = baseEntry * (1.0 + dir * slip);
         acc.positions.Add(new Position
         {
@@ -341,7 +341,7 @@ internal static class Engine
         int idx = Stocks.IndexOf(pos.sym);
         double exit = midPrice;
         if (idx >= 0)
-            exit *= 1.0 - pos.dir * Slippage(Stocks.All[idx], pos.margin * (double)pos.lev * exit / pos.entry);
+            exit *= 1.0 - pos.dir * Slippage(Stocks.All[idx], pos.margin * pos.lev * exit / pos.entry);
         var v = Value(pos, exit, tick);
         long fee = (long)Math.Ceiling(v.Notional * (exit / pos.entry) * FeeRate(Skill));
         return (long)Math.Max(0, Math.Floor(v.Equity - fee));
@@ -370,7 +370,7 @@ internal static class Engine
         double exit = forcedPrice ?? (idx >= 0 ? m.Price(idx, t) : pos.entry);
         // уход по ликвидации и банкротству проскальзыванием не ухудшается: нечего
         if (idx >= 0 && reason != "bankrupt" && reason != "liq")
-            exit *= 1.0 - pos.dir * Slippage(Stocks.All[idx], pos.margin * (double)pos.lev * exit / pos.entry);
+            exit *= 1.0 - pos.dir * Slippage(Stocks.All[idx], pos.margin * pos.lev * exit / pos.entry);
         var v = Value(pos, exit, t);
         long fee = (long)Math.Ceiling(v.Notional * (exit / pos.entry) * FeeRate(Skill));
         // A liquidation pays nothing and records no fee. Other closes never pay below zero.
@@ -775,7 +775,7 @@ internal static class Engine
             // Sized on current notional at the previous tick's price, before the ex-day move.
             // Margin 100 at 2x, entry 10, previous price 12 and yield 2% give 200 × 1.2 × 0.02 =
             // 4.8.
-            double due = pos.margin * (double)pos.lev * (prev / pos.entry) * def.DivYield;
+            double due = pos.margin * pos.lev * (prev / pos.entry) * def.DivYield;
             if (due <= 0) continue;
             // Longs get whole coins on the balance right away, 4 of 4.8. Shorts owe the unrounded
             // amount, which lowers their equity until close.
@@ -1044,7 +1044,7 @@ internal static class Engine
             // самые ценные стопки первыми, в зачёт идёт половина оценки
             var candidates = p.GetInventory().GetAllItems()
                 .Where(i => i != null && !i.m_equipped && i.m_shared != null && i.m_shared.m_name != "$item_coins" && i.m_dropPrefab != null)
-                .OrderByDescending(i => Appraiser.UnitValue(i) * (double)i.m_stack).ToList();
+                .OrderByDescending(i => Appraiser.UnitValue(i) * i.m_stack).ToList();
             int bundles = 0;
             foreach (var it in candidates)
             {

@@ -19,8 +19,7 @@ namespace YggdrasilExchange
         internal static void RegisterTokens()
         {
             CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
-            string first = "English";
-            loc.AddTranslation(ref first, new System.Collections.Generic.Dictionary<string, string>
+            loc.AddTranslation("English", new System.Collections.Generic.Dictionary<string, string>
             {
                 { "piece_yggx_desk", "Haldor's Exchange Desk" },
                 { "piece_yggx_desk_desc", "A small desk: a stock exchange, a bank and a pawnshop. Haldor remembers every coin." },
@@ -31,8 +30,7 @@ namespace YggdrasilExchange
                 { "se_yggx_debtor", "Debtor" },
                 { "se_yggx_debtor_tooltip", "Haldor is watching you from every shadow. Pay your debt." }
             });
-            string second = "Russian";
-            loc.AddTranslation(ref second, new System.Collections.Generic.Dictionary<string, string>
+            loc.AddTranslation("Russian", new System.Collections.Generic.Dictionary<string, string>
             {
                 { "piece_yggx_desk", "Биржевой стол Хальдора" },
                 { "piece_yggx_desk_desc", "Небольшой стол: биржа, банк и ломбард. Хальдор помнит каждую монету." },

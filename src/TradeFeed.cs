@@ -155,9 +155,9 @@ namespace YggdrasilExchange
         private static void Write(ZPackage p, FeedFill f)
         {
             // Null strings go out as empty. Read must consume the fields in exactly this order.
-            p.Write(f.who != null ? f.who : "");
+            p.Write(f.who ?? "");
             p.Write(f.pid);
-            p.Write(f.sym != null ? f.sym : "");
+            p.Write(f.sym ?? "");
             p.Write(f.dir);
             p.Write(f.lev);
             p.Write(f.kind);

@@ -165,8 +165,7 @@ namespace YggdrasilExchange
                 CanvasGroup cg = go.GetComponent<CanvasGroup>();
                 cg.alpha = 0f; cg.interactable = false; cg.blocksRaycasts = false;
 
-                Color col;
-                ColorUtility.TryParseHtmlString(WorldText.Color(r), out col);
+                ColorUtility.TryParseHtmlString(WorldText.Color(r), out Color col);
 
                 // The glow is created before the stripe, so the stripe draws on top. Its starting
                 // alpha equals Update's glow value at Age 0.

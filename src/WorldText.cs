@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace YggdrasilExchange
 {
@@ -242,13 +243,12 @@ namespace YggdrasilExchange
             var agg = new Dictionary<int, double>();
             foreach (var e in fx)
             {
-                double v;
-                agg.TryGetValue(e.Stock, out v);
+                agg.TryGetValue(e.Stock, out double v);
                 agg[e.Stock] = v + e.Imp;
             }
             var list = new List<string>();
             // The largest moves in either direction come first, and at most max are kept.
-            foreach (var kv in System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(agg, k => Math.Abs(k.Value)), max))
+            foreach (var kv in agg.OrderByDescending(k => Math.Abs(k.Value)).Take(max))
             {
                 // A negative stock key stands for the whole market.
                 string nm = kv.Key < 0 ? Texts.T("рынок", "market") : Stocks.All[kv.Key].Sym;
@@ -257,7 +257,7 @@ namespace YggdrasilExchange
                 list.Add("<color=" + (pct >= 0 ? "#73e06b" : "#ff6050") + ">" + nm + " " + Texts.Pct(pct, true) + "</color>");
             }
             // With no effects this returns an empty string.
-            return string.Join("   ", list.ToArray());
+            return string.Join("   ", list);
         }
 
         /// <summary>
