@@ -74,9 +74,9 @@ namespace YggdrasilExchange
         private static long _chartFrom;
         private static double _chartMinV, _chartMaxV;
         /// <summary>
-        /// Also spaces the loan term buttons: 40 px buttons with a 4 px gap.
+        /// Spaces the loan term buttons: 40 px buttons with a 4 px gap.
         /// </summary>
-        private const int VolH = 44;
+        private const int TermStep = 44;
         private static InputField _alertPrice;
         private static RectTransform _alertList, _fundList, _rankList, _fundHist;
         private static RectTransform _hoverLine, _hoverDot, _hoverBox;
@@ -430,7 +430,7 @@ namespace YggdrasilExchange
             {
                 // Copy of i for the closure.
                 int term = i;
-                var b = Btn(_takeGroup.transform, "", rx, 334f + i * VolH, rw, 40f, () =>
+                var b = Btn(_takeGroup.transform, "", rx, 334f + i * TermStep, rw, 40f, () =>
                     Msg(_bankMsg, Engine.TakeLoan(ParseLong(_loanAmount.text), term), true));
                 _termLabels[i] = b.GetComponentInChildren<Text>();
             }
