@@ -288,9 +288,9 @@ namespace YggdrasilExchange
             BuildNewsTab(_tabRoots[4].transform);
             BuildHistoryTab(_tabRoots[5].transform);
             BuildFundsTab(_tabRoots[6].transform);
-            BuildPulseTab(_tabRoots[7].transform);
-            BuildGuideTab(_tabRoots[8].transform);
-            BuildSettingsTab(_tabRoots[9].transform);
+            BuildPulseTab(_tabRoots[PulseTab].transform);
+            BuildGuideTab(_tabRoots[GuideTab].transform);
+            BuildSettingsTab(_tabRoots[SettingsTab].transform);
             BuildTicker();
             // Built after the tabs so it sits later in the hierarchy and draws over them.
             BuildOrderDialog(_panel.transform);
